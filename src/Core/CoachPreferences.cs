@@ -4,31 +4,6 @@ using System.Text.Json.Serialization;
 
 namespace NorneVik.Core;
 
-/// <summary>
-/// The two readers' density degree (`Coach/Engine/ReaderCapabilities.swift`): the starter shows
-/// the one finding per utterance that keeps the reply down to the visible detail roughly one
-/// screen wants, a player's designer default their first launch inherits unchanged; the full
-/// display shows every finding the utterances carry (`Coach/swift-reference/Capabilities+Product.swift`).
-/// Prose always falls to the cap: its sentences are what the reply says.
-/// </summary>
-public enum CoachDisplay
-{
-    /// <summary>
-    /// Starter is the fallback the converter uses for an unreadable value.
-    /// </summary>
-    Starter,
-    Full,
-}
-
-/// <summary>How long each finding holds, standing still once the reader has asked (ADR 32 §5.2).</summary>
-public enum CoachDwell
-{
-    Brief,
-    /// <summary>No field written: a fresh install inherits the shipped default (ADR 32 §5.3).</summary>
-    Standard,
-    Long,
-}
-
 // The preference enums' own literals and localized words, with the two "the default" extensions.
 
 /// <summary>The display's literal: the shared preference contract's own values.</summary>

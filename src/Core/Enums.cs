@@ -85,15 +85,6 @@ public enum CoachKind
     Gap,
 }
 
-public enum CoachPhase
-{
-    Pending,
-    Lead,
-    Findings,
-    Done,
-    Failed,
-}
-
 public enum DetailActionKind
 {
     Retry,
@@ -304,31 +295,6 @@ public enum PillMessage
     TransformSelectText,
 }
 
-public enum ProTipAnchor
-{
-    PillTranslateButton,
-    PillCapsule,
-    BarTranslate,
-    BarTransforms,
-    BarPaste,
-    BarResting,
-}
-
-public enum ProTipId
-{
-    MixedLanguage,
-    LongHold,
-    ClickToOpen,
-    TransformsAfterSelection,
-    BarHandsFree,
-    PasteFromBar,
-    TranslateOnBar,
-    BarItself,
-    TransformPolish,
-    TransformPrompt,
-    TransformNativize,
-}
-
 public enum ScoreDimension
 {
     Grammar,
@@ -386,15 +352,6 @@ public enum StyleCategory
     Other,
 }
 
-public enum StyleChoice
-{
-    Formal,
-    Casual,
-    VeryCasual,
-    Excited,
-    AsSpoken,
-}
-
 /// <summary>
 /// What a surface draws, kept apart from SurfaceKind, which names the state the surface is in.
 /// </summary>
@@ -433,15 +390,6 @@ public enum SurfaceKind
     Status,
     AllClear,
     Celebration,
-}
-
-public enum SurfaceTint
-{
-    None,
-    Sliver,
-    Glass,
-    Celebrate,
-    Coin,
 }
 
 public enum TakeEffectKind

@@ -1,41 +1,5 @@
 namespace NorneVik.Core;
 
-public enum PillMessage
-{
-    Outage,
-    Updating,
-    UpdatePaused,
-    NothingDictatedYet,
-    NoSpeech,
-    SavedToHistory,
-    PasteCopied,
-    TranslateUnavailable,
-    DailyLimit,
-    DailyLimitEveryone,
-    MicDenied,
-    MicTooQuiet,
-    MicNoSound,
-    MicDead,
-    MicNotFound,
-    MicNotResponding,
-    MicWontStart,
-    MicBackOn,
-    MicUsing,
-    MicNoneConnected,
-    MicSwitched,
-    AirPodsTip,
-    SignInToDictate,
-    SessionExpired,
-    ChoosePlanToKeepDictating,
-    FreeWordsUsedUp,
-    ChoosePlanToStart,
-    EnterInviteCode,
-    ProofreadTooLong,
-    ProofreadFailed,
-    CopiedInstead,
-    TransformSelectText,
-}
-
 /// <summary>
 /// What the pill says for each message, and whether a text fits on one line of it.
 /// A text that does not fit falls back to a message of our own.

@@ -1,4 +1,3 @@
-using NorneVik.Avalonia;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -7,7 +7,11 @@ using System.Linq;
 namespace NorneVik.Core;
 
 /// A destination in the bar — the tip points at it.
-public enum ProTipAnchor { None, Settings, Bar, BarFeatures, BarTransforms, BarAccount }
+public enum ProTipAnchor
+{
+	None, Settings, Bar, BarFeatures, BarTransforms, BarAccount,
+	PillTranslateButton, PillCapsule, BarTranslate, BarPaste, BarResting, Translate
+}
 
 /// One explanation, in an order it earns. Adding a variant means deciding
 /// where it lives (Anchor) and what producing it must never break.

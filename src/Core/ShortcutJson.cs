@@ -63,7 +63,7 @@ public sealed class ShortcutJsonConverter : JsonConverter<Shortcut>
                 writer.WriteString("kind", "mouseChord");
                 writer.WriteNumber("button", s.Button);
                 // Null is written explicitly rather than omitted; Read accepts either form.
-                if (s.Code is { } code) writer.WriteNumber("code", (int)code);
+                if (s.Code is { } keyCode) writer.WriteNumber("code", (int)keyCode);
                 else                    writer.WriteNull("code");
                 writer.WriteNumber("modifiers", (int)s.Modifiers);
                 break;

@@ -2,37 +2,6 @@ using Avalonia;
 
 namespace NorneVik.Core;
 
-/// <summary>
-/// Where each control sits, in window coordinates, for one surface.
-/// </summary>
-public readonly record struct SurfaceSpec(
-	/// <summary>What the window is showing now.</summary>
-	Size Size,
-	/// <summary>The window's corner radius: half its shorter side.</summary>
-	double CornerRadius,
-	/// <summary>The window's tint.</summary>
-	SurfaceTint Tint,
-	/// <summary>Its painted content.</summary>
-	SurfaceContent Content,
-	/// <summary>Its glass, in window coordinates.</summary>
-	Rect Frame,
-	/// <summary>
-	/// Every hit region: the glass first when it is clickable, then each circle this surface places.
-	/// </summary>
-	IReadOnlyList<Rect> Regions,
-	/// <summary>The glass's height, which a card below it has to clear.</summary>
-	double Clearance,
-	/// <summary>The glass's own inset, when it sets one.</summary>
-	double? Inset,
-	/// <summary>The glass's centre about the anchor, in points.</summary>
-	double MidX = 0,
-
-	/// <summary>Where each item sits.</summary>
-	IReadOnlyDictionary<SurfaceItem, Rect>? Frames = null,
-
-	/// <summary>Where each circle is painted, whether or not this surface shows it.</summary>
-	IReadOnlyDictionary<SurfaceItem, Rect>? Paints = null);
-
 /// <summary>Maps a surface, its tint, and its content to the one window that wears them.</summary>
 public static class SurfaceLayout {
 	/// <summary>The item root's frame, in window coordinates.</summary>

@@ -2,7 +2,7 @@ namespace NorneVik.Core;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static NorneVik.Core.L;
+using static NorneVik.L;
 
 /// The signed-in user's own dictionary: the terms the server holds for them,
 /// plus the forms they've decided not to keep. Held in memory and re-fetched

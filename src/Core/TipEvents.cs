@@ -2,9 +2,6 @@ using System;
 
 namespace NorneVik.Core;
 
-/// The signals the tips act on (MacOverlayPanel.swift's TipEvent).
-public enum TipEvent { Fired, Arrived, Completed }
-
 public static class TipEvents
 {
 	/// Set by whoever shows tips; the core never reaches for a UI type.

@@ -4,17 +4,6 @@ using System.Text.Json.Serialization;
 namespace NorneVik.Core;
 
 /// <summary>
-/// What kind of application a dictation is for; each category has its own writing style.
-/// </summary>
-public enum StyleCategory
-{
-    Personal,
-    Work,
-    Email,
-    Other,
-}
-
-/// <summary>
 /// How a category is written.  Which choices a category offers is
 /// <see cref="StyleInfo.Choices"/>.
 /// </summary>

@@ -8,7 +8,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
-using NorneVik.Editor;
 
 namespace NorneVik.Platform;
 

@@ -1,7 +1,7 @@
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Threading;
-using NorneVik.Core.ServerClient;
+using static NorneVik.Core.ServerClient;
 
 namespace NorneVik.Ui;
 

@@ -850,7 +850,7 @@ public sealed class DictionaryPage : UserControl
         bar.Children.Add(new Border
         {
             CornerRadius = new CornerRadius(2),
-            Background = PageKit.Solid(left < 0.3 ? 0xC99A2E : 0x2F5D45),
+            Background = PageKit.Solid(left < 0.3 ? 0xC99A2Eu : 0x2F5D45u),
             Width = Math.Max(3, 46 * left),
             HorizontalAlignment = HorizontalAlignment.Left,
         });

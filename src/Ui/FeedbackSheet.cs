@@ -1,3 +1,4 @@
+using Avalonia;
 using System;
 using Avalonia.Controls;
 using Avalonia.Input;

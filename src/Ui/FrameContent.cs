@@ -1,3 +1,4 @@
+using Avalonia.Controls;
 using NorneVik.Core;
 
 namespace NorneVik.Ui;

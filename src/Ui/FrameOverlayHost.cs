@@ -1,3 +1,5 @@
+using Avalonia;
+using Avalonia.Controls;
 using System;
 using NorneVik.Core;
 using NorneVik.Platform;

@@ -1,3 +1,5 @@
+using Avalonia;
+using Avalonia.Controls;
 namespace NorneVik.Ui;
 
 /// <summary>

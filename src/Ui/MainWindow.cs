@@ -11,7 +11,6 @@ using Avalonia.Styling;
 using Avalonia.Threading;
 using NorneVik.Core;
 using NorneVik.Platform;
-using NorneVik.Ui.Feedback;
 using System;
 using System.ComponentModel;
 

@@ -1,3 +1,4 @@
+using Avalonia.Controls;
 using System.Globalization;
 using Avalonia;
 using Avalonia.Collections;

@@ -401,7 +401,7 @@ public sealed partial class PillState : Observable
         // The snapshot is read, changed, and written back through the setter so listeners hear of
         // the new status.
         var bar = Bar;
-        bar.Status = status;
+        bar = bar with { Status = status };
         Bar = bar;
     }
 

@@ -155,7 +155,7 @@ public sealed class TipCard : Border
         var row = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
         row.VerticalAlignment = VerticalAlignment.Center;
         row.Children.Add(Icons.Glyph(CoachKindInfo.Glyph(tip.Kind), 12,
-            CoachKindInfo.Tint(tip.Kind), size: 16));
+            CoachKindInfo.Tint(tip.Kind), box: 16));
         var strip = BriefText.ForTip(tip.Kind, tip.Before, tip.After, tip.Form, _state.Utterance,
             new BriefText.Look(12, CoachKindInfo.Tint(tip.Kind), Palette.Ink, Palette.Secondary,
                 FontWeight.Regular, 9, 9, 160,
@@ -477,7 +477,7 @@ public sealed class TipCard : Border
 
     Control MicButton()
     {
-        var mic = Icons.Glyph("\uE720", 14, CardInk.Muted, size: 21);
+        var mic = Icons.Glyph("\uE720", 14, CardInk.Muted, box: 21);
         mic.Cursor = new Cursor(StandardCursorType.Hand);
         mic.VerticalAlignment = VerticalAlignment.Center;
         mic.PointerPressed += (_, e) =>

@@ -1,14 +1,5 @@
 namespace NorneVik.Ui;
 
-public enum CoachTab
-{
-    Overview,
-    Levels,
-    Habits,
-    Words,
-    Tips,
-}
-
 public enum DictatingStage
 {
     Talking,
@@ -25,38 +16,9 @@ public enum HabitTrend
     Rising,
 }
 
-public enum MainTab
-{
-    Home,
-    Coach,
-    Dictionary,
-    Style,
-    Transforms,
-}
-
-public enum PressRole
-{
-    Button,
-    Link,
-    CheckBox,
-    RadioButton,
-}
-
 public enum SettingsFocus
 {
     SpokenLanguages,
-}
-
-public enum SettingsSection
-{
-    General,
-    System,
-    Coach,
-    Shortcuts,
-    Experimental,
-    Account,
-    Plans,
-    Privacy,
 }
 
 public enum SurfaceHit
@@ -69,14 +31,4 @@ public enum SurfaceHit
     StatusClose,
     Celebration,
     Glass,
-}
-
-public enum WindowOverlay
-{
-    Settings,
-    Feedback,
-    Code,
-    StyleGuide,
-    Transform,
-    FirstDoor,
 }

@@ -1,3 +1,5 @@
+using Avalonia.Controls;
+using Avalonia.Media;
 using Avalonia.Input;
 
 namespace NorneVik.Ui;
