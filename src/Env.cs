@@ -6,7 +6,7 @@ namespace NorneVik;
 /// Where this build talks, and how it presents itself. <see cref="ServerUrl"/> is a constant
 /// of the build, never read from anything outside it.
 /// </summary>
-public static class Env
+public static partial class Env
 {
     /// <summary>Compile-time variant selector.</summary>
     public const bool IsDevBuild = false;
@@ -31,9 +31,9 @@ public static class Env
         typeof(Env).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
 
     /// <summary>
-    /// The server address is fixed in the build and not configurable at run time.
+    /// The server address is fixed in the build (the ServerUrl build property) and not configurable at run time.
     /// </summary>
-    public static readonly Uri ServerUrl = new("https://service.example");
+    public static readonly Uri ServerUrl = new(BuildServerUrl);
 
     public static readonly Uri SiteUrl = new("https://service.example");
     /// <summary>

@@ -96,8 +96,8 @@ namespace ServiceStub
     public sealed partial class Service(Store store, Options opt)
     {
         public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
-        { DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull };
-        const string GoogleClientId = "nornevik-stand-in.apps.example";
+        { DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+        public const string GoogleClientId = "nornevik-stand-in.apps.example";
         static readonly string[] Platforms = ["windows", "mac", "ios", "android"];
         readonly byte[] _secret = RandomNumberGenerator.GetBytes(32);
         readonly Dictionary<string, GoogleCode> _googleCodes = new();
@@ -106,7 +106,7 @@ namespace ServiceStub
         static readonly TimeSpan UploadWindow = TimeSpan.FromMinutes(5);
 
         sealed record GoogleCode(string Email, string? Name, string RedirectUri, string Challenge, string? Nonce, DateTime Expires);
-        sealed class Upload(string userId) { public string UserId = userId; public DateTime Touched = DateTime.UtcNow; public Dictionary<int, byte[]> Chunks = new(); public string? Keywords; }
+        sealed class Upload(string userId) { public string UserId = userId; public DateTime Touched = DateTime.UtcNow; public Dictionary<int, byte[]> Chunks = new(); }
 
         public static IResult Ok(object o) => Results.Json(o, Json);
         public static IResult Err(int status, string error, string? code = null, string? character = null)
@@ -219,7 +219,7 @@ namespace ServiceStub
             Api(app, "GET", "stats", r => Ok(new
             {
                 words = r.U.Takes.Sum(t => t.Words), dictations = r.U.Takes.Count,
-                seconds = (int)Math.Round(r.U.Takes.Sum(t => t.Seconds)), suggestions = r.U.Suggestions,
+                seconds = (int)Math.Round(r.U.Takes.Sum(t => t.Seconds), MidpointRounding.AwayFromZero), suggestions = r.U.Suggestions,
                 activeDays = r.U.Takes.Select(t => t.Day).Distinct().Order(StringComparer.Ordinal).ToArray(),
             }));
             Api(app, "GET", "scores", r => Ok(Learning.Scores(r.U)));
@@ -235,7 +235,7 @@ namespace ServiceStub
             Api(app, "POST", "proofread", r =>
             {
                 var text = r.S("text") ?? "";
-                var res = Rules.Analyze(text, null, false, false);
+                var res = Rules.Analyze(text, null, false);
                 var corrected = Rules.Nativize(text);
                 return Ok(new { language = res.language, corrected, tip = res.tip, also = res.also, clean = corrected == text.Trim() });
             });
@@ -294,10 +294,11 @@ namespace ServiceStub
         static object Billing => new { available = true, plans = Plans.Select(p => new { p.id, p.amountCents, p.currency, p.display, p.interval }) };
 
         /// <summary>Never paid: the free-words allowance, counted from the stored takes, is all there is.</summary>
+        bool Active(User u) => u.Takes.Sum(t => t.Words) < opt.FreeWords;
         object Subscription(User u)
         {
             var used = u.Takes.Sum(t => t.Words);
-            var active = used < opt.FreeWords;
+            var active = Active(u);
             return new
             {
                 active, status = active ? "allowance" : "allowance_used", entitledBy = active ? "allowance" : "none",
@@ -347,7 +348,7 @@ namespace ServiceStub
         internal string IssueGoogleCode(string email, string? name, string redirect, string challenge, string? nonce)
         {
             var code = Id("g_") + Id("");
-            _googleCodes[code] = new(email, name, redirect, challenge, nonce, DateTime.UtcNow.AddMinutes(5));
+            lock (store) _googleCodes[code] = new(email, name, redirect, challenge, nonce, DateTime.UtcNow.AddMinutes(5));
             return code;
         }
 
@@ -384,7 +385,7 @@ namespace ServiceStub
         internal string IssueTurnstileToken()
         {
             var token = Id("ts_") + Id("");
-            _turnstile[token] = DateTime.UtcNow.AddMinutes(5);
+            lock (store) _turnstile[token] = DateTime.UtcNow.AddMinutes(5);
             return token;
         }
 
@@ -401,14 +402,13 @@ namespace ServiceStub
             up ??= _uploads[id] = new Upload(r.U.Id);
             up.Touched = DateTime.UtcNow;
             up.Chunks[index] = r.Raw;
-            if (index == 0) up.Keywords = r.H("X-Keywords");
             return Ok(new { ok = true, received = r.Raw.Length });
         }
 
         IResult Transcribe(Req r)
         {
             if (r.Form is null) return Err(400, "A multipart form is needed.");
-            if (!(bool)((dynamic)Subscription(r.U)).active) return Err(402, "subscription_required");
+            if (!Active(r.U)) return Err(402, "subscription_required");
             short[] samples;
             int rate = 16000;
             if (r.F("uploadId") is { } id)
@@ -468,7 +468,7 @@ namespace ServiceStub
                 entry.Attempt++;
                 if (text is not null) entry.Text = text;
             }
-            var result = Rules.Analyze(entry.Text, r.S("languages"), r.B("translate") == true, r.B("glossOtherLanguage") == true);
+            var result = Rules.Analyze(entry.Text, r.S("languages"), r.B("glossOtherLanguage") == true);
             if (r.E("after") is not { } after) return Ok(result);
 
             var phases = new List<(string phase, int count)>();
@@ -537,40 +537,54 @@ namespace ServiceStub
             return Ok(new { term = entry });
         }
 
-        /// <summary>A corrected word that the original lacked, that is not a common word and not yet a term,
-        /// is learned (heard as the words it replaced); a common one goes on the not-kept list.</summary>
+        /// <summary>Each run of corrected words the original lacked is a candidate, heard as the original words
+        /// between the same neighbours. A name-like one (a capital or a digit) that is not a common word is learned,
+        /// or, already a term, gains the hearing; anything else goes on the not-kept list.</summary>
         IResult LearnTerms(Req r)
         {
             if (r.E("pairs") is not { ValueKind: JsonValueKind.Array } pairs) return Err(400, "Pairs are needed.");
             var learned = new List<string>();
+            var app = r.S("app");
+            static bool Eq(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
             foreach (var pair in pairs.EnumerateArray())
             {
-                var original = pair.TryGetProperty("original", out var o) ? o.GetString() ?? "" : "";
-                var corrected = pair.TryGetProperty("corrected", out var c) ? c.GetString() ?? "" : "";
-                var before = Rules.Words(original);
-                var gone = before.Except(Rules.Words(corrected), StringComparer.OrdinalIgnoreCase).ToArray();
-                foreach (var word in Rules.Words(corrected).Except(before, StringComparer.OrdinalIgnoreCase).Distinct())
+                var o = Rules.Words(pair.TryGetProperty("original", out var po) ? po.GetString() ?? "" : "");
+                var w = Rules.Words(pair.TryGetProperty("corrected", out var pc) ? pc.GetString() ?? "" : "");
+                for (var i = 0; i < w.Length; i++)
                 {
-                    if (r.U.Terms.Any(t => string.Equals(t.Term, word, StringComparison.OrdinalIgnoreCase))) continue;
-                    if (Rules.IsCommon(word) || word.Length < 2 || Rules.TermRefusal(word) is not null)
+                    if (o.Any(x => Eq(x, w[i]))) continue;
+                    var j = i;
+                    while (j + 1 < w.Length && !o.Any(x => Eq(x, w[j + 1]))) j++;
+                    var run = string.Join(" ", w[i..(j + 1)]);
+                    var start = i > 0 ? Array.FindIndex(o, x => Eq(x, w[i - 1])) + 1 : 0;
+                    var end = j + 1 < w.Length ? Array.FindIndex(o, start, x => Eq(x, w[j + 1])) : o.Length;
+                    var heard = end > start ? string.Join(" ", o[start..end]) : null;
+                    i = j;
+                    if (r.U.Terms.FirstOrDefault(t => Eq(t.Term, run)) is { } known)
                     {
-                        var form = r.U.NotKept.FirstOrDefault(f => f.Form == word);
-                        if (form is null) r.U.NotKept.Add(form = new NotKeptRow { Form = word, Status = "dismissed", Category = "dismissed", Reason = "A common word: it is heard right already." });
+                        known.FixCount++;
+                        if (heard is not null && !known.HeardAs.Contains(heard)) known.HeardAs = [.. known.HeardAs, heard];
+                        continue;
+                    }
+                    if (!run.Any(c => char.IsUpper(c) || char.IsDigit(c)) || Rules.IsCommon(run) || Rules.TermRefusal(run) is not null)
+                    {
+                        var form = r.U.NotKept.FirstOrDefault(f => f.Form == run);
+                        if (form is null) r.U.NotKept.Add(form = new NotKeptRow { Form = run, Status = "dismissed", Category = "dismissed", Reason = "Only names and special spellings are learned; this one is heard right already." });
                         form.Sightings++;
                         form.LastSeenAt = Now;
                         continue;
                     }
                     r.U.Terms.Add(new TermEntry
                     {
-                        Term = word, Source = "correction", Provenance = "learned", LastUsedAt = Now, FixCount = 1,
-                        Category = Rules.GuessCategory(word), CategoryBy = "ai", HeardAs = gone.Length > 0 ? [string.Join(" ", gone)] : [],
+                        Term = run, Source = "correction", Provenance = "learned", LastUsedAt = Now, FixCount = 1,
+                        Category = Rules.GuessCategory(run), CategoryBy = "ai", HeardAs = heard is null ? [] : [heard],
                         Why = new TermWhyRow
                         {
-                            Decision = "keep", Reason = "You corrected it in " + (r.S("app") ?? "an app") + ".", JudgedAt = Now,
-                            Evidence = new TermEvidence { Fixes = 1, Days = 1, Apps = r.S("app") is { } app ? [app] : [] },
+                            Decision = "keep", Reason = "You corrected it in " + (app ?? "an app") + ".", JudgedAt = Now,
+                            Evidence = new TermEvidence { Fixes = 1, Days = 1, Apps = app is null ? [] : [app] },
                         },
                     });
-                    learned.Add(word);
+                    learned.Add(run);
                 }
             }
             return Ok(new { terms = learned });
