@@ -102,7 +102,7 @@ public class App : Application
         LearningSidebar.Shared.Start();
         CoachData.Shared.Start();
         Updater.StartIfRelease(
-            busy: () => Session is { } s && (HookCore.SinceLastInput() < AwayAfter ? s.IsQuiet : s.IsIdle));
+            isQuiet: () => Session is { } s && (HookCore.SinceLastInput() < AwayAfter ? s.IsQuiet : s.IsIdle));
         // Read from the updater's thread, which is why the field is volatile.
         Updater.WindowIsOpen = () => _windowOpen;
         ForceUpdate.Shared.Installer = NorneVik.Platform.Updater.Current;
@@ -144,7 +144,7 @@ public class App : Application
 
     private static void ShowForcedUpdateAlert(ForceUpdate.Notice notice)
     {
-        if (notice.Kind == ForceUpdate.NoticeKind.Required)
+        if (notice.Kind == ForceUpdate.NoticeKind.Rebuild)
         {
             Alert.ShowAsync(_window!, L.T("update.required.title"),
                 L.T("update.required.message %@", (object?)notice.MinVersion ?? L.T("update.required.newerVersion")),

@@ -8,6 +8,9 @@ using NorneVik.Localization;
 using NorneVik.Platform;
 using NorneVik.Ui;
 
+// The tests reach the rules behind the internal members (ServerClient's own test constructor among them).
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("NorneVik.Tests")]
+
 namespace NorneVik;
 using Avalonia.Skia;
 

@@ -129,9 +129,9 @@ public sealed class BarModel
     }
     void HoverOver(ButtonId? id, double now)
     {
-        // Staying on the same button keeps Since and latches Warm once the hold reaches WarmHover;
+        // Staying on the same button keeps Since and latches Warm once the hold reaches SwellDelay;
         // a new button restarts the clock.
-        if (id is { } x) Hovering = x == Hovering?.Id ? Hovering.Value with { Warm = Hovering.Value.Warm || now - Hovering.Value.Since >= FloatBar.WarmHover } : new Hover(x, now, false);
+        if (id is { } x) Hovering = x == Hovering?.Id ? Hovering.Value with { Warm = Hovering.Value.Warm || now - Hovering.Value.Since >= FloatBar.SwellDelay } : new Hover(x, now, false);
         else if (LabelWarmUntil is not { }) Hovering = null;
     }
 

@@ -79,10 +79,10 @@ public abstract record Brief
                 return new Drop(struck);
 
             var lastTwo = TipEdit.Tokens(after)
-                .Where(t => t.End <= edit.FixStart)
+                .Where(t => t.end <= edit.FixStart)
                 .TakeLast(SayLeadWords)
                 .ToList();
-            int from = lastTwo.Count > 0 ? lastTwo[0].Start : edit.FixStart;
+            int from = lastTwo.Count > 0 ? lastTwo[0].start : edit.FixStart;
             // The fix text begins up to two words before the change, so a lone replacement is said
             // inside its phrase; leading and trailing spaces and punctuation are stripped.
             string said = Trimmed(after[from..edit.FixEnd]);

@@ -21,7 +21,7 @@ public sealed record DictationMeta(string AppId, int LocalHour, StyleCategory St
         var exe = fg?.Exe;
         // The window title is fetched only when formatting is on, a foreground window exists and
         // the style table asks for it for this exe; otherwise null is passed on.
-        var title = settings.Formatting != TermFormatting.Off
+        var title = settings.Formatting != FormattingLevel.Off
             && fg is not null && AppStyleTable.WantsTitle(exe, settings.StyleApps)
                 ? ForegroundApp.Title(fg.Window) : null;
         // The hour is the local clock at press-start, 0 to 23.

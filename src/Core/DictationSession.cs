@@ -19,7 +19,7 @@ public sealed partial class DictationSession
 {
     private readonly HotkeyMonitor _hotkey = new();
     private readonly AudioRecorder _recorder = new();
-    private readonly PillState _pillState = new(enableCursorClamp: false);
+    private readonly PillState _pillState = new();
     private PillWindow? _pill;
     private const double CountdownLeadSeconds = 60.0;
     private static readonly double MaxRecordingSeconds = ReadMaxRecordingSeconds();
@@ -317,6 +317,17 @@ public sealed partial class DictationSession
         };
         TipEvents.Sink = e => EmitTip(e);
         _pillState.OnBarMark = () => OnRequestWindow?.Invoke(MainTab.Home);
+        // The hide menu puts the bar away for the time chosen.
+        _pillState.OnHideBar = seconds =>
+        {
+            _pillState.CloseBarSheet();
+            Settings.Shared.BarHiddenUntil = DateTimeOffset.Now.AddSeconds(seconds);
+        };
+        // The settings sheet speaks for the app the bar was opened over.
+        _pillState.OnBarAppSheet = () => _pillState.BarApp = _pill?.LastOtherApp is { Exe: { } exe } app
+            ? new FloatBarApp(System.IO.Path.GetFileNameWithoutExtension(exe), AppIds.DisplayName(AppIds.ForExe(exe) ?? exe),
+                AppStyleTable.Category(exe, ForegroundApp.Title(app.Window), Settings.Shared.StyleApps))
+            : null;
         _pillState.OnBarPaste = (count, offset) =>
         {
             var text = FloatBar.PasteText(FloatBarSheets.RecentItems(), count, offset);
@@ -1003,8 +1014,8 @@ public sealed partial class DictationSession
         // The policy decides from the current notice, held work and any offer; a translation
         // counts as held only when no tip is.
         var after = TipPolicy.ResolveAfterTake(_messages.Active != null,
-            translationHeld: _heldTips.Count == 0 && _heldTranslation != null,
-            tipHeld: _heldTips.Count > 0, proOffer);
+            hasTranslation: _heldTips.Count == 0 && _heldTranslation != null,
+            hasCoachTip: _heldTips.Count > 0, proOffer);
         if (after.Kind == TipPolicy.AfterTakeKind.Nothing) return;
 
         // Held celebration words are consumed here even when they cannot be shown now.
@@ -1181,7 +1192,7 @@ public sealed partial class DictationSession
     private void ActOnProTip()
     {
         if (_visibleProTip is not { } tip) return;
-        if (tip.Anchor == ProTipAnchor.Translate && !Settings.Shared.TranslateEnabled)
+        if (tip.Anchor == ProTipAnchor.PillTranslateButton && !Settings.Shared.TranslateEnabled)
         {
             Settings.Shared.TranslateEnabled = true;
             EmitTip(new TipEvent.TranslateSwitched(true, false));
@@ -1630,7 +1641,7 @@ public sealed partial class DictationSession
             _pill?.ShowPill();
             PressLatency.Mark("pill shown");
         }
-        CorrectionWatcher.Shared.Cancel(returnToRest: true);
+        CorrectionWatcher.Shared.Cancel(closing: true);
         // The context read stays off the UI thread; only the paste waits on it.
         var contextAccuracy = Settings.Shared.ContextAccuracy
             && destination == Destination.Cursor;
@@ -2060,7 +2071,7 @@ public sealed partial class DictationSession
                     if (ours) HidePillAndIdle();
                     return;
                 }
-                if (outcome != TakeOutcome.Delivered)
+                if (outcome != TakeOutcome.Paste)
                 {
                     if (ours) HidePillAndIdle();
                     return;
@@ -2260,7 +2271,7 @@ public sealed partial class DictationSession
         {
             FinishTransform(cts);
             Raise(refusal == TransformRules.Refusal.TooLong
-                ? PillMessage.TransformSelectedTextTooLong : PillMessage.SelectedTextHasTooManyLines);
+                ? PillMessage.ProofreadTooLong : PillMessage.TransformSelectText);
             return;
         }
         try
@@ -2361,7 +2372,7 @@ public sealed partial class DictationSession
                     // Only the code "daily_limit_global" maps to the overall limit; every other
                     // daily limit is personal.
                     return (server.Code == "daily_limit_global"
-                        ? PillMessage.OverallDailyLimitReached : PillMessage.PersonalDailyLimitReached, null);
+                        ? PillMessage.DailyLimitEveryone : PillMessage.DailyLimit, null);
             }
         }
         return (PillMessage.ProofreadFailed, null);
@@ -2506,7 +2517,7 @@ public sealed partial class DictationSession
         rows.AddRange(selection.MenuRows
             .Select(row => new PillState.MicMenuRow(row.Device.Uid,
                 MicrophoneSelection.RowTitle(row),
-                row.IsConnected ? selection.KindOf(row.Device.Uid) : MicKind.Disconnected)));
+                row.IsConnected ? selection.KindOf(row.Device.Uid) : MicKind.Generic)));
         return rows;
     }
 

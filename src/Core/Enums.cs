@@ -168,6 +168,9 @@ public enum MessageControls
     Translate = 2,
     Cancel = 4,
     Confirm = 8,
+    /// <summary>A hands-free take's pause and discard; the pill strips them from any other take.</summary>
+    Pause = 16,
+    Discard = 32,
     /// <summary>
     /// Take is every control at once (1|2|4|8 = 15); a new control must be added here to show
     /// during a take.

@@ -205,15 +205,15 @@ public sealed class LearningSidebar : Observable
     /// Mirrors the Swift fixture.
     /// </summary>
     public static LearningSidebarPayload Fixture => new(
-        Active: false,
-        Xp: 5210,
-        Workings:
+        BelowThreshold: false,
+        CoachedWords: 5210,
+        WorkingOn:
         [
             new LearningSidebarPayload.Working("fx-article", "article", "Articles", "Articles", 4, 9),
             new LearningSidebarPayload.Working("fx-plural", "plural-agreement", "Singular vs plural", "Plural nouns", 2, 5),
             new LearningSidebarPayload.Working("fx-collocation", "collocation", "Word pairings", "Word pairings", 3, 0),
         ],
-        Fixed:
+        FixedHabits:
         [
             new LearningSidebarPayload.Fixed("fx-tense", "tense-form", "Tense forms", "Past tense", 2, "2026-10-01"),
             new LearningSidebarPayload.Fixed("fx-uncountable", "countability", "Countable vs uncountable", "Uncountables", 5, "2026-09-09"),

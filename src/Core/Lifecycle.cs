@@ -36,7 +36,7 @@ public readonly record struct TakeEffect(TakeEffectKind Kind, bool CopyWords = f
     /// CopyWords is set only through End. The static Continue, BlockStart and OutsideTake all carry
     /// false.
     /// </summary>
-    public static TakeEffect End(bool copyWords) => new(TakeEffectKind.End, copyWords);
+    public static TakeEffect End(bool endDictation = false) => new(TakeEffectKind.End, endDictation);
 
     /// <summary>
     /// No active take (`ignored:*`, redundant): the one event that never

@@ -106,8 +106,8 @@ public static class MicResolver
 
         // Landing on the system default from a favourite reads as going back, whether or not the
         // old mic was unplugged.
-        if (after.Reason.Kind == MicReason.Tag.SystemDefault
-            && before.Reason.Kind != MicReason.Tag.SystemDefault
+        if (after.Reason.Kind == MicReasonKind.SystemDefault
+            && before.Reason.Kind != MicReasonKind.SystemDefault
             && after.Device != null)
             return new(MicSwitch.Kind.Back, after.Device.Name, null);
 

@@ -968,7 +968,7 @@ public sealed class ServerClient
     /// HEAD recheck in <see cref="DictationUploader"/>.
     /// </summary>
     public HttpRequestMessage ChunkRequest(
-        HttpMethod method, string uploadId, int? index, string? keywords = null,
+        HttpMethod method, string uploadId, int? index = null, string? keywords = null,
         DictationMeta? meta = null)
     {
         var request = AuthorizedRequest(method, "api/v1/transcribe/chunk");
@@ -1078,7 +1078,7 @@ public sealed class ServerClient
                 // Only the API lane resets the shared sticky session. A fresh-lane connection is
                 // its own and is disposed in the finally below.
                 if (lane == NetLane.Api) net.Reset("request timeout");
-                throw new ServerException(UnavailableReason.TimedOut, e.Message);
+                throw new ServerException(UnavailableReason.Timeout, e.Message);
             } catch (OperationCanceledException) {
                 traced?.Fail("cancelled");
                 throw;                                 // caller cancel → OperationCanceled, no retry
@@ -1087,7 +1087,7 @@ public sealed class ServerClient
                 // A transport failure on the pooled session drops that session, so the next API
                 // call starts on a new connection.
                 if (lane == NetLane.Api) net.Reset($"request {e.HttpRequestError}");
-                throw new ServerException(UnavailableReason.Transport, e.Message);
+                throw new ServerException(UnavailableReason.Offline, e.Message);
             }
 
             using (response) {
@@ -1140,9 +1140,9 @@ public sealed class ServerClient
                 },
             426 => new ServerException(ServerErrorKind.UpdateRequired),
             408 or 429 or >= 500 and <= 599 => new ServerException(
-                status == 429 ? UnavailableReason.Overloaded
+                status == 429 ? UnavailableReason.Http429
                 : status == 408 ? UnavailableReason.Timeout
-                : UnavailableReason.Server,
+                : UnavailableReason.Http5xx,
                 serverMessage ?? L.T("error.requestFailed %lld", status),
                 retryAfter),
             _ => new ServerException(

@@ -91,6 +91,13 @@ public abstract record Shortcut
     public static IReadOnlyList<ushort> ModifierCodes(IReadOnlyList<ushort> codes) =>
         codes.All(ModifierKey.ByKeyCode.ContainsKey) ? codes : Array.Empty<ushort>();
 
+    /// <summary>The `VK_*` codes the hook treats apart from bindings: Esc and Up/Down, taken only while the host asks,
+    /// and Caps Lock, which a shortcut may not use.</summary>
+    public static class VirtualKeys
+    {
+        public const ushort Escape = 27, Up = 38, Down = 40, CapsLock = ModifierKey.CapsLock;
+    }
+
     /// <summary>A keyboard chord of modifier keys with no main key — e.g.
     /// Left Win + Left Alt. <paramref name="Codes"/> are `VK_*` codes,
     /// order-insensitive (<c>Left Alt + Left Win</c> equals <c>Left Win + Left Alt</c>).</summary>

@@ -77,7 +77,7 @@ public sealed class ShortcutCapture : Observable
     public void Receive(HookCore.CaptureOutcome outcome)
     {
         if (!IsCapturing) return;
-        if (outcome.Kind == HookCore.CaptureKind.Shortcut)
+        if (outcome.Kind == HookCore.CaptureOutcomeKind.Finished)
         {
             Finish(outcome.Shortcut);
         }

@@ -39,12 +39,12 @@ namespace NorneVik.Core {
 
             new("copilotKey",    null, s => ChordMask(s) == (ModifierMask.Shift | ModifierMask.Win),
                 Always, d => L.T("win.shortcuts.collision.copilotKey %@", d)),
-            new("altGr",         null, s => IsChord(s, [ModifierKey.VkRMenu]) || ChordMask(s) == (ModifierMask.Control | ModifierMask.Alt),
+            new("altGr",         null, s => IsChord(s, [ModifierKey.RightAlt]) || ChordMask(s) == (ModifierMask.Control | ModifierMask.Alt),
                 e => e.HasAltGrLayout, d => L.T("win.shortcuts.collision.altGr %@", d)),
             // Ctrl+Space toggles CJK input methods; applies only where one is installed.
             new("ime",           null, s => IsKey(s, VkSpace, ModifierMask.Control),
                 e => e.HasCjkInputMethod, d => L.T("win.shortcuts.collision.ime %@", d)),
-            new("languageSwitch", null, s => (ChordMask(s) == (ModifierMask.Alt | ModifierMask.Shift) && ChordHas(s, ModifierKey.VkLMenu)) || ChordMask(s) == (ModifierMask.Control | ModifierMask.Shift),
+            new("languageSwitch", null, s => (ChordMask(s) == (ModifierMask.Alt | ModifierMask.Shift) && ChordHas(s, ModifierKey.LeftAlt)) || ChordMask(s) == (ModifierMask.Control | ModifierMask.Shift),
                 e => e.HasSeveralLayouts, d => L.T("win.shortcuts.collision.languageSwitch %@", d)),
 
             new("wisprFlow",     App.WisprFlow,    s => ChordMask(s) == (ModifierMask.Control | ModifierMask.Win),
@@ -65,10 +65,10 @@ namespace NorneVik.Core {
 
         // Dictation defaults only, for now — exactly the sets a user is most likely to look at. Order is preference.
         public static IReadOnlyList<Shortcut> Candidates => [
-            new Shortcut.ModifierChord([ModifierKey.VkLWin, ModifierKey.VkLMenu]),  // Win+Alt
-            new Shortcut.ModifierChord([ModifierKey.VkLCtrl, ModifierKey.VkLMenu]), // Ctrl+Alt
-            new Shortcut.ModifierChord([ModifierKey.VkRCtrl]),                      // Right Ctrl alone
-            new Shortcut.ModifierChord([ModifierKey.VkLCtrl, ModifierKey.VkLWin]),  // Ctrl+Win
+            new Shortcut.ModifierChord([ModifierKey.LeftWin, ModifierKey.LeftAlt]),  // Win+Alt
+            new Shortcut.ModifierChord([ModifierKey.LeftControl, ModifierKey.LeftAlt]), // Ctrl+Alt
+            new Shortcut.ModifierChord([ModifierKey.RightControl]),                      // Right Ctrl alone
+            new Shortcut.ModifierChord([ModifierKey.LeftControl, ModifierKey.LeftWin]),  // Ctrl+Win
         ];
 
         // The environment used when a caller passes none; tests pass their own.
@@ -155,6 +155,8 @@ namespace NorneVik.Core {
             return mask;
         }
         private static bool ChordHas(Shortcut s, ushort code) => s is Shortcut.ModifierChord chord && chord.Codes.Contains(code);
+        // Exactly these modifiers held alone, in any order.
+        private static bool IsChord(Shortcut s, IReadOnlyList<ushort> codes) => s is Shortcut.ModifierChord chord && chord.Equals(new Shortcut.ModifierChord(codes));
 
         public sealed record Claim(string Id, App? Owner, Func<Shortcut, bool> Matches, Func<IEnvironment, bool> Applies, Func<string, string> Message);
 

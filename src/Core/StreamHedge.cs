@@ -80,7 +80,7 @@ public static class StreamHedge
                         // makes the hedge unneeded.
                         if (handlePending && hedgeTask.IsCompletedSuccessfully)
                         {
-                            Log.Notice(nameof(Session), $"streamed slices still unacknowledged {(hedgeAfter ?? HedgeAfter).TotalMilliseconds:F0} ms after key-up — sending the whole recording beside the wait");
+                            Log.Notice("Session", $"streamed slices still unacknowledged {(hedgeAfter ?? HedgeAfter).TotalMilliseconds:F0} ms after key-up — sending the whole recording beside the wait");
                             batchLeg ??= Launch(null);
                         }
                         continue;

@@ -31,6 +31,8 @@ public partial struct TipCountdown : IEquatable<TipCountdown>
 
 	public readonly double Remaining(double now) =>
 		RunningSince is { } since ? Math.Max(0, Left - (now - since)) : Left;
+	/// <summary>Counting down now: neither held nor waiting to resume.</summary>
+	public readonly bool IsRunning => RunningSince is not null;
 	public readonly double Fraction(double now) => Total > 0 ? Remaining(now) / Total : 0;
 	/// <summary>
 	/// A held or not-yet-resumed countdown never expires, even at zero left.

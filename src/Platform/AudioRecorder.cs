@@ -238,7 +238,7 @@ public sealed class AudioRecorder
                 // The default is read fresh on every pass, so a handover follows whatever the
                 // system currently calls default.
                 var step = CaptureRecovery.Next(
-                    _restartsLeft, restartAppropriate: !dead && (_activeUid is null || _backend.IsConnected(_activeUid)),
+                    _restartsLeft, sameDeviceUsable: !dead && (_activeUid is null || _backend.IsConnected(_activeUid)),
                     _ladder, _triedRungs, _backend.IsConnected, _backend.LiveDefault(), _triedUids);
                 switch (step.Kind)
                 {

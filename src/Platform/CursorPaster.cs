@@ -58,7 +58,7 @@ public static class CursorPaster
         var intended = App(target);
         var plannedFront = PasteRoute.Resolved(intended, App(start), selfPid);
 
-        var step = PasteRoute.Plan(intended, targetAlive: target is null || IsAlive(target.ProcessId), App(start), selfPid);
+        var step = PasteRoute.Plan(intended, targetAlive: target is null || IsAlive(target.ProcessId), App(start), selfPid, ourUITouched: origin is "recent" or "retry");
         bool reactivated = false;
         // Reactivation only happens when there is a known target and a resolved front app to check
         // against after the switch.
@@ -131,7 +131,7 @@ public static class CursorPaster
             if (remaining > TimeSpan.Zero) await Task.Delay(remaining);
         }
         var sequenceNow = Clipboard.SequenceNumber();
-        var restore = PasteRoute.RestoresClipboard(ours, sequenceNow, neverRead: restoreAfter is null);
+        var restore = PasteRoute.RestoresClipboard(ours, sequenceNow, keepForUser: restoreAfter is null);
         if (restore) Clipboard.Restore(saved);
 
         const string feature = "Paste";

@@ -97,7 +97,7 @@ public sealed record DoorApp(string Name, string Target)
     }
 
     /// <summary>The display name of a scheme's default handler, or null.</summary>
-    private static string? HandlerName(string protocol)
+    internal static string? HandlerName(string protocol)
     {
         const int friendlyAppName = 4, isProtocol = 0x1000;   // ASSOCSTR_FRIENDLYAPPNAME, ASSOCF_IS_PROTOCOL
         uint length = 0;

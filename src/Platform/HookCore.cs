@@ -740,7 +740,7 @@ public sealed class HookCore
     var isHeld = _dictateHeld.Contains(true);
     // Some entry flipped whenever the combined state did, so changed is set on this path.
     if (isHeld != wasHeld)
-      events.Add((isHeld ? HotkeyEvent.DictateHotkeyDown : HotkeyEvent.DictateHotkeyUp, changed!));
+      events.Add((isHeld ? HotkeyEvent.DictateDown : HotkeyEvent.DictateUp, changed!));
     else if (resyncDemand)
       events.Add((HotkeyEvent.DictateResync, null!));
 

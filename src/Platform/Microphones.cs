@@ -60,9 +60,9 @@ namespace NorneVik.Platform
         
         /// <summary>
         /// A null uid stands for the system default. A uid with no recorded kind, or no default to
-        /// fall back on, reads as MicKind.Other.
+        /// fall back on, reads as MicKind.Generic.
         /// </summary>
-        public MicKind KindOf(string uid) { lock (_gate) { var key = uid ?? _systemDefault?.Uid; return key != null && _kinds.TryGetValue(key, out var k) ? k : MicKind.Other; } }
+        public MicKind KindOf(string uid) { lock (_gate) { var key = uid ?? _systemDefault?.Uid; return key != null && _kinds.TryGetValue(key, out var k) ? k : MicKind.Generic; } }
         
         /// <summary>What a microphone's menu row should read: its name, or that it is not connected. Shared by both menu
         /// builders so they can't drift apart.</summary>

@@ -278,7 +278,7 @@ public sealed class Updater : IDisposable, ForceUpdate.IUrgentInstaller
             failed = true;
         }
         if (newest != null) Log.Info("Updater", $"The feed offers {newest}");
-        Send(new UpdateModel.Event.FeedSaw(VersionSeen: newest, Failed: failed));
+        Send(new UpdateModel.Event.FeedSaw(Newest: newest, Failed: failed));
     }
 
     /// <summary>

@@ -48,11 +48,11 @@ public abstract class AccountScreen : UserControl
     /// the message is shown, which is why there is no callback.
     protected abstract Task SubmitAsync();
 
-    protected AccountScreen(string art, Action? back, string action, Control content, Control? below)
+    protected AccountScreen(string art, Action? back, string cta, Control body, Control? bottom = null)
     {
         // Act is wired rather than SubmitAsync so Enter and the button both go through the same
         // guard against double submission.
-        Primary = OB.Button(action, Act, OB.ButtonKind.Dark);
+        Primary = OB.Button(cta, Act, OB.ButtonKind.Dark);
         Primary.HorizontalAlignment = HorizontalAlignment.Stretch;
         _error.IsVisible = false;
 
@@ -64,12 +64,12 @@ public abstract class AccountScreen : UserControl
             column.Children.Add(link);
         }
 
-        column.Children.Add(content);
+        column.Children.Add(body);
         column.Children.Add(_error);
 
         var actionDock = new StackPanel { Spacing = 12, Margin = new Thickness(56, 12, 56, 36) };
         actionDock.Children.Add(Primary);
-        if (below is not null) actionDock.Children.Add(below);
+        if (bottom is not null) actionDock.Children.Add(bottom);
 
         var column_ = new Grid
         {

@@ -80,7 +80,7 @@ public static class Palette {
     /// Registers a fully opaque brush whose colour follows the current theme. Each call adds a
     /// registry entry that is never removed, so call it only for long-lived roles.
     /// </summary>
-    public static IBrush Dynamic(uint light, uint dark) =>
+    public static SolidColorBrush Dynamic(uint light, uint dark) =>
         Register(FromHex(light), FromHex(dark), 1, 1);
 
     /// <summary>
@@ -147,15 +147,15 @@ public static class Palette {
     /// These fields must stay after the registry members they use. Because _roles is filled lazily,
     /// the order of static initialisation only affects the order of the registry.
     /// </summary>
-    public static readonly IBrush Primary = Dynamic(0x2F7042, 0x7FB98F);
+    public static readonly SolidColorBrush Primary = Dynamic(0x2F7042, 0x7FB98F);
     public static readonly IBrush Page = Dynamic(0xFAF9F2, 0x1A1A1A);
     public static readonly IBrush Surface = Dynamic(0xFFFFFF, 0x262626);
 
-    public static readonly IBrush Ink = Dynamic(0x1F2F24, 0xEDEDED);
+    public static readonly SolidColorBrush Ink = Dynamic(0x1F2F24, 0xEDEDED);
     public static readonly IBrush Secondary = Dynamic(0x6B7A70, 0x9BA39D);
     public static readonly IBrush Hairline = DynamicAlpha(0x1F2F24, 0.08, 0xFFFFFF, 0.10);
     public static readonly IBrush Tertiary = DynamicAlpha(0x1F2F24, 0.40, 0xFFFFFF, 0.40);
-    public static readonly IBrush Danger = Dynamic(0xC0392B, 0xE57368);
+    public static readonly SolidColorBrush Danger = Dynamic(0xC0392B, 0xE57368);
 
     public static readonly IBrush Vocabulary = Dynamic(0xB45309, 0xFF9A3D);
     public static readonly IBrush Phrasing = Dynamic(0x2A7FAE, 0x6CC0EA);

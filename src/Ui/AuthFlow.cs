@@ -73,7 +73,7 @@ public static class Alert
 {
     /// `secondary` null or empty = no second answer, which is what single-button uses are.
     public static async Task<bool> ShowAsync(Window? owner, string title, string body,
-        string primary, string secondary)
+        string primary, string? secondary = null)
     {
         var result = new TaskCompletionSource<bool>();
         var dialog = new Window

@@ -27,6 +27,13 @@ internal static class BarGlyphs
     public static readonly Geometry Paste = Geometry.Parse("M9 4 L16 4 A2 2 0 0 1 18 6 L18 16 A2 2 0 0 1 16 18 L9 18 A2 2 0 0 1 7 16 L7 6 A2 2 0 0 1 9 4 Z M4 8 L4 19 A1 1 0 0 0 5 20 L14 20");
     public static readonly Geometry Wand = Geometry.Parse("M4 20 L14 10 M14 10 L16.5 7.5 M16 3 L16 6 M14.5 4.5 L17.5 4.5 M19.5 9 L19.5 12 M18 10.5 L21 10.5");
     public static readonly Geometry Sliders = Geometry.Parse("M4 7 L13 7 M17 7 L20 7 M4 17 L7 17 M11 17 L20 17 M17 7 A2 2 0 1 1 13 7 A2 2 0 1 1 17 7 Z M11 17 A2 2 0 1 1 7 17 A2 2 0 1 1 11 17 Z");
+    // The surface's own marks, drawn rather than set in the icon font so they keep their weight beside the paths above.
+    public static readonly Geometry Translate = Geometry.Parse("M12 3 A9 9 0 1 0 12.01 3 Z M3.5 12 L20.5 12 M12 3 C8.5 6.5 8.5 17.5 12 21 M12 3 C15.5 6.5 15.5 17.5 12 21");
+    public static readonly Geometry Hide = Geometry.Parse("M3 11 C7 16 17 16 21 11 M6.5 14.5 L4.5 17 M12 16 L12 19 M17.5 14.5 L19.5 17");
+    public static readonly Geometry Check = Geometry.Parse("M5 12.5 L10 17.5 L19 7");
+    public static readonly Geometry Cross = Geometry.Parse("M6.5 6.5 L17.5 17.5 M17.5 6.5 L6.5 17.5");
+    public static readonly Geometry Alert = Geometry.Parse("M12 3.5 L21.5 20 L2.5 20 Z M12 10 L12 14.5 M12 17.3 L12 17.4");
+    public static readonly Geometry Info = Geometry.Parse("M12 3 A9 9 0 1 0 12.01 3 Z M12 11 L12 16.5 M12 7.6 L12 7.7");
 
     /// <summary>A 24-unit icon path, stroked ink, centred in the slot.</summary>
     public static void DrawIcon(DrawingContext context, Geometry icon, Rect slot, IBrush ink, double stroke)

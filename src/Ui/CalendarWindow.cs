@@ -60,7 +60,7 @@ public static class CalendarWindow
         Grid.SetColumn(details, 1);
         window.Children.Add(details);
         return new DrawnWindow(L.T("onboarding.app.calendar"), window,
-            OB.Hex(0xF0EFEB), OB.Muted, statusbar: true, rule: true);
+            OB.Hex(0xF0EFEB), OB.Muted, true, true);
     }
 
     // The start shown for the booked event: the next occurrence of the booked weekday, at ten.
@@ -111,7 +111,7 @@ public static class CalendarWindow
             // is booked.
             var label = OB.Text(days[(1 + d) % 7], 10,
                 d == bookedDay && booked ? OB.AccentText : OB.Muted, FontWeight.SemiBold,
-                textAlignment: TextAlignment.Center);
+                align: TextAlignment.Center);
             label.VerticalAlignment = VerticalAlignment.Center;
             label.HorizontalAlignment = HorizontalAlignment.Center;
             Grid.SetColumn(label, d);

@@ -32,7 +32,7 @@ public sealed class ChangeMindScreen : ObScreen
 
         // The calendar shows the meeting as booked once a take for this step exists.
         var window = CalendarWindow.Make(
-            new PracticeField(OnboardingFlow.Step.ChangeMind, height: 52), take != null);
+            new PracticeField(OnboardingFlow.Step.ChangeMind, minHeight: 52), take != null);
         ReadAloudCard detail;
         if (take != null)
         {
@@ -53,7 +53,7 @@ public sealed class ChangeMindScreen : ObScreen
         else
         {
             // No sample for this language: the user says a sentence of their own.
-            detail = new ReadAloudCard(false, ReadAloudCard.Plain(L.T("onboarding.changeMindOther.own %@", name)), block: true);
+            detail = new ReadAloudCard(false, ReadAloudCard.Plain(L.T("onboarding.changeMindOther.own %@", name)), ownWords: true);
         }
         content.Children.Add(TakeRow.Make(window, 470, take != null ? L.T("onboarding.sticker.good") : null,
             detail, cardTop: 30));

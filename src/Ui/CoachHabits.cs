@@ -20,7 +20,7 @@ public static class CoachHabits
         var fixedOnes = skills.Habits.Where(c => c.Skill.State == "fixed").ToList();
 
         var stack = new StackPanel();
-        stack.Children.Add(PageKit.ListCaption(L.T("frame.sidebar.workingOn"), spacing: 4));
+        stack.Children.Add(PageKit.ListCaption(L.T("frame.sidebar.workingOn"), top: 4));
         stack.Children.Add(Note(L.T("coach.habits.working.detail")));
         if (working.Count == 0)
             stack.Children.Add(PageKit.Empty(L.T("coach.habits.working.empty")));
@@ -28,7 +28,7 @@ public static class CoachHabits
             stack.Children.Add(PageKit.Spaced(PageKit.List(working.Select((c, i) =>
                 WorkingRow(i + 1, c))), bottom: 22));
 
-        stack.Children.Add(PageKit.ListCaption(L.T("frame.sidebar.fixed"), spacing: 4));
+        stack.Children.Add(PageKit.ListCaption(L.T("frame.sidebar.fixed"), top: 4));
         stack.Children.Add(Note(L.T("coach.habits.fixed.detail")));
         if (fixedOnes.Count == 0)
             stack.Children.Add(PageKit.Empty(L.T("coach.habits.fixed.empty")));

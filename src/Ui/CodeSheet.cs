@@ -51,7 +51,7 @@ public sealed class CodeSheet : UserControl
         if (session.State.IsSignedIn)
         {
             content.Children.Add(RedeemField.Build(
-                "DW-XXXX-XXXX", primary: true,
+                "DW-XXXX-XXXX", prominent: true,
                 onRedeemed: () => { _redeemed = true; Build(); }));
             // Shows only a non-empty error; null and empty both render nothing.
             if (session.LastError is { Length: > 0 } err)

@@ -291,7 +291,7 @@ public sealed class DictionaryPage : UserControl
                 Foreground = on ? Brushes.White : Frame.Text2,
             },
         };
-        return FrameKit.Pressable(chip, action, tip: title);
+        return FrameKit.Pressable(chip, action, tooltip: title);
     }
 
     private Control? OutcomeNote()
@@ -355,7 +355,7 @@ public sealed class DictionaryPage : UserControl
                 Child = chip,
             },
             () => TermStore.Shared.SetCategoryAsync(entry.Term, kind),
-            tip: TermCategories.Title(kind));
+            tooltip: TermCategories.Title(kind));
     }
 
     private static Control CommonWordNote(DictionaryEntry entry)
@@ -812,7 +812,7 @@ public sealed class DictionaryPage : UserControl
 
     private static Border SmallTool(string text, Action action, bool onDark = false) =>
         FrameKit.Pressable(SmallToolLook(SmallToolText(text, onDark), onDark), action,
-            tip: text);
+            tooltip: text);
 
     private static Border CategoryMenu(DictionaryEntry entry, string label, bool onDark)
     {
@@ -836,7 +836,7 @@ public sealed class DictionaryPage : UserControl
             flyout.Items.Add(item);
         }
 
-        return FrameKit.Pressable(button, () => flyout.ShowAt(button), tip: label);
+        return FrameKit.Pressable(button, () => flyout.ShowAt(button), tooltip: label);
     }
 
     // ----- Visibility
@@ -954,7 +954,7 @@ public sealed class DictionaryPage : UserControl
             Child = Icons.Glyph("\uE711", 9, PageKit.Alpha(knowsMark, 0.7), 18),
         };
         FrameKit.Pressable(close, () => TermStore.Shared.FreshlyLearned = null,
-            tip: L.T("common.close"));
+            tooltip: L.T("common.close"));
 
         var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto,Auto") };
         row.Children.Add(readout);

@@ -138,10 +138,10 @@ public sealed class FindingsStack : StackPanel
         // gaps show the before and after as separate quotes.
         var inPlace = InPlace(item);
         if (inPlace is not null)
-            quotes.Children.Add(BriefText.Line(inPlace, new BriefText.Look(Quote: _m.Quote,
-                Mark: CoachKindInfo.Tint(item.Kind), Frame: CardInk.Muted, Said: CardInk.Said,
-                FixedWeight: FontWeight.Normal, MarkSize: 9.0, RunGap: 5, Wrap: 160,
-                MarkWrong: true, MarkRight: true)));
+            quotes.Children.Add(BriefText.Line(inPlace, new BriefText.Look(_m.Quote,
+                CoachKindInfo.Tint(item.Kind), CardInk.Muted, CardInk.Said,
+                FontWeight.Normal, 9.0, 5, 160,
+                true, true)));
         else
         {
             quotes.Children.Add(Quote(item.Before, CardInk.Said, CoachKindInfo.MarksBeforeAsWrong(item.Kind), said: null));
@@ -309,10 +309,10 @@ public sealed class FindingsStack : StackPanel
         row.Children.Add(glyph);
 
         var text = BriefText.ForTip(item.Kind, item.Before, item.After, item.Form, _utterance,
-            new BriefText.Look(Quote: _m.AlsoRow, Mark: CoachKindInfo.Tint(item.Kind),
-                Frame: CardInk.Muted, Said: CardInk.Said, FixedWeight: FontWeight.Normal,
-                MarkSize: _m.AlsoIcon - 1, RunGap: 6, Wrap: 160,
-                MarkWrong: CoachKindInfo.MarksBeforeAsWrong(item.Kind), false));
+            new BriefText.Look(_m.AlsoRow, CoachKindInfo.Tint(item.Kind),
+                CardInk.Muted, CardInk.Said, FontWeight.Normal,
+                _m.AlsoIcon - 1, 6, 160,
+                CoachKindInfo.MarksBeforeAsWrong(item.Kind), false));
         text.Margin = new Thickness(6, 0, 0, 0);
         text[Grid.ColumnProperty] = 1;
         row.Children.Add(text);

@@ -137,7 +137,7 @@ public sealed class FirstDoorModal : Avalonia.Controls.UserControl
             HorizontalAlignment = AL.HorizontalAlignment.Center,
             Child = new Avalonia.Controls.TextBlock
             {
-                Text = "“" + FirstDoorInfo.Scene(door).subtitle + "”",
+                Text = "“" + FirstDoorInfo.Scene(door).Spoken + "”",
                 FontSize = 15,
                 FontWeight = Avalonia.Media.FontWeight.Medium,
                 Foreground = OB.White,
@@ -177,7 +177,7 @@ public sealed class FirstDoorModal : Avalonia.Controls.UserControl
     private static Avalonia.Controls.TextBlock Typed(FirstDoor door, double size, AM.IBrush color)
     {
         var text = new Avalonia.Controls.TextBlock { FontSize = size, Foreground = color, TextWrapping = Avalonia.Media.TextWrapping.Wrap };
-        text.Inlines!.Add(new Avalonia.Controls.Documents.Run(FirstDoorInfo.Scene(door).typed));
+        text.Inlines!.Add(new Avalonia.Controls.Documents.Run(FirstDoorInfo.Scene(door).ReplyText));
         text.Inlines.Add(new Avalonia.Controls.Documents.Run("\u2009▏") { Foreground = Caret });
         return text;
     }

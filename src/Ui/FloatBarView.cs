@@ -241,7 +241,7 @@ namespace NorneVik.Ui
                     }
                     break;
                 case ButtonId.Paste:
-                    _state.PasteFromBar(last: 1);
+                    _state.PasteFromBar(1, 0);
                     break;
                 case ButtonId.Transforms:
                     _state.ToggleBarSheet(BarSheet.Transforms);

@@ -99,7 +99,7 @@ public static class FrameKit
     /// Any explicit <c>Background</c> on <paramref name="target"/> is kept as the rest fill; pass
     /// <paramref name="rest"/> only for elements with no background of their own.
     /// </summary>
-    public static T Pressable<T>(T target, Action action, IBrush? rest = null, IBrush? hover = null, string? name = null)
+    public static T Pressable<T>(this T target, Action action, IBrush? rest = null, IBrush? hover = null, string? name = null, string? tooltip = null)
         where T : PressableBorder
     {
         target.Action = action;
@@ -143,8 +143,11 @@ public static class FrameKit
             // keyboard activation are left to PressableBorder.
             action();
         };
-        if (name is not null)
-            AutomationProperties.SetName(target, name);
+        // A tooltip also names the element when no name is given.
+        if (tooltip is not null)
+            ToolTip.SetTip(target, tooltip);
+        if ((name ?? tooltip) is { } accessible)
+            AutomationProperties.SetName(target, accessible);
         return target;
     }
 
@@ -153,7 +156,7 @@ public static class FrameKit
     /// 500 single-line. Dark is the ink-filled button with white text, Soft the quiet button,
     /// Danger the soft button with danger-coloured text.</para>
     /// </summary>
-    public static Border Button(string text, Action action, ButtonKind kind = ButtonKind.Soft, bool compact = false, bool enabled = true)
+    public static Border Button(string text, Action action, ButtonKind kind = ButtonKind.Soft, bool compact = false, bool enabled = true, bool sizeToContent = true, bool wide = false)
     {
         // Danger shares the Soft fills and hover; only its text colour differs.
         IBrush rest = kind == ButtonKind.Dark ? Frame.Ink : Frame.Soft;
@@ -177,7 +180,8 @@ public static class FrameKit
             CornerRadius = new CornerRadius(8),
             Padding = compact ? new Thickness(10, 5) : new Thickness(14, 8),
             Background = rest,
-            HorizontalAlignment = HorizontalAlignment.Left,
+            // Hugs its label unless told to fill the width it is given.
+            HorizontalAlignment = sizeToContent && !wide ? HorizontalAlignment.Left : HorizontalAlignment.Stretch,
             VerticalAlignment = VerticalAlignment.Center,
             IsEnabled = enabled,
             Opacity = enabled ? 1 : 0.5,
@@ -212,14 +216,14 @@ public static class FrameKit
     /// <summary>Toggle switch: 38×22 @ r11, 18px white knob with a soft shadow. Off uses the
     /// switch-off fill, on ink; the knob sits left or right. Announced as a checkbox whose help
     /// text carries the state word.</summary>
-    public static Border Switch(bool on, Action<bool> onChange, string name, bool enabled = true)
+    public static Border Switch(bool on, Action<bool> onChange, string name, bool enabled = true, bool small = false)
     {
         // The knob is the track's only child; its horizontal alignment, not a transform, moves it
         // between the off and on positions.
         var knob = new Border
         {
-            Width = 18, Height = 18,
-            CornerRadius = new CornerRadius(9),
+            Width = small ? 14 : 18, Height = small ? 14 : 18,
+            CornerRadius = new CornerRadius(small ? 7 : 9),
             Background = Brushes.White,
             BoxShadow = BoxShadows.Parse("0 1 1 0 #26000000"),
             Margin = new Thickness(2),
@@ -243,8 +247,8 @@ public static class FrameKit
         track = new PressableBorder
         {
             Role = PressRole.CheckBox,
-            Width = 38, Height = 22,
-            CornerRadius = new CornerRadius(11),
+            Width = small ? 30 : 38, Height = small ? 18 : 22,
+            CornerRadius = new CornerRadius(small ? 9 : 11),
             VerticalAlignment = VerticalAlignment.Center,
             HorizontalAlignment = HorizontalAlignment.Right,
             IsEnabled = enabled,
@@ -342,6 +346,8 @@ public static class FrameKit
     /// <summary>
     /// A `Group` with a divider between each pair of rows.
     /// </summary>
+    public static Border GroupOf(params Control[] rows) => GroupOf((IEnumerable<Control>)rows);
+
     public static Border GroupOf(IEnumerable<Control> rows)
     {
         // A divider goes before every row except the first, so three rows give row, divider, row,
@@ -388,7 +394,7 @@ public static class FrameKit
     /// Input field: 13px, ink on white, 1px line, 8px radius, 8×11px pad, no minimum height.
     /// <paramref name="monospaced"/> is for key / path fields.
     /// </summary>
-    public static TextBox TextField(string placeholder, string text, bool monospaced = false)
+    public static TextBox TextField(string placeholder, string text = "", bool monospaced = false)
     {
         var box = new TextBox
         {
@@ -464,11 +470,14 @@ public static class FrameKit
         T selected,
         Func<T, string> title,
         Action<T> onChoose,
-        double width = 150)
+        double width = 150,
+        double? maxWidth = null)
     {
         var combo = new ComboBox
         {
-            Width = width,
+            // With a ceiling the dropdown sizes to its choice up to it; otherwise it is fixed.
+            Width = maxWidth is null ? width : double.NaN,
+            MaxWidth = maxWidth ?? double.PositiveInfinity,
             FontSize = 13,
             Foreground = Frame.Ink,
             Background = Brushes.White,
@@ -556,18 +565,19 @@ public static class FrameKit
     }
 
     /// <summary>
-    /// A pill label in 12px; bold is semibold ink, plain is the secondary text colour. Long text
+    /// A pill label in 12px; strong is semibold ink, plain is the secondary text colour. Long text
     /// ends with an ellipsis when space runs out.
     /// </summary>
-    public static TextBlock PillText(string text, bool bold = false) => new()
+    public static TextBlock PillText(string text, bool strong = false) => new()
     {
         Text = text,
         FontSize = 12,
-        FontWeight = bold ? FontWeight.SemiBold : FontWeight.Normal,
-        Foreground = bold ? Frame.Ink : Frame.Text2,
+        FontWeight = strong ? FontWeight.SemiBold : FontWeight.Normal,
+        Foreground = strong ? Frame.Ink : Frame.Text2,
         TextTrimming = TextTrimming.CharacterEllipsis,
     };
 
-    /// <summary>Button kinds — see <see cref="Button"/>.</summary>
-    public enum ButtonKind { Dark, Soft, Danger }
+    /// <summary>Button kinds — see <see cref="Button"/>. Primary and Secondary are the
+    /// action-role names of Dark and Soft.</summary>
+    public enum ButtonKind { Dark, Soft, Danger, Primary = Dark, Secondary = Soft }
 }

@@ -142,7 +142,7 @@ public sealed class GetStartedChip : UserControl
                 // The loop variable is copied so each click handler keeps the step of its own row.
                 var captured = step;
                 stack.Children.Add(FrameKit.Pressable(new PressableBorder { Child = row },
-                    () => Perform(captured), title: GetStarted.Title(step)));
+                    () => Perform(captured), tooltip: GetStarted.Title(step)));
             }
         }
         return new Border

@@ -197,7 +197,7 @@ public sealed class HomePage : UserControl
         {
             Child = level, CornerRadius = new CornerRadius(0, 0, 12, 12)
         }, () => MainWindowModel.Shared.ShowCoach(CoachTab.Levels),
-           accessible: L.T("home.level.title"));
+           name: L.T("home.level.title"));
         Border card = new() { Background = PageKit.StatFill,
                                CornerRadius = new CornerRadius(12), ClipToBounds = true,
                                Child = new StackPanel

@@ -164,8 +164,8 @@ public sealed class MainWindow : Window
             _mode = mode;
             _host.Content = mode switch
             {
-                "onboarding" => Gated(new OnboardingView(modal: true)),
-                "signin" => Gated(new SignInPage(windowMode: true)),
+                "onboarding" => Gated(new OnboardingView()),
+                "signin" => Gated(new SignInPage()),
                 _ => new FrameRoot(),
             };
         }
@@ -186,7 +186,7 @@ public sealed class MainWindow : Window
     // Onboarding/sign-in are hard gates: no tab bar, no overlay, no back-out.
     private static Control Gated(Control screen)
     {
-        var overlays = new Ui.FrameOverlayHost(showTeaching: true);
+        var overlays = new Ui.FrameOverlayHost(gated: true);
         var grid = new Grid { Background = Palette.Page };
         grid.Children.Add(screen);
         grid.Children.Add(overlays);

@@ -36,7 +36,7 @@ public sealed class MeetCoachScreen : ObScreen
                 // VideoCall with the question in the panel — drawn as body
                 // text in that window.
                 OnboardingScenes.VideoCall(L.T("onboarding.meet.question"),
-                    new PracticeField(Step.MeetCoach, height: 44)),
+                    new PracticeField(Step.MeetCoach, minHeight: 44)),
             },
         };
 
@@ -71,8 +71,7 @@ public sealed class MeetCoachScreen : ObScreen
                 // it read; no dismiss button in the card.
                 faces.Children.Add(new CoachCardView(
                     t,
-                    Flow.Takes.TryGetValue(Step.MeetCoach, out var takeH) ? takeH.Text : null,
-                    showDismiss: false)
+                    Flow.Takes.TryGetValue(Step.MeetCoach, out var takeH) ? takeH.Text : null)
                 { Width = 340, VerticalAlignment = VerticalAlignment.Top });
                 break;
         }

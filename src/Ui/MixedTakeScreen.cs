@@ -99,7 +99,7 @@ public sealed class MixedTakeScreen : ObScreen
             read = new ReadAloudCard(false,
                 ReadAloudCard.Plain(IsEmail
                     ? L.T("onboarding.tryWithHelp.own %@", translateName)
-                    : L.T("onboarding.tryMixed.own %@", translateName)), width: 250, silent: true);
+                    : L.T("onboarding.tryMixed.own %@", translateName)), width: 250, ownWords: true);
             target = 30;
         }
 
@@ -187,7 +187,7 @@ public sealed class WholeTakeScreen : ObScreen
         var read = Flow.TranslateReads.GetValueOrDefault(step);
         var reading = new ReadAloudCard(take is not null, ReadAloudCard.Plain(said),
             read?.TryNext, width: take is not null ? 310 : 250,
-            silent: take is null && sample is null);
+            ownWords: take is null && sample is null);
         column.Children.Add(TakeRow.Make(message, take is not null ? 450 : 470,
             take is not null ? L.T("onboarding.sticker.good") : null, reading, 30));
         TakeRow.AddFooter(column, step, sample is null

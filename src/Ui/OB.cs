@@ -98,9 +98,12 @@ public static class OB
         VerticalAlignment = VerticalAlignment.Center
     };
 
+    /// <summary>A plain text line; with <paramref name="markdown"/> it is composed as
+    /// <see cref="Prose"/> (always wrapped), its plain runs in <paramref name="weight"/>.</summary>
     public static TextBlock Text(string text, double size, IBrush brush,
                                  FontWeight weight = FontWeight.Normal, bool wrap = true,
-                                 TextAlignment align = TextAlignment.Left) => new()
+                                 TextAlignment align = TextAlignment.Left, bool markdown = false)
+        => markdown ? Prose(text, size, brush, Accent, align, weight) : new()
     {
         Text = text, FontSize = size, FontWeight = weight, Foreground = brush,
         TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap, TextAlignment = align
@@ -523,7 +526,8 @@ public static class OB
     /// `[label](url)` as a tappable link in <paramref name="linkColor"/>.
     /// One TextBlock with inline composition, word-wrapped.</summary>
     public static TextBlock Prose(string markdown, double size, IBrush color, IBrush linkColor,
-                                  TextAlignment align = TextAlignment.Left)
+                                  TextAlignment align = TextAlignment.Left,
+                                  FontWeight weight = FontWeight.Normal)
     {
         var block = new TextBlock { FontSize = size, Foreground = color,
                                     TextWrapping = TextWrapping.Wrap, TextAlignment = align };
@@ -536,8 +540,9 @@ public static class OB
             for (int i = 0; i < bold.Length; i++)
             {
                 if (bold[i].Length == 0) continue;
+                // A bold run never reads lighter than the text around it.
                 block.Inlines.Add(new Run(bold[i]) { FontWeight = i % 2 == 1
-                    ? FontWeight.SemiBold : FontWeight.Normal });
+                    ? (weight > FontWeight.SemiBold ? weight : FontWeight.SemiBold) : weight });
             }
         }
         int at = 0;

@@ -20,9 +20,10 @@ public abstract class ObScreen : Control
     private sealed record Watched(INotifyPropertyChanged Source, string[] Names);
 
     private readonly List<Watched> _watched = new();
-    private bool _subscribed;
+    /// <summary>Watches hold from construction until the page is hidden, and again while it is
+    /// shown; a new watch joins whatever state the others are in.</summary>
+    private bool _subscribed = true;
     private bool _rebuildPending;
-    private bool _hiddenOnce;
     private Control? _content;
 
     protected ObScreen(bool animated)
@@ -30,18 +31,20 @@ public abstract class ObScreen : Control
         Animated = animated;
         AttachedToVisualTree += (_, _) =>
         {
-            // A screen shown again after being hidden missed every change made meanwhile, since
-            // its watches were released; it catches up before it is shown.
-            if (!_subscribed) Subscribe(true);
-            if (_hiddenOnce) Rebuild();
+            // A page shown again after being hidden missed every change made meanwhile, since its
+            // watches were released; it catches up before it is shown.
+            if (!_subscribed)
+            {
+                Subscribe(true);
+                Rebuild();
+            }
             OnShown();
         };
         DetachedFromVisualTree += (_, _) =>
         {
-            // Released on hide, so a page left behind is never rebuilt (nor kept alive) by the
+            // Released on hide, so a page left behind is neither rebuilt nor kept alive by the
             // long-lived flow and settings it watched.
             Subscribe(false);
-            _hiddenOnce = true;
             OnHidden();
         };
     }
@@ -61,14 +64,8 @@ public abstract class ObScreen : Control
     /// constructor, so the watch holds from construction until the page is hidden.</summary>
     public void Watch(INotifyPropertyChanged source, params string[] properties)
     {
-        var watched = new Watched(source, properties);
-        _watched.Add(watched);
-        // Hidden screens hold no subscriptions; the next show subscribes every watch anew.
-        if (!_hiddenOnce || VisualRoot is not null)
-        {
-            source.PropertyChanged += OnWatchedChanged;
-            _subscribed = true;
-        }
+        _watched.Add(new Watched(source, properties));
+        if (_subscribed) source.PropertyChanged += OnWatchedChanged;
     }
 
     private void Subscribe(bool on)
@@ -126,7 +123,7 @@ public abstract class ObScreen : Control
         _rebuildPending = true;
         Dispatcher.UIThread.Post(() =>
         {
-            // A direct Rebuild since the request has already done the work.
+            // Skipped when a direct Rebuild since the request has already done the work.
             if (_rebuildPending) Rebuild();
         });
     }

@@ -173,7 +173,7 @@ public static class ObShapes
         wrap.Margin = new Thickness(0, 0, 0, 26);
         wrap.HorizontalAlignment = HorizontalAlignment.Center;
         // A supplied title control is used as given; only its horizontal alignment is set here.
-        var title_ = titleControl ?? OB.Title(title, textAlignment: TextAlignment.Center);
+        var title_ = titleControl ?? OB.Title(title, align: TextAlignment.Center);
         title_.HorizontalAlignment = HorizontalAlignment.Center;
         wrap.Children.Add(title_);
         if (subtitle is not null)

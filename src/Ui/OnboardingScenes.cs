@@ -83,7 +83,7 @@ public static class OnboardingScenes
         dock.Children.Add(header);
         dock.Children.Add(composer);
         dock.Children.Add(thread);
-        return new DrawnWindow("", dock, OB.Hex(0xF6F6F6, 1), OB.Muted, showBar: true, showTraffic: false);
+        return new DrawnWindow("", dock, OB.Hex(0xF6F6F6, 1), OB.Muted, true, false);
     }
 
     /// <summary>
@@ -178,7 +178,7 @@ public static class OnboardingScenes
             }
         };
 
-        return new DrawnWindow(caller, doc, OB.Hex(0x2A2B2E, 1), OB.Hex(0xFFFFFF, 0.85), showBar: true, showTraffic: true);
+        return new DrawnWindow(caller, doc, OB.Hex(0x2A2B2E, 1), OB.Hex(0xFFFFFF, 0.85), true, true);
     }
 
     /// <summary>

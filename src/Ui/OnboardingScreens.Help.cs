@@ -78,7 +78,7 @@ public sealed class LevelScreen : ObScreen {
     public LevelScreen(bool animated = true) : base(animated) {
         // Rebuilding on FirstRead lets a late score replace the guessed band while the screen is
         // open.
-        Watch(Flow, nameof(FlowModel.FirstRead));
+        Watch(Flow, nameof(OnboardingFlow.FirstRead));
         Rebuild();
     }
 
@@ -176,7 +176,7 @@ public sealed class LevelScreen : ObScreen {
         var panel = new StackPanel { Children = { strip, columns,
             OB.Text(L.T("onboarding.level.note"), 12, OB.Muted, FontWeight.Normal, true)
         } };
-        var card = OB.Card(panel, maxWidth: 580);
+        var card = OB.Card(panel, 580);
         card.Margin = new Thickness(0, 0, 0, 22);
         var pressable = OB.Button(L.T("common.continue"), Flow.Advance);
         pressable.Width = 300;
@@ -257,7 +257,7 @@ public abstract class SplitScreenBase : ObScreen {
 /// <summary>Split cards: what gets turned on.</summary>
 public sealed class HelpScreen : SplitScreenBase {
     public HelpScreen(bool animated = true) : base(animated) {
-        Watch(Flow, nameof(FlowModel.WantsDictation));
+        Watch(Flow, nameof(OnboardingFlow.WantsDictation));
         // Coaching and translation live in shared settings while dictation lives on the flow, so
         // both sources are watched.
         Watch(Settings.Shared, nameof(Settings.Coaching), nameof(Settings.TranslateEnabled));
@@ -281,7 +281,7 @@ public sealed class HelpScreen : SplitScreenBase {
 
         left.Children.Add(new StackPanel { Spacing = 12, Children = {
             OB.ChoiceCard(L.T("onboarding.help.dictation"), Flow.WantsDictation, () => Flow.WantsDictation = !Flow.WantsDictation, mark: OB.Mark.Checkbox, detail: L.T("onboarding.help.dictation.detail")),
-            OB.ChoiceCard(L.T("onboarding.help.translation"), translating, () => settings.TranslateEnabled = !settings.TranslateEnabled, mark: OB.Mark.Checkbox, detail: L.T("onboarding.help.translation.detail"), accents: (OB.SlateTint, OB.Slate)),
+            OB.ChoiceCard(L.T("onboarding.help.translation"), translating, () => settings.TranslateEnabled = !settings.TranslateEnabled, mark: OB.Mark.Checkbox, detail: L.T("onboarding.help.translation.detail"), tint: (OB.SlateTint, OB.Slate)),
             OB.ChoiceCard(L.T("onboarding.help.coach"), coaching, () => settings.Coaching = !settings.Coaching, true, OB.Mark.Checkbox, L.T("onboarding.help.coach.detail")),
         } });
 

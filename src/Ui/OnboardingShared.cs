@@ -277,12 +277,12 @@ public sealed class ReadAloudCard : Border
 
     /// The same text with every marked span picked out in colour: slate
     /// when asked for, the accent otherwise.
-    public static TextBlock Marked(string text, IReadOnlyList<string> marks, bool slate)
+    public static TextBlock Marked(string text, IReadOnlyList<string>? marks = null, bool slate = false)
     {
         var tb = new TextBlock();
         // Each mark is located by its first ordinal match only; an empty mark or one not found in
         // the text is dropped rather than shown.
-        var spans = marks
+        var spans = (marks ?? [])
             .Select(m => (At: m.Length > 0 ? text.IndexOf(m, StringComparison.Ordinal) : -1, Len: m.Length))
             .Where(s => s.At >= 0)
             .OrderBy(s => s.At)

@@ -48,12 +48,13 @@ public static class PageKit
     /// A text block with the app's wrapping and padding defaults.
     /// </summary>
     public static TextBlock Text(
-        string text, double size = 13, IBrush? brush = null, FontWeight? weight = null, bool wrap = true)
+        string text, double size = 13, IBrush? brush = null, FontWeight? weight = null, bool wrap = true, bool italic = false)
     {
         return new TextBlock
         {
             Text = text,
             FontSize = size,
+            FontStyle = italic ? Style.Italic : FontStyle.Normal,
             Foreground = brush ?? Frame.Ink,
             FontWeight = weight ?? FontWeight.Normal,
             TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap,
@@ -82,7 +83,7 @@ public static class PageKit
     /// <summary>
     /// Sets a control's margin and hands the control back, so it can be used inline.
     /// </summary>
-    public static T Spaced<T>(this T control, double left, double top, double right, double bottom)
+    public static T Spaced<T>(this T control, double left = 0, double top = 0, double right = 0, double bottom = 0)
         where T : Control
     {
         control.Margin = new Thickness(left, top, right, bottom);
@@ -311,7 +312,7 @@ public static class PageKit
     /// from the before and after text because the page lays the three out literally, like
     /// <c>Add your web page to <i>everything you read</i>.</c>
     /// </summary>
-    public static TextBlock BannerTitleWith(string before, string emphasis, string after, double size = 31)
+    public static TextBlock BannerTitleWith(string before, string emphasis, string after = "", double size = 31)
     {
         // Asterisks are stripped from all three pieces so a stray one in translated text cannot
         // shift which part is accented. The emphasis always ends up at index 1, which is odd, so
@@ -425,13 +426,13 @@ public static class PageKit
     /// <summary>
     /// A row background that fills instantly on hover and clears on exit, clickable the whole way along.
     /// </summary>
-    public static Panel HoverRow(Control content, Action? onClick = null, Action<bool>? hover = null, string? name = null, double inset = 4)
+    public static Panel HoverRow(Control content, Action? onClick = null, Action<bool>? onHover = null, string? label = null, double inset = 4, double radius = 8, string? help = null)
     {
         // The rounded fill sits behind the content and does not take part in hit testing, so the row itself keeps
         // the pointer.
         Border fill = new()
         {
-            CornerRadius = new CornerRadius(8),
+            CornerRadius = new CornerRadius(radius),
             Margin = new Thickness(inset),
             Background = Brushes.Transparent,
             IsHitTestVisible = false,
@@ -448,13 +449,13 @@ public static class PageKit
         stage.PointerEntered += (_, _) =>
         {
             fill.Background = RowHoverFill;
-            hover?.Invoke(true);
+            onHover?.Invoke(true);
         };
 
         stage.PointerExited += (_, _) =>
         {
             fill.Background = Brushes.Transparent;
-            hover?.Invoke(false);
+            onHover?.Invoke(false);
         };
 
         if (onClick != null)
@@ -494,10 +495,17 @@ public static class PageKit
 
             // The automation name is set only on clickable rows, because a row without a click
             // action does nothing a screen reader could offer to do.
-            if (name != null)
+            if (label != null)
             {
-                AutomationProperties.SetName(stage, name);
+                AutomationProperties.SetName(stage, label);
             }
+        }
+
+        // The help line explains what the row opens; it shows on hover and is read as help text.
+        if (help != null)
+        {
+            ToolTip.SetTip(stage, help);
+            AutomationProperties.SetHelpText(stage, help);
         }
 
         return stage;
@@ -506,14 +514,14 @@ public static class PageKit
     /// <summary>
     /// A small uppercase caption over a block, with an optional control at its trailing edge.
     /// </summary>
-    public static Control ListCaption(string text, Control? trailing = null, double top = 4)
+    public static Control ListCaption(string text, Control? trailing = null, double top = 4, double bottom = 10)
     {
         // Minimum height, content centred vertically — so a plain caption and a caption with an add button sit at
         // the same height.
         Grid header = new()
         {
             ColumnDefinitions = new ColumnDefinitions("*,Auto"),
-            Margin = new Thickness(0, top, 0, 10),
+            Margin = new Thickness(0, top, 0, bottom),
             MinHeight = 18,
         };
 
@@ -780,7 +788,7 @@ public static class PageKit
 
             double fixSize = 12;
             Control fix = BriefText.ForTip(
-                kind, before, after, form, context, new BriefText.Look(fixSize, wordBrush, wordBrush, Solid(0xB78A68u), FontWeight.Normal, 8, 5, 160, wrap: true, followTheme: false));
+                kind, before, after, form, context, new BriefText.Look(fixSize, wordBrush, wordBrush, Solid(0xB78A68u), FontWeight.Normal, 8, 5, 160, Wraps: true));
 
             fix.Column(1);
             fixRow.Children.Add(fix);
@@ -800,12 +808,12 @@ public static class PageKit
     /// <summary>
     /// A before → after line – the struck-through original, an arrow, and the fix.
     /// </summary>
-    public static TextBlock BeforeAfter(string before, string after, double size = 13, bool boldFix = true)
+    public static TextBlock BeforeAfter(string before, string after, double size = 13, bool boldFix = true, bool wrap = true)
     {
         return new TextBlock
         {
             FontSize = size,
-            TextWrapping = TextWrapping.Wrap,
+            TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap,
             Inlines =
             {
                 new Run(before) { TextDecorations = Avalonia.Media.TextDecorations.Strikethrough, Foreground = Struck },

@@ -275,7 +275,7 @@ public sealed class MicCheckStrip : Border
             Children =
             {
                 OB.Text(L.T("onboarding.mic.question"), 14, OB.Text2, FontWeight.SemiBold),
-                OB.WellBox(_bars, height: 44),
+                OB.WellBox(_bars, minHeight: 44),
                 change
             }
         };

@@ -195,7 +195,7 @@ public sealed class PillStage : Panel
 
     static PressableBorder MessageButton(string name, Action action, double corner)
     {
-        var button = new PressableBorder { CornerRadius = new CornerRadius(corner), Background = Brushes.Transparent }.Pressable(action, a11yName: name);
+        var button = new PressableBorder { CornerRadius = new CornerRadius(corner), Background = Brushes.Transparent }.Pressable(action, name: name);
         button.Focusable = false;
         return button;
     }
@@ -261,10 +261,10 @@ public sealed class PillStage : Panel
             _surface.TranslatePoint(default, this) is { } o)
         {
             var spec = _surface.Spec;
-            // Points over the pill or its core are excluded, so hovering the pill's own controls
+            // Points over the mic and translate circles are excluded, so hovering the pill's own controls
             // never starts the detail timer.
             var pill = spec.Frames.Where(f =>
-                f.Key is SurfaceItem.Pill or SurfaceItem.PillCore).Any(
+                f.Key is SurfaceItem.Mic or SurfaceItem.Translate).Any(
                 f => FloatBar.Contains(f.Value.Translate(o), local));
             var message = !pill && spec.Frame.Translate(o).Contains(local);
             // The detail rect grows by 8 on every side, so crossing the gap between the bar and
@@ -442,7 +442,7 @@ public sealed class PillStage : Panel
                     return (pro, () =>
                     {
                         // over the translate button or over the capsule, as the tip asks
-                        var anchor = pro.Anchor == ProTip.Side.Transcript
+                        var anchor = pro.Anchor == ProTipAnchor.PillTranslateButton
                             ? onPill.TranslateButtonRect.Center
                             : onPill.CapsuleRect.Center;
                         return onPill.TranslatePoint(new Point(anchor.X, 0), this);
@@ -498,7 +498,7 @@ public sealed class PillStage : Panel
             var change = new PressableBorder
             {
                 Child = new TextBlock { Text = L.T("pill.hint.change"), Foreground = Palette.Primary, FontSize = 12 },
-            }.Pressable(() => _state.OnPickMicrophone?.Invoke(), a11yName: L.T("pill.hint.change"));
+            }.Pressable(() => _state.OnPickMicrophone?.Invoke(), name: L.T("pill.hint.change"));
             change.Focusable = false;
             inner.Children.Add(change);
         }
@@ -613,7 +613,7 @@ public sealed class PillStage : Panel
                 Opacity = selected ? 1 : 0,
                 VerticalAlignment = VerticalAlignment.Center,
             });
-            var glyph = MicKindGlyphs.View(row.Kind, Palette.Secondary, size: 15, corner: 12, glyphSize: 11);
+            var glyph = MicKindGlyphs.View(row.Kind, Palette.Secondary, 15, 15, glyphSize: 11);
             glyph.Margin = new Thickness(0, 0, 6, 0);
             glyph.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(glyph, 1);

@@ -123,7 +123,7 @@ public sealed partial class PillState : Observable
     /// The session is shown by default. Passing false keeps Surface at the resting bar until
     /// IsSessionShown is set.
     /// </summary>
-    public PillState(bool sessionShown = true) => _isSessionShown = sessionShown;
+    public PillState(bool isSessionShown = true) => _isSessionShown = isSessionShown;
 
     /// <summary>Where the bar is being held.</summary>
     public BarAnchor BarAnchor
@@ -154,6 +154,9 @@ public sealed partial class PillState : Observable
 
     /// <summary>What each hover asks of the bar and what each arrival still owes.</summary>
     public BarModel BarModel { get; } = new();
+
+    /// <summary>Publishes the model as it stands at <paramref name="now"/>, so the views redraw from one snapshot.</summary>
+    public void PublishBar(double now) => Bar = BarSnapshot.Of(BarModel, now);
 
     /// <remarks>
     /// The open menu belongs to a held spot, so settling there is not enough — it closes when
@@ -310,7 +313,7 @@ public sealed partial class PillState : Observable
         // Off a take these offer you again, to a player who had already seen to them.
         var capturing = Phase.Kind == Kind.Recording;
         // Outside recording, a message about a continuing take loses all its controls.
-        if (!capturing && def.TakeEffect.Kind == TakeKind.Continuing)
+        if (!capturing && def.TakeEffect.Kind == TakeEffectKind.Continue)
             controls = MessageControls.None;
         // Pause and discard only belong to a hands-free take.
         if (!(IsHandsFree && capturing))

@@ -23,7 +23,13 @@ public enum PressRole
     /// A toggle, state named by <c>IsChecked</c>.
     CheckBox,
     /// One answer in a set, chosen by <c>IsChecked</c>.
-    RadioButton
+    RadioButton,
+    /// An on/off switch: announced as the toggle it is, like <c>CheckBox</c>.
+    Switch = CheckBox,
+    /// The surface's main action: a push button.
+    Primary = Button,
+    /// A quiet surface that leads elsewhere: announced as a link.
+    Ghost = Link,
 }
 
 /// <summary>

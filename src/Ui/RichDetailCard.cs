@@ -134,7 +134,7 @@ public sealed class RichDetailCard : Border
             Height = 26, CornerRadius = new CornerRadius(13), Padding = new Thickness(12, 0),
             Background = prominent ? Palette.InEnglishFill : QuietFill,
             Child = row,
-        }, action, hover: prominent ? null : QuietHover, title: title);
+        }, action, hover: prominent ? null : QuietHover, tooltip: title);
         // Card buttons are kept out of keyboard focus, like the picker rows and the switch below.
         button.Focusable = false;
         return button;
@@ -194,7 +194,7 @@ public sealed class RichDetailCard : Border
                 // In preview mode a press does nothing, so picking a preview row cannot change the
                 // real device selection.
                 if (PreviewMics is null) selection.Choose(id);
-            }, hover: tick ? null : QuietFill, title: name);
+            }, hover: tick ? null : QuietFill, tooltip: name);
             pressable.Focusable = false;
             list.Children.Add(pressable);
         }

@@ -97,7 +97,7 @@ public sealed class SettingsSectionBody : UserControl
         Control shortcutRow = FrameKit.Row(L.T("settings.general.shortcut.title"), null,
             FrameKit.Button(L.T("frame.settings.change"), () => MainWindowModel.Shared.SettingsSection = SettingsSection.Shortcuts,
                                                           FrameKit.ButtonKind.Soft, compact: false),
-            Widgets.Sentence(hold[0].TrimEnd(), s.Dictation, key: true, rest: hold.Length > 1 ? hold[1].TrimStart() : ""));
+            Widgets.Sentence(hold[0].TrimEnd(), s.Dictation, emphasized: true, tail: hold.Length > 1 ? hold[1].TrimStart() : ""));
         Control languagesRow = FrameKit.Row(L.T("settings.dictation.languages.title"),
             s.PreferredLanguages.Count == 0 ? L.T("settings.dictation.languages.auto %lld", 3) : L.T("settings.dictation.languages.ordered"),
             Dress(LanguagePicker.AddMenu(Build)),
@@ -296,7 +296,7 @@ public sealed class SettingsSectionBody : UserControl
                     MainWindowModel.Shared.OpenSettings(SettingsSection.General, SettingsFocus.SpokenLanguages), 12);
                 link.HorizontalAlignment = HorizontalAlignment.Left;
                 rows.Add(FrameKit.Row(ShortcutBindingInfo.Title(binding),
-                    TranslateWording.TooltipDetail(active: false, signedIn: false),
+                    TranslateWording.TooltipDetail(available: false, on: false),
                     slots,
                     link));
                 continue;

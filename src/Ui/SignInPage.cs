@@ -12,7 +12,7 @@ public sealed class SignInPage : UserControl {
     public SignInPage(bool animated = true, AuthStep? step = null) {
         Background = OB.White;
         var content = new Grid();
-        var screen = new SignInScreen(step: step, animated: animated);
+        var screen = new SignInScreen(false, step: step, animated: animated);
         Screen = screen;
         Grid.SetRow(screen, 1); // Beneath the title bar's row.
         content.RowDefinitions = new RowDefinitions("Auto,*");

@@ -95,7 +95,7 @@ public sealed class SignInScreen : ObScreen
             OB.ButtonKind.Dark, enabled: !store.IsBusy);
         var google = OB.Button(L.T("onboarding.signIn.google"),
             () => _ = AccountActions.SignInWithGoogleAsync(),
-            OB.ButtonKind.White, enabled: !store.IsBusy, icon: SignInButtons.GoogleGlyph(16));
+            OB.ButtonKind.White, enabled: !store.IsBusy, leading: SignInButtons.GoogleGlyph(16));
         var username = OB.Button(L.T("account.useUsername"),
             () => Go(new AuthStep.Create()),
             OB.ButtonKind.White, enabled: !store.IsBusy);
@@ -207,7 +207,7 @@ public sealed class SignInScreen : ObScreen
         // each side.
         var text = new StackPanel { Margin = new Thickness(48, 32), HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center, MaxWidth = 440 };
-        var headline = OB.Title(L.T("onboarding.signIn.hero"), 42, OB.Ink, italicAccent: true, accent: OB.Accent,
+        var headline = OB.Title(L.T("onboarding.signIn.hero"), 42, OB.Ink, emphasis: OB.Accent,
             align: TextAlignment.Center);
         headline.Margin = new Thickness(0, 0, 0, 22);
         text.Children.Add(headline);

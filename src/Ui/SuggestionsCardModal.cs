@@ -112,7 +112,7 @@ public sealed class SuggestionsCardModal : UserControl {
         var close = new Border {
             Width = 24, Height = 24, CornerRadius = new CornerRadius(12), Background = CloseFill,
             Cursor = new Cursor(StandardCursorType.Hand), VerticalAlignment = VerticalAlignment.Center,
-            Child = Icons.Glyph("\uE711", size: 11, brush: Palette.Secondary, mark: 24),
+            Child = Icons.Glyph("\uE711", size: 11, brush: Palette.Secondary, box: 24),
         };
         close[Grid.ColumnProperty] = 3;
         ToolTip.SetTip(close, L.T("common.close"));
@@ -134,7 +134,7 @@ public sealed class SuggestionsCardModal : UserControl {
     /// <summary>The kind's glyph leading its label, both in the kind's tint.</summary>
     static Control CategoryChip(CoachKind kind) {
         var chip = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 9, VerticalAlignment = VerticalAlignment.Center };
-        chip.Children.Add(Icons.Glyph(CoachKindInfo.Glyph(kind), size: 13, brush: CoachKindInfo.Tint(kind), mark: 18));
+        chip.Children.Add(Icons.Glyph(CoachKindInfo.Glyph(kind), size: 13, brush: CoachKindInfo.Tint(kind), box: 18));
         chip.Children.Add(new TextBlock { Text = CoachKindInfo.Label(kind), FontSize = 12, FontWeight = FontWeight.SemiBold, Foreground = CoachKindInfo.Tint(kind), VerticalAlignment = VerticalAlignment.Center });
         return chip;
     }
@@ -152,7 +152,7 @@ public sealed class SuggestionsCardModal : UserControl {
         var close = new Border {
             [Grid.ColumnProperty] = 1, Width = 24, Height = 24, CornerRadius = new CornerRadius(12),
             Background = CloseFill, Cursor = new Cursor(StandardCursorType.Hand),
-            Child = Icons.Glyph("\uE711", size: 11, brush: Palette.Secondary, mark: 24),
+            Child = Icons.Glyph("\uE711", size: 11, brush: Palette.Secondary, box: 24),
         };
         close.PointerPressed += (_, e) => { onClose(); e.Handled = true; };
         row.Children.Add(close);

@@ -99,7 +99,7 @@ public sealed class TranslateTitleChip : PressableBorder
             Children =
             {
                 Icons.Glyph("\uE8C1", 11.5, on ? Brushes.White : Frame.Text3, 14),
-                FrameKit.PillText(TranslateWording.ChipState(on), large: false),
+                FrameKit.PillText(TranslateWording.ChipState(on)),
             },
         };
         (pill.Children[0] as TextBlock)!.FontWeight = FontWeight.SemiBold;

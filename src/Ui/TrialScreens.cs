@@ -110,8 +110,8 @@ public sealed class PlanScreen : SplitScreenBase
             left.Children.Add(error);
         }
 
-        return Split(left, ObShapes.SplitArt("ob-plan-art"), continueNext: true,
-            primaryTitle: L.T("onboarding.plan.finish"));
+        return Split(left, ObShapes.SplitArt("ob-plan-art"), canContinue: true,
+            continueTitle: L.T("onboarding.plan.finish"));
     }
 
     private static Control Bullet(string text)
@@ -276,9 +276,9 @@ public sealed class PaywallScreen : SplitScreenBase
 
         // While checkout is busy or awaited, the continue action is turned off so the flow cannot
         // move past a pending purchase.
-        return Split(left, ObShapes.SplitArt("ob-goal-art"), continueNext: !busy,
-            primaryTitle: L.T("onboarding.paywall.subscribe"), primary: Subscribe,
-            alt: L.T("onboarding.paywall.trial"), altAction: () =>
+        return Split(left, ObShapes.SplitArt("ob-goal-art"), canContinue: !busy,
+            continueTitle: L.T("onboarding.paywall.subscribe"), onContinue: Subscribe,
+            secondaryTitle: L.T("onboarding.paywall.trial"), onSecondary: () =>
             {
                 // Taking the trial path drops any pending checkout wait before moving on, so a
                 // later checkout result does not land on a screen the user has already left.

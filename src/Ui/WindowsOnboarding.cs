@@ -138,7 +138,7 @@ public sealed class ExerciseScreen : ObScreen
         {
             // The private-use placeholder in the sentence marks where the key chip is drawn.
             var text = OB.SentenceWithKey(L.T("onboarding.tryTeamChat.subtitle %@ %@", "\uE000", Env.DisplayName), sentence.DisplayString,
-                size: 15, align: TextAlignment.Center, keyGap: 14);
+                size: 15, align: TextAlignment.Center, keySize: 14);
             text.HorizontalAlignment = HorizontalAlignment.Center;
             text.MaxWidth = 560;
             return text;
@@ -191,7 +191,7 @@ public static class PracticeParts
             if (instruction is not null && stage != OnboardingFlow.PracticeStage.Failed
                 && stage != OnboardingFlow.PracticeStage.Transcribing && stage != OnboardingFlow.PracticeStage.Recording)
             {
-                hint = OB.SentenceWithKey(instruction, Settings.Shared.PrimaryDictation.DisplayString, size: 14, align: TextAlignment.Center, keyGap: 14);
+                hint = OB.SentenceWithKey(instruction, Settings.Shared.PrimaryDictation.DisplayString, size: 14, align: TextAlignment.Center, keySize: 14);
             }
             else
             {
@@ -202,8 +202,8 @@ public static class PracticeParts
                     OnboardingFlow.PracticeStage.Transcribing => OB.Text(L.T("onboarding.practice.transcribing"), 14, OB.Text3, align: TextAlignment.Center),
                     _ => step == OnboardingFlow.Step.TryTeamChat
                         && Settings.Shared.HandsFree.FirstOrDefault() is { } key
-                            ? OB.SentenceWithKey(L.T("onboarding.practice.hintHandsFree %@", "\uE000"), key.DisplayString, size: 14, align: TextAlignment.Center, keyGap: 14)
-                            : OB.SentenceWithKey(L.T("onboarding.practice.hint %@", "\uE000"), Settings.Shared.PrimaryDictation.DisplayString, size: 14, align: TextAlignment.Center, keyGap: 14)
+                            ? OB.SentenceWithKey(L.T("onboarding.practice.hintHandsFree %@", "\uE000"), key.DisplayString, size: 14, align: TextAlignment.Center, keySize: 14)
+                            : OB.SentenceWithKey(L.T("onboarding.practice.hint %@", "\uE000"), Settings.Shared.PrimaryDictation.DisplayString, size: 14, align: TextAlignment.Center, keySize: 14)
                 };
             }
         }

@@ -25,7 +25,7 @@ public sealed class WithHelpBreakScreen : ObScreen
     protected override Control Build()
     {
         var title = OB.Title(L.T("onboarding.withHelp.title"), 68, color: OB.Slate,
-            textAlignment: TextAlignment.Center);
+            align: TextAlignment.Center);
         title.HorizontalAlignment = HorizontalAlignment.Center;
         title.MaxWidth = 760;
         var subtitle = OB.Text(L.T("onboarding.withHelp.subtitle %@", Flow.TranslateLanguageName), 18, OB.Text3,

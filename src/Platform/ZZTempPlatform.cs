@@ -1,2 +1,0 @@
-// TEMPORARY declaration shells so the build reaches method bodies; the Platform helper replaces each with its real file and deletes this file.
-namespace NorneVik.Platform { public partial class ForegroundApp{ public record Snapshot(nint Window, uint ProcessId, string? Exe); } public partial class ContextSnapshot{ public record Capture(IReadOnlyList<string> Terms);} public partial class MicrophonePermission{ public enum Status{Granted, Allowed, Denied, NoDevice} } public class HotkeyBindings{} public class HotkeyMonitor{} public class MenuMask{} }
