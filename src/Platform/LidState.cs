@@ -39,10 +39,10 @@ public static class LidState
                 cbSize = (uint)Marshal.SizeOf<WNDCLASSEX>(),
                 lpfnWndProc = Marshal.GetFunctionPointerForDelegate(_proc),
                 hInstance = GetModuleHandle(null),
-                lpszClassName = "nornevik.lid",
+                lpszClassName = ClassName,
             };
             if (RegisterClassEx(ref wc) == 0) throw new InvalidOperationException($"RegisterClassEx error {Marshal.GetLastWin32Error()}");
-            var window = CreateWindowEx(0, wc.lpszClassName, "", 0, 0, 0, 0, 0, HWND_MESSAGE, 0, wc.hInstance, 0);
+            var window = CreateWindowEx(0, ClassName, "", 0, 0, 0, 0, 0, HWND_MESSAGE, 0, wc.hInstance, 0);
             if (window == 0) throw new InvalidOperationException($"CreateWindowEx error {Marshal.GetLastWin32Error()}");
             var lid = LidSwitch;
             if (RegisterPowerSettingNotification(window, ref lid, DEVICE_NOTIFY_WINDOW_HANDLE) == 0)
@@ -80,6 +80,7 @@ public static class LidState
         return DefWindowProc(window, message, wParam, lParam);
     }
 
+    private const string ClassName = "nornevik.lid";
     private static readonly Guid LidSwitch = new("ba3e0f4d-b817-4094-a2d1-d56379e6a0f3");
     private const uint WM_POWERBROADCAST = 0x0218;
     private const nint PBT_POWERSETTINGCHANGE = 0x8013;

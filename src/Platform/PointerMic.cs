@@ -42,8 +42,10 @@ public sealed class PointerMic
 
     private void OnChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName is nameof(PillState.Phase) or nameof(PillState.MicKind) or nameof(Settings.PointerMic))
-            Update();
+        if (e.PropertyName is not (nameof(PillState.Phase) or nameof(PillState.MicKind) or nameof(Settings.PointerMic))) return;
+        // Settings can change from a sync off the UI thread; the window is the UI thread's.
+        if (Dispatcher.UIThread.CheckAccess()) Update();
+        else Dispatcher.UIThread.Post(Update);
     }
 
     private bool Wanted => Settings.Shared.PointerMic && _state.Phase.Kind == PillState.Kind.Recording;

@@ -35,7 +35,7 @@ public sealed class FrameSidebar : UserControl
         {
             // An open habit belongs to the coach, so the Coach row stays lit while it shows.
             var selected = _model.HabitId is null ? _model.Tab == tab : tab == MainTab.Coach;
-            nav.Children.Add(NavRow(tab.Glyph(), tab.Title(), selected, collapsed, () => _model.Show(tab)));
+            nav.Children.Add(NavRow(tab.Glyph(), tab.Title(), selected, collapsed, () => { _model.Show(tab); Recede(); }));
             // The transforms open as sheets over the page, so they are actions, not sections.
             if (tab == MainTab.Transforms && !collapsed)
                 foreach (var kind in TransformInfo.All)
@@ -119,7 +119,16 @@ public sealed class FrameSidebar : UserControl
                 TextTrimming = TextTrimming.CharacterEllipsis,
             },
         };
-        return FrameKit.Pressable(item, () => _model.OpenTransform(kind), Brushes.Transparent, Frame.HoverFill, kind.Title());
+        return FrameKit.Pressable(item, () => { _model.OpenTransform(kind); Recede(); }, Brushes.Transparent, Frame.HoverFill, kind.Title());
+    }
+
+    /// <summary>
+    /// In a narrow window the expanded sidebar is only a temporary pane over the receded rail, so
+    /// a pick closes it again; the wide window's own collapse state is left alone.
+    /// </summary>
+    void Recede()
+    {
+        if (_model.WindowIsNarrow && !_model.SidebarShowsCollapsed) _model.ToggleSidebar();
     }
 
     /// <summary>
