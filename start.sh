@@ -18,7 +18,7 @@ trap cleanup EXIT
 
 # What the host replacement needs (Debian packages).
 missing=()
-for pair in wine:wine Xvfb:xvfb pulseaudio:pulseaudio pactl:pulseaudio-utils xdotool:xdotool import:imagemagick; do
+for pair in flock:util-linux wine:wine Xvfb:xvfb pulseaudio:pulseaudio pactl:pulseaudio-utils xdotool:xdotool import:imagemagick; do
     command -v "${pair%%:*}" >/dev/null || missing+=("${pair#*:}")
 done
 if [ ${#missing[@]} -gt 0 ]; then
@@ -27,11 +27,12 @@ fi
 
 # The program, published for Windows with the service stand-in's address built in.
 RID=win-x64; [ "$(uname -m)" = aarch64 ] && RID=win-arm64
-dotnet publish "$ROOT/src/NorneVik.csproj" -c Release -r "$RID" --self-contained true -nologo -v q \
+# Two starts at once would share src/obj: the lock takes them in turn.
+flock "${TMPDIR:-/tmp}/nornevik-build.lock" dotnet publish "$ROOT/src/NorneVik.csproj" -c Release -r "$RID" --self-contained true -nologo -v q \
     -p:ServerUrl="$SERVICE" -o "$RUN/app"
 
 # The service stand-in.
-dotnet build "$ROOT/stubs/ServiceStub" -c Release -nologo -v q -o "$RUN/service" >/dev/null
+flock "${TMPDIR:-/tmp}/nornevik-build.lock" dotnet build "$ROOT/stubs/ServiceStub" -c Release -nologo -v q -o "$RUN/service" >/dev/null
 # shellcheck disable=SC2086
 dotnet "$RUN/service/ServiceStub.dll" --urls "http://127.0.0.1:$PORT" --state "$RUN/service.json" \
     ${NORNEVIK_SERVICE_ARGS:-} >"$RUN/logs/service.log" 2>&1 &
@@ -71,5 +72,8 @@ export NORNEVIK_SERVICE_URL="$SERVICE" NORNEVIK_BROWSER_LOG="$RUN/logs/browser.l
 
 # Avalonia's ANGLE cannot compile its shaders under Wine; without Direct3D it draws in software.
 export WINEDLLOVERRIDES="d3d11,d3d9,dxgi,d3d10core=d"
+# .NET's W^X double mapping of jitted code is unreliable under Wine: freeing a dynamic method's code
+# crashed the runtime ("Internal CLR error") within a minute of recording.
+export DOTNET_EnableWriteXorExecute=0
 echo "NorneVik: display $DISPLAY, service $SERVICE, logs in $RUN/logs"
 wine "$RUN/app/NorneVik.exe" "$@" 2>"$RUN/logs/wine.log"
