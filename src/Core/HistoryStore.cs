@@ -196,6 +196,7 @@ namespace NorneVik.Core
             // survive.
             PruneAudio();
             Save();
+            Raise(nameof(Entries));
         }
 
         // Files a dictation that produced nothing — no answer from the
@@ -445,6 +446,7 @@ namespace NorneVik.Core
             DeleteAudioFile(entry.Id);
             Entries.Remove(entry);
             Save();
+            Raise(nameof(Entries));
         }
 
         public void Clear()
@@ -458,6 +460,7 @@ namespace NorneVik.Core
             try { Directory.Delete(directory, recursive: true); }
             catch (IOException) { }
             Save();
+            Raise(nameof(Entries));
         }
 
         // Forget every kept recording without losing a single transcript. Failed

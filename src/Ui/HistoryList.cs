@@ -69,6 +69,8 @@ namespace NorneVik.Ui
 
         private void Fill()
         {
+            // Taking _search out of the tree drops its focus, so a field being typed in gets it back.
+            bool typing = _search.IsFocused;
             _root.Children.Clear();
             _days.Children.Clear();
             HistoryStore store = HistoryStore.Shared;
@@ -85,6 +87,7 @@ namespace NorneVik.Ui
                                                     : L.T("home.history.title"));
             _root.Children.Add(_caption);
             _root.Children.Add(_search);
+            if (typing) _search.Focus();
             _root.Children.Add(_days);
             if (groups.Count == 0)
             {

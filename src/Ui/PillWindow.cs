@@ -44,6 +44,8 @@ public sealed class PillWindow : Window
         Background = Brushes.Transparent;
         TransparencyLevelHint = PillMaterial.Hint();
 
+        // Nothing of the session shows until it is asked for.
+        state.IsSessionShown = false;
         state.BarAnchor = Settings.Shared.BarAnchor;
         // The bar's hide sheet and its settings sheet end here, where the window knows the clock
         // and the app the bar was opened over.
@@ -304,7 +306,7 @@ public sealed class PillWindow : Window
         if (window == 0 || window == _hwnd || !GetWindowRect(window, out var r)) return false;
         var name = new char[32];
         var length = GetClassName(window, name, name.Length);
-        if (new string(name, 0, Math.Max(0, length)) is "Progman" or "WorkerW" or "Shell_TrayWnd") return false;
+        if (new string(name, 0, Math.Max(0, length)) is "Progman" or "WorkerW" or "Shell_TrayWnd" or "#32769") return false;
         var info = new MONITORINFO { Size = Marshal.SizeOf<MONITORINFO>() };
         if (!GetMonitorInfo(MonitorFromWindow(window, MONITOR_DEFAULTTONEAREST), ref info)) return false;
         return r.Left <= info.Monitor.Left && r.Top <= info.Monitor.Top && r.Right >= info.Monitor.Right && r.Bottom >= info.Monitor.Bottom;

@@ -355,9 +355,10 @@ public static class PlansSettings
     {
         string currency = yearly.Currency.ToUpperInvariant();
         // Decimal places come from the first specific culture whose region uses this currency, and
-        // fall back to two when none does.
+        // fall back to two when none does. Without ICU (the NLS enumeration) the invariant culture,
+        // which has no region, can be listed among the specific ones.
         int digits = System.Globalization.CultureInfo.GetCultures(System.Globalization.CultureTypes.SpecificCultures)
-            .FirstOrDefault(c => new System.Globalization.RegionInfo(c.Name).ISOCurrencySymbol == currency)?
+            .FirstOrDefault(c => c.Name != "" && new System.Globalization.RegionInfo(c.Name).ISOCurrencySymbol == currency)?
             .NumberFormat.CurrencyDecimalDigits ?? 2;
         // Yearly cents over 1200 is the monthly share in whole units: 9588 cents gives 7.99 with
         // two digits.

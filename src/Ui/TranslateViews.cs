@@ -115,7 +115,7 @@ public static class TranslateViews
             var tryNext = new StackPanel { Spacing = 4 };
             tryNext.Children.Add(new TextBlock
             {
-                Text = L.T("translate.card.tryNext").ToUpper(L.Culture), FontSize = m.LabelTitle,
+                Text = L.T("coach.words.tryNext").ToUpper(L.Culture), FontSize = m.LabelTitle,
                 FontWeight = FontWeight.SemiBold, Foreground = CardInk.Said,
             });
             var phrase = new TextBlock { FontSize = m.Excerpt, TextWrapping = TextWrapping.Wrap };
