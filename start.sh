@@ -61,6 +61,7 @@ export WINEPREFIX="$RUN/wine" WINEDEBUG=${WINEDEBUG:--all}
 if [ ! -f "$WINEPREFIX/system.reg" ]; then
     wineboot -i >/dev/null 2>&1
     wine winecfg -v win10 >/dev/null 2>&1
+    NEW_PREFIX=1
 fi
 # Wine 8's user32 lacks IsMouseInPointerEnabled, which Avalonia calls on Windows 8 and later, so
 # NorneVik.exe alone is shown Windows 7 (Avalonia then reads mouse messages instead of pointer ones).
@@ -68,6 +69,8 @@ wine reg add 'HKCU\Software\Wine\AppDefaults\NorneVik.exe' /v Version /d win7 /f
 wine reg add 'HKCU\Software\Wine\WineBrowser' /v Browsers /d "$ROOT/stubs/browser/browser.py" /f >/dev/null 2>&1
 wine reg add 'HKCU\Software\Wine\Explorer' /v Desktop /d Default /f >/dev/null 2>&1
 wine reg add 'HKCU\Software\Wine\Explorer\Desktops' /v Default /d 1600x1000 /f >/dev/null 2>&1
+# On a new prefix wineboot's desktop came up before these keys, not a virtual one: it must end first.
+[ -z "${NEW_PREFIX:-}" ] || wineserver -w
 export NORNEVIK_SERVICE_URL="$SERVICE" NORNEVIK_BROWSER_LOG="$RUN/logs/browser.log"
 
 # Avalonia's ANGLE cannot compile its shaders under Wine; without Direct3D it draws in software.
@@ -77,3 +80,6 @@ export WINEDLLOVERRIDES="d3d11,d3d9,dxgi,d3d10core=d"
 export DOTNET_EnableWriteXorExecute=0
 echo "NorneVik: display $DISPLAY, service $SERVICE, logs in $RUN/logs"
 wine "$RUN/app/NorneVik.exe" "$@" 2>"$RUN/logs/wine.log"
+# The program can start itself again and quit (app reset, an installed update): the service stays
+# up until nothing runs in the prefix any more.
+wineserver -w

@@ -1,10 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
 using NorneVik.Core;
@@ -28,6 +31,11 @@ public sealed class PillWindow : Window
     bool _resident, _typing, _fading, _regionQueued, _fullScreen;
     string? _regionKey;
     BarPresence _presence = new(true, null);
+    Point? _pressedAt;
+    (Window Window, SpotlightShade Shade, Control Mark)? _carry;
+    Dictionary<BarAnchor, Point> _places = new();
+    double _placeRadius;
+    BarAnchor? _carryTarget;
 
     public PillWindow(PillState state)
     {
@@ -66,6 +74,11 @@ public sealed class PillWindow : Window
         _poll = new DispatcherTimer { Interval = TimeSpan.FromSeconds(0.1) };
         _poll.Tick += (_, _) => Tick();
         _poll.Start();
+        // The bar is carried to another place by a press on it that travels; a click stays a click.
+        AddHandler(PointerPressedEvent, OnCarryPressed, RoutingStrategies.Tunnel);
+        AddHandler(PointerMovedEvent, OnCarryMoved, RoutingStrategies.Tunnel);
+        AddHandler(PointerReleasedEvent, OnCarryReleased, RoutingStrategies.Tunnel);
+        PointerCaptureLost += (_, _) => EndCarry(BarDrag.EndingFor(_carryTarget, _state.BarAnchor, true));
         SyncPresence();
     }
 
@@ -163,6 +176,119 @@ public sealed class PillWindow : Window
         _state.RestBar();
         Settings.Shared.BarHiddenUntil = DateTimeOffset.Now.AddSeconds(seconds);
         SyncPresence();
+    }
+
+    void OnCarryPressed(object? sender, PointerPressedEventArgs e)
+    {
+        var p = e.GetPosition(this);
+        _pressedAt = e.GetCurrentPoint(this).Properties.IsLeftButtonPressed && _state.BarResident
+            && _state.Surface.AnswersBarPointer && _stage.SurfaceFrame.Contains(p) ? p : null;
+    }
+
+    void OnCarryMoved(object? sender, PointerEventArgs e)
+    {
+        var p = e.GetPosition(this);
+        if (_carry is null && _pressedAt is { } start && BarDrag.IsDrag(start, p)) BeginCarry(e);
+        if (_carry is not { } carry) return;
+        // The mark hangs beside the pointer; the place it is nearest, within range, is the target.
+        var at = carry.Window.PointToClient(this.PointToScreen(p)) + BarDrag.MarkOffset;
+        Canvas.SetLeft(carry.Mark, at.X);
+        Canvas.SetTop(carry.Mark, at.Y);
+        _carryTarget = BarDrag.Target(at + new Vector(BarDrag.MarkSize, BarDrag.MarkSize) / 2, _places, _placeRadius, _carryTarget);
+        Light(carry.Shade, BarDrag.Lights(_carryTarget, _placeRadius));
+        e.Handled = true;
+    }
+
+    void OnCarryReleased(object? sender, PointerReleasedEventArgs e)
+    {
+        _pressedAt = null;
+        if (_carry is null) return;
+        // Handled, so the button the press began on does not take the release as its click.
+        e.Handled = true;
+        EndCarry(BarDrag.EndingFor(_carryTarget, _state.BarAnchor, false));
+    }
+
+    /// <summary>
+    /// The press has become a carry: a dim over the bar's screen in a window of its own (the pill
+    /// window keeps its size), lit at the three places the bar can stand, and the mark to carry.
+    /// </summary>
+    void BeginCarry(PointerEventArgs e)
+    {
+        _pressedAt = null;
+        if ((Screens.ScreenFromWindow(this) ?? Screens.Primary) is not { } screen) return;
+        var (work, scale, glass) = (screen.WorkingArea, screen.Scaling, _stage.SurfaceFrame);
+        // Each place is where the glass would stand with the window pinned for that anchor, as Place pins it.
+        _places = Enum.GetValues<BarAnchor>().ToDictionary(a => a, a =>
+        {
+            var placed = PillPlacement.Place(work, scale, new Size(PillMetrics.PanelWidth, PillMetrics.PanelHeight), 0, a);
+            var layout = new BarLayout(a, placed.Size, PillMetrics.StageBottom);
+            return new Point((placed.Position.X - work.X) / scale + layout.Point.X + (0.5 - layout.Pull) * glass.Width,
+                (placed.Position.Y - work.Y) / scale + glass.Center.Y);
+        });
+        _placeRadius = Math.Max(BarDrag.MinRadius, glass.Width / 2);
+        _carryTarget = null;
+        var shade = new SpotlightShade();
+        var mark = new CarriedMark { Width = BarDrag.MarkSize, Height = BarDrag.MarkSize };
+        var window = new Window
+        {
+            Title = Env.DisplayName, SystemDecorations = SystemDecorations.None, WindowStartupLocation = WindowStartupLocation.Manual,
+            Topmost = true, ShowActivated = false, ShowInTaskbar = false, CanResize = false,
+            Background = Brushes.Transparent, TransparencyLevelHint = PillMaterial.Hint(),
+            Position = work.Position, Width = work.Width / scale, Height = work.Height / scale,
+            Content = new Panel { IsHitTestVisible = false, Children = { shade, new Canvas { Children = { mark } } } },
+        };
+        window.Opened += (_, _) =>
+        {
+            if (window.TryGetPlatformHandle()?.Handle is { } h)
+                SetWindowLongPtr(h, GWL_EXSTYLE, GetWindowLongPtr(h, GWL_EXSTYLE) | (nint)(WS_EX_TOOLWINDOW | WS_EX_NOACTIVATE));
+        };
+        _carry = (window, shade, mark);
+        window.Show();
+        // Held here, the pointer keeps reporting wherever it goes, off the window's region too.
+        e.Pointer.Capture(this);
+    }
+
+    void Light(SpotlightShade shade, Dictionary<BarAnchor, BarDrag.Light> lights)
+    {
+        shade.Lights = _places.Select(p => (p.Value, lights[p.Key])).ToArray();
+        shade.InvalidateVisual();
+    }
+
+    /// <summary>
+    /// The carry is over: a landing moves the bar and keeps its new place lit a moment while the
+    /// bar settles there; staying or going back just folds the dim away.
+    /// </summary>
+    void EndCarry(BarDrag.Ending ending)
+    {
+        if (_carry is not { } carry) return;
+        _carry = null;
+        carry.Mark.IsVisible = false;
+        var hold = 0.0;
+        if (ending is BarDrag.Ending.Land land)
+        {
+            Settings.Shared.BarAnchor = land.Anchor;
+            Light(carry.Shade, BarDrag.Lights(null, _placeRadius, land.Anchor));
+            hold = BarDrag.HoldAfterLanding;
+        }
+        var start = PillState.Clock.Now + hold;
+        DispatcherTimer.Run(() =>
+        {
+            var t = (PillState.Clock.Now - start) / BarDrag.FoldDuration;
+            if (t < 1) { carry.Shade.Opacity = 1 - Math.Clamp(t, 0, 1); return true; }
+            carry.Window.Close();
+            return false;
+        }, TimeSpan.FromMilliseconds(16));
+    }
+
+    /// <summary>The bar's mark as it is carried: a glass disc with the mark on it.</summary>
+    sealed class CarriedMark : Control
+    {
+        public override void Render(DrawingContext context)
+        {
+            var round = new RoundedRect(new Rect(Bounds.Size), Bounds.Height / 2);
+            context.DrawRectangle(PillMaterial.GlassFill, PillMaterial.Hairline, round, PillMaterial.Glass);
+            BarGlyphs.DrawMark(context, new Rect(Bounds.Size));
+        }
     }
 
     /// <summary>The app the bar's settings sheet speaks of: its name and its writing-style category.</summary>

@@ -408,7 +408,7 @@ public sealed class TipCard : Border
         var column = new StackPanel { Spacing = 10 };
         column.Children.Add(new TextBlock
         {
-            Text = L.T("pill.chat.title").ToUpper(L.Culture), FontSize = 12, FontWeight = FontWeight.SemiBold,
+            Text = L.T("pill.chat.title").ToUpper(L.Culture), FontSize = ChatType.Title, FontWeight = FontWeight.SemiBold,
             Foreground = Palette.Tertiary,
         });
         // With no turns yet, a placeholder shows instead of the scroll area.
@@ -416,7 +416,7 @@ public sealed class TipCard : Border
         {
             column.Children.Add(new TextBlock
             {
-                Text = L.T("pill.chat.empty"), FontSize = 14, Foreground = Palette.Secondary, TextWrapping = TextWrapping.Wrap,
+                Text = L.T("pill.chat.empty"), FontSize = ChatType.Empty, Foreground = Palette.Secondary, TextWrapping = TextWrapping.Wrap,
             });
             return column;
         }
@@ -433,7 +433,7 @@ public sealed class TipCard : Border
             bool user = turn.Role == ChatRole.User;
             thread.Children.Add(new TextBlock
             {
-                Text = turn.Content, FontSize = user ? 14 : 15,
+                Text = turn.Content, FontSize = user ? ChatType.Question : ChatType.Answer,
                 FontWeight = user ? FontWeight.Medium : FontWeight.Regular,
                 Foreground = user ? CoachKindInfo.Tint(tip.Kind) : Palette.Ink,
                 TextWrapping = TextWrapping.Wrap,

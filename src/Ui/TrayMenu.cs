@@ -34,6 +34,8 @@ public sealed class TrayMenu : IDisposable
         AppLanguage.Changed += Rebuild;
         MicrophoneSelection.Shared.PropertyChanged += (_, _) => Rebuild();
         Updater.LabelChanged += Rebuild;
+        // A take starting or ending moves the pill's phase, which is when Start/Stop hands-free flips.
+        _session.PillState.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(PillState.Phase)) Rebuild(); };
     }
 
     private void Rebuild()

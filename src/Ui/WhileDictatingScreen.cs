@@ -49,10 +49,10 @@ public sealed class WhileDictatingScreen : ObScreen
     /// </summary>
     private int _keyRun;     // cancels a superseded sample's steps
 
-    /// <summary>The sample tip the pokey reads.</summary>
-    public static readonly CoachTip SampleTip = new(
-        CoachKind.Grammar, 4, "after the lunch", "after lunch",
-        "No “the” before meals", "Meals take no article in English: after lunch, before dinner.",
+    /// <summary>The sample tip the pokey reads: the onboarding sample, the fix for the sentence it says.</summary>
+    public static CoachTip SampleTip => new(
+        CoachKind.Grammar, 4, OnboardingTips.Sample.Before, OnboardingTips.Sample.After,
+        OnboardingTips.Sample.Headline, OnboardingTips.Sample.Explanation,
         Array.Empty<string>());
 
     private readonly PillState _pill = new(isSessionShown: true) { BarResident = true };

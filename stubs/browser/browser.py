@@ -9,10 +9,12 @@ this "browser" does what a user's browser would do for NorneVik, without a scree
 - any other http(s) URL is fetched, following redirects (this completes the Google loopback);
 - a page that asks for an email in a GET form (the stand-in sign-in pages) is answered with
   $NORNEVIK_BROWSER_EMAIL, as the person at the browser would type it;
-- a redirect to, or a URL in, the app's own scheme (nornevik://) goes back to the program through
-  Windows' protocol handler: `wine start <url>`, which runs the command UrlProtocol registered.
+- a redirect to, or a URL in, the app's own scheme (nornevik://) goes back to the program as
+  Windows' protocol handler does it: the open command UrlProtocol registered for the scheme under
+  HKCU\\Software\\Classes, run with the URL for %1 (Wine's own `start` reads only the machine's
+  classes, not the user's).
 """
-import os, subprocess, sys, time, urllib.error, urllib.parse, urllib.request
+import os, re, shlex, subprocess, sys, time, urllib.error, urllib.parse, urllib.request
 
 LOG = os.environ.get("NORNEVIK_BROWSER_LOG")
 SERVICE = os.environ.get("NORNEVIK_SERVICE_URL", "http://127.0.0.1:5080/")
@@ -34,8 +36,16 @@ class NoRedirect(urllib.request.HTTPRedirectHandler):
 
 
 def hand_to_program(url):
-    log(f"handing {url} to the program (wine start)")
-    subprocess.Popen(["wine", "start", url], stdout=subprocess.DEVNULL, stderr=subprocess.DEVNULL)
+    scheme = url.split(":", 1)[0]
+    key = f"HKCU\\Software\\Classes\\{scheme}\\shell\\open\\command"
+    query = subprocess.run(["wine", "reg", "query", key, "/ve"], capture_output=True, text=True)
+    found = re.search(r"REG_(?:EXPAND_)?SZ\s+(.+)", query.stdout)
+    if not found:
+        log(f"no handler registered for {scheme}: (no {key}); {url} is dropped")
+        return
+    command = [part.replace("%1", url) for part in shlex.split(found.group(1).strip())]
+    log(f"handing {url} to the program ({command[0]})")
+    subprocess.Popen(["wine", *command], stdout=subprocess.DEVNULL, stderr=subprocess.DEVNULL)
 
 
 def visit(url):
