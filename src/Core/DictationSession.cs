@@ -2584,8 +2584,8 @@ public sealed partial class DictationSession
     {
         var def = MessageCatalog.Def(id);
         var effect = def.TakeEffect;
-        // Only a notice that ends the take may appear over a recording pill.
-        var canInterruptRecording = effect.Kind == TakeEffectKind.End && _current != null
+        // Only a notice that ends a take, or that the take goes on under, may appear over a recording pill.
+        var canInterruptRecording = effect.Kind is TakeEffectKind.End or TakeEffectKind.Continue && _current != null
             && _pillState.Phase.Kind == PillState.Kind.Recording && MicBusy;
         // With no take current any stale Starting or Recording phase drops back to rest before the
         // notice.

@@ -778,6 +778,12 @@ public sealed class DictionaryPage : UserControl
     private Control RowTools(DictionaryEntry entry)
     {
         var stack = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
+        // The hover swaps these tools in for the resting row's Keep, so Keep comes along.
+        if (entry.IsResting)
+        {
+            stack.Children.Add(SmallTool(L.T("dictionary.keep"), () => TermStore.Shared.KeepAsync(entry.Term)));
+        }
+
         stack.Children.Add(SmallTool(L.T("dictionary.edit"), () =>
         {
             _editing = entry.Term;

@@ -61,6 +61,9 @@ public sealed class PillWindow : Window
         state.OnBarAppSheet = () => _state.BarApp = AppOf(LastOtherApp);
 
         _stage.ShapesChanged += QueueRegion;
+        // A click is refused the activation outright too: not every host reads WS_EX_NOACTIVATE on a click.
+        Win32Properties.AddWndProcHookCallback(this, (nint _, uint message, nint _, nint _, ref bool handled) =>
+            (handled = message == WM_MOUSEACTIVATE && !_typing) ? MA_NOACTIVATE : 0);
         Opened += (_, _) =>
         {
             _hwnd = TryGetPlatformHandle()?.Handle ?? 0;
@@ -439,6 +442,8 @@ public sealed class PillWindow : Window
     }
 
     const int GWL_EXSTYLE = -20, RGN_OR = 2;
+    const uint WM_MOUSEACTIVATE = 0x21;
+    const nint MA_NOACTIVATE = 3;
     const long WS_EX_TOOLWINDOW = 0x80, WS_EX_NOACTIVATE = 0x08000000;
     const uint MONITOR_DEFAULTTONEAREST = 2;
 
