@@ -224,7 +224,8 @@ public sealed partial class DictationSession
 
     public bool IsQuiet => CurrentPhase == Phase.Idle && !_pillState.IsSessionShown && !_pillState.Bar.Stage.IsOpen;
     public bool IsIdle => CurrentPhase == Phase.Idle;
-    public bool IsRecordingHandsFree => CurrentPhase == Phase.Recording && _trigger == Trigger.HandsFree;
+    /// <summary>Read as the pill takes the take's mode, at the press: the microphone may still be starting.</summary>
+    public bool IsRecordingHandsFree => MicBusy && _pillState.IsHandsFree;
 
     public void Perform(HotkeyEvent e) => Handle(e, null);
 

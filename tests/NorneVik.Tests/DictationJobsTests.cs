@@ -107,13 +107,16 @@ public class DictationJobsTests
     {
         await SignedInAsync();
         var (_, uploader, _) = await RecordAsync(Tone(1), Tone(0.5));
-        await Task.Delay(300);                          // the slice is on the service
-        using (var live = ServerClient.Shared.ChunkRequest(HttpMethod.Head, uploader.Id))
-            await ServerClient.Shared.SendAsync(live);
+        Assert.Equal(1, (await uploader.HandleAsync())!.Chunks);   // the slice is on the service
         uploader.Discard();
-        await Task.Delay(500);
-        using var gone = ServerClient.Shared.ChunkRequest(HttpMethod.Head, uploader.Id);
-        Assert.Equal(ServerErrorKind.UploadExpired, (await Assert.ThrowsAsync<ServerException>(() => ServerClient.Shared.SendAsync(gone))).Kind);
+        ServerException? gone = null;
+        for (var i = 0; i < 40 && gone is null; i++)
+        {
+            await Task.Delay(50);
+            using var head = ServerClient.Shared.ChunkRequest(HttpMethod.Head, uploader.Id);
+            try { await ServerClient.Shared.SendAsync(head); } catch (ServerException e) { gone = e; }
+        }
+        Assert.Equal(ServerErrorKind.UploadExpired, gone?.Kind);
         Assert.Null(await uploader.HandleAsync());      // nothing of it is referenced again
     }
 
