@@ -354,7 +354,9 @@ public sealed class SettingsSync
         _pushCts?.Cancel(); // drop the debounce the push task is still inside
         _pushCts = null;
         // Waits at most 3 seconds; if the timeout wins, the push keeps running in the background.
-        await Task.WhenAny(PushAsync(), Task.Delay(TimeSpan.FromSeconds(3)));
+        // The push and the wait run off the caller's thread, so a UI thread blocking on this at exit
+        // is not waited on by them.
+        await Task.WhenAny(Task.Run(PushAsync), Task.Delay(TimeSpan.FromSeconds(3))).ConfigureAwait(false);
     }
 }
 

@@ -122,7 +122,14 @@ public class ServiceTests
         var settings = Settings.Shared;
         settings.TranslateEnabled = true; // the build scope
         settings.Coaching = false; // the account scope
-        await SettingsSync.Shared.PushAsync();
+        // Quitting blocks the UI thread on the pending push (App.OnExit): it still goes up.
+        var quitting = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new BlockedUiThread());
+            SettingsSync.Shared.FlushAsync().GetAwaiter().GetResult();
+        });
+        quitting.Start();
+        Assert.True(quitting.Join(TimeSpan.FromSeconds(10)));
         settings.ResetSyncedToDefaults();
         Assert.Equal((false, true), (settings.TranslateEnabled, settings.Coaching));
         await SettingsSync.Shared.PullAsync();
@@ -211,5 +218,11 @@ public class ServiceTests
             Assert.Equal(new ForceUpdate.Notice(ForceUpdate.NoticeKind.Rebuild, "999.0"), notice);
         }
         finally { ServiceFixture.Stop(stub); }
+    }
+
+    /// <summary>A UI thread that is blocked: nothing posted to it runs.</summary>
+    sealed class BlockedUiThread : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) { }
     }
 }
