@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Avalonia;
@@ -55,10 +54,6 @@ public sealed class PillWindow : Window
         // Nothing of the session shows until it is asked for.
         state.IsSessionShown = false;
         state.BarAnchor = Settings.Shared.BarAnchor;
-        // The bar's hide sheet and its settings sheet end here, where the window knows the clock
-        // and the app the bar was opened over.
-        state.OnHideBar = HideBarFor;
-        state.OnBarAppSheet = () => _state.BarApp = AppOf(LastOtherApp);
 
         _stage.ShapesChanged += QueueRegion;
         // A click is refused the activation outright too: not every host reads WS_EX_NOACTIVATE on a click.
@@ -173,14 +168,6 @@ public sealed class PillWindow : Window
         else if (e.PropertyName == nameof(Settings.BarHiddenUntil)) SyncPresence();
     });
 
-    void HideBarFor(int seconds)
-    {
-        _state.CloseBarSheet();
-        _state.RestBar();
-        Settings.Shared.BarHiddenUntil = DateTimeOffset.Now.AddSeconds(seconds);
-        SyncPresence();
-    }
-
     void OnCarryPressed(object? sender, PointerPressedEventArgs e)
     {
         var p = e.GetPosition(this);
@@ -292,14 +279,6 @@ public sealed class PillWindow : Window
             context.DrawRectangle(PillMaterial.GlassFill, PillMaterial.Hairline, round, PillMaterial.Glass);
             BarGlyphs.DrawMark(context, new Rect(Bounds.Size));
         }
-    }
-
-    /// <summary>The app the bar's settings sheet speaks of: its name and its writing-style category.</summary>
-    static FloatBarApp? AppOf(ForegroundApp.Snapshot? app)
-    {
-        if (app?.Exe is not { } exe || AppIds.ForExe(exe) is not { } id) return null;
-        return new FloatBarApp(Path.GetFileNameWithoutExtension(exe), AppIds.DisplayName(id),
-            AppStyleTable.Category(exe, ForegroundApp.Title(app.Window), Settings.Shared.StyleApps));
     }
 
     /// <summary>
