@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using FlaUI.Core.AutomationElements;
 using FlaUI.UIA3;
@@ -70,8 +69,7 @@ public static class ContextSnapshot
 
     public static string? ForegroundProcessName() => ForegroundApp.Current()?.Exe;
 
-    [DllImport("user32.dll")]
-    public static extern nint GetForegroundWindow();
+    public static nint GetForegroundWindow() => ForegroundApp.Window();
 
     /// <summary>The focused element, when it belongs to the app in front; an element of another process is some
     /// other window's leftover focus.</summary>

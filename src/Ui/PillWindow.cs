@@ -62,7 +62,7 @@ public sealed class PillWindow : Window
         Opened += (_, _) =>
         {
             _hwnd = TryGetPlatformHandle()?.Handle ?? 0;
-            SetNoActivate(!_typing);
+            SetNoActivate(_hwnd, !_typing);
             Restyle();
             _regionKey = null;
             UpdateRegion();
@@ -138,7 +138,7 @@ public sealed class PillWindow : Window
     public void BeginTyping()
     {
         _typing = true;
-        SetNoActivate(false);
+        SetNoActivate(_hwnd, false);
         Activate();
     }
 
@@ -147,7 +147,7 @@ public sealed class PillWindow : Window
     {
         if (!_typing) return;
         _typing = false;
-        SetNoActivate(true);
+        SetNoActivate(_hwnd, true);
         if (LastOtherApp is { } app && app.Window != 0) SetForegroundWindow(app.Window);
     }
 
@@ -229,8 +229,7 @@ public sealed class PillWindow : Window
         };
         window.Opened += (_, _) =>
         {
-            if (window.TryGetPlatformHandle()?.Handle is { } h)
-                SetWindowLongPtr(h, GWL_EXSTYLE, GetWindowLongPtr(h, GWL_EXSTYLE) | (nint)(WS_EX_TOOLWINDOW | WS_EX_NOACTIVATE));
+            if (window.TryGetPlatformHandle()?.Handle is { } h) SetNoActivate(h, true);
         };
         _carry = (window, shade, mark);
         window.Show();
@@ -400,12 +399,12 @@ public sealed class PillWindow : Window
     }
 
     /// <summary>A tool window that never activates on a click, so typing stays in the app being dictated into.</summary>
-    void SetNoActivate(bool on)
+    static void SetNoActivate(nint hwnd, bool on)
     {
-        if (_hwnd == 0) return;
-        var style = GetWindowLongPtr(_hwnd, GWL_EXSTYLE).ToInt64() | WS_EX_TOOLWINDOW;
+        if (hwnd == 0) return;
+        var style = GetWindowLongPtr(hwnd, GWL_EXSTYLE).ToInt64() | WS_EX_TOOLWINDOW;
         style = on ? style | WS_EX_NOACTIVATE : style & ~WS_EX_NOACTIVATE;
-        SetWindowLongPtr(_hwnd, GWL_EXSTYLE, new nint(style));
+        SetWindowLongPtr(hwnd, GWL_EXSTYLE, new nint(style));
     }
 
     /// <summary>Whether a window covers its whole monitor — a game, a video, a presentation — and is not the desktop or ours.</summary>
