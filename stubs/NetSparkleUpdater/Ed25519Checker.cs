@@ -40,11 +40,10 @@ public sealed class Ed25519Checker(
         catch (FormatException) { return null; }
     }
 
-    /// <summary>Unchecked under Unsafe; otherwise Valid only for a well-formed signature that
-    /// matches the file under the key. No key or no signature is Invalid.</summary>
+    /// <summary>Valid only for a well-formed signature that matches the file under the key. No key
+    /// or no signature is Invalid.</summary>
     public ValidationResult VerifySignatureOfFile(string? signature, string filePath)
     {
-        if (SecurityMode == SecurityMode.Unsafe) return ValidationResult.Unchecked;
         if (_key == null || string.IsNullOrWhiteSpace(signature) || !File.Exists(filePath))
             return ValidationResult.Invalid;
         byte[] sig;

@@ -14,12 +14,12 @@ namespace NetSparkleUpdater.Enums
     /// <summary>The outcome of a check.</summary>
     public enum UpdateStatus { UpdateAvailable, UpdateNotAvailable, CouldNotDetermine }
 
-    /// <summary>What gets verified: Unsafe verifies nothing; OnlyVerifySoftwareDownloads verifies
-    /// each download but not the appcast itself.</summary>
-    public enum SecurityMode { Unsafe, OnlyVerifySoftwareDownloads }
+    /// <summary>What gets verified: OnlyVerifySoftwareDownloads verifies each download but not the
+    /// appcast itself.</summary>
+    public enum SecurityMode { OnlyVerifySoftwareDownloads }
 
-    /// <summary>A signature check's answer; Unchecked when the security mode asks for none.</summary>
-    public enum ValidationResult { Valid, Invalid, Unchecked }
+    /// <summary>A signature check's answer.</summary>
+    public enum ValidationResult { Valid, Invalid }
 
     /// <summary>Why InstallUpdate could not start the installer.</summary>
     public enum InstallUpdateFailureReason { CouldNotFindDownload, CouldNotStartInstaller }
@@ -61,7 +61,6 @@ namespace NetSparkleUpdater
     public sealed class UpdateDetectedEventArgs(List<AppCastItem> items) : EventArgs
     {
         public List<AppCastItem> AppCastItems { get; } = items;
-        public AppCastItem LatestVersion => AppCastItems[0];
         /// <summary>ProhibitUpdate stops the updater from downloading on its own.</summary>
         public NextUpdateAction NextAction { get; set; } = NextUpdateAction.PerformUpdateUnattended;
     }
