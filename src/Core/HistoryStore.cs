@@ -515,8 +515,9 @@ namespace NorneVik.Core
                 // loaded below.
                 Entries.Clear();
             }
-
-            LoadTotals();
+            // Also when there is no index yet (a new device): the totals come from their own file
+            // or the service.
+            finally { LoadTotals(); }
         }
 
         // ---- Test hook ----

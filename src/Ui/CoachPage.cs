@@ -50,9 +50,9 @@ public sealed class BarsAndLineChart : Control
         var bars = points.Select(p => p.Values.TryGetValue(barKey, out var v) && v is { } x ? x : 0.0).ToArray();
         var line = points.Select(p => p.Values.TryGetValue(lineKey, out var v) ? v : null).ToArray();
 
-        // Bars are scaled against at least 1, so an all-zero week still gives a positive top and
-        // Nice never takes the log of zero.
-        var max = Math.Max(bars.Max(), 1);
+        // Bars are scaled against at least 2, so an all-zero week still gives a positive top, Nice
+        // never takes the log of zero, and the midline reads a whole 1.
+        var max = Math.Max(bars.Max(), 2);
         var lineValues = line.OfType<double>().ToArray();
         // With no line values the line max falls back to 1, and it never drops below 0.1, so the
         // scale factor below never divides by zero.
@@ -84,7 +84,7 @@ public sealed class BarsAndLineChart : Control
         var slot = width / points.Count;
         var barWidth = Math.Min(slot * 0.62, 34);
         // Day labels need about 44 units each, so with 20-unit slots only every third label is
-        // drawn; the last day is always labelled.
+        // drawn; the last day is always labelled, and a label closer to it than that is not.
         var every = Math.Max(1, (int)Math.Ceiling(44 / slot));
         for (var i = 0; i < points.Count; i++)
         {
@@ -94,7 +94,7 @@ public sealed class BarsAndLineChart : Control
             var brush = isLast ? PageKit.Alpha(0x2F7042, 0.55) : PageKit.ChartFill;
             context.DrawRectangle(brush, null,
                 new RoundedRect(new Rect(x, y, barWidth, 16 + h - y), 2, 2, 0, 0));
-            if (i % every == 0 || isLast)
+            if (i % every == 0 && i + every < points.Count || isLast)
             {
                 var t = Label(CoachDays.ShortDay(points[i].X), 10, Frame.Faint);
                 var cx = 38 + slot * i + slot / 2;

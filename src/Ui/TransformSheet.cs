@@ -71,6 +71,9 @@ public sealed class TransformSheet : UserControl
         if (_conflict is { Length: > 0 }) content.Children.Add(Widgets.ErrorBanner(_conflict).WithMargin(new Thickness(0, 10, 0, 0)));
         if (ShortcutCapture.Shared.Rejection is { Length: > 0 } rejection)
             content.Children.Add(Widgets.ErrorBanner(rejection).WithMargin(new Thickness(0, 10, 0, 0)));
+        // As in Settings' shortcuts: a bare letter swallows that letter everywhere.
+        if (binding.Current().Any(s => s.SwallowsPlainTyping))
+            content.Children.Add(FrameKit.GroupNote(L.T("shortcuts.warning.noModifier"), "\uE7BA").WithMargin(new Thickness(0, 10, 0, 0)));
 
         var overlay = new Panel();
         overlay.Children.Add(new ScrollViewer

@@ -225,20 +225,20 @@ namespace ServiceStub
             Api(app, "GET", "scores", r => Ok(Learning.Scores(r.U)));
 
             // Coach and transforms
-            Api(app, "POST", "coach", Coach);
-            Api(app, "POST", "coach/followup", r => r.S("question") is { Length: > 0 } q
+            Api(app, "POST", "coach", Paid(Coach));
+            Api(app, "POST", "coach/followup", Paid(r => r.S("question") is { Length: > 0 } q
                 ? Ok(new { answer = Rules.FollowUp(q, r.E("tip"), r.S("utterance") ?? "", r.E("history")) })
-                : Err(400, "A question is needed."));
-            Api(app, "POST", "transform", r => Rules.Transform(r.S("text") ?? "", r.S("kind") ?? "") is { } t
+                : Err(400, "A question is needed.")));
+            Api(app, "POST", "transform", Paid(r => Rules.Transform(r.S("text") ?? "", r.S("kind") ?? "") is { } t
                 ? Ok(new { kind = r.S("kind"), text = t, clean = t == (r.S("text") ?? "").Trim() })
-                : Err(400, "Unknown transform kind."));
-            Api(app, "POST", "proofread", r =>
+                : Err(400, "Unknown transform kind.")));
+            Api(app, "POST", "proofread", Paid(r =>
             {
                 var text = r.S("text") ?? "";
                 var res = Rules.Analyze(text, null, false);
                 var corrected = Rules.Nativize(text);
                 return Ok(new { language = res.language, corrected, tip = res.tip, also = res.also, clean = corrected == text.Trim() });
-            });
+            }));
 
             // Dictionary
             Api(app, "GET", "terms", r => Ok(new
@@ -295,6 +295,8 @@ namespace ServiceStub
 
         /// <summary>Never paid: the free-words allowance, counted from the stored takes, is all there is.</summary>
         bool Active(User u) => u.Takes.Sum(t => t.Words) < opt.FreeWords;
+        /// <summary>The paid endpoints: 402 once the account is not active, as transcribe answers.</summary>
+        Func<Req, IResult> Paid(Func<Req, IResult> handler) => r => Active(r.U) ? handler(r) : Err(402, "subscription_required");
         object Subscription(User u)
         {
             var used = u.Takes.Sum(t => t.Words);
