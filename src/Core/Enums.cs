@@ -55,23 +55,33 @@ public enum ChatRole
 }
 
 /// <summary>
+/// The two readers' density degree (`Coach/Engine/ReaderCapabilities.swift`): the starter shows
+/// the one finding per utterance that keeps the reply down to the visible detail roughly one
+/// screen wants, a player's designer default their first launch inherits unchanged; the full
+/// display shows every finding the utterances carry (`Coach/swift-reference/Capabilities+Product.swift`).
+/// Prose always falls to the cap: its sentences are what the reply says.
 /// Serialized through a custom converter, so renaming a member can change what stored settings read
 /// back as.
 /// </summary>
 [System.Text.Json.Serialization.JsonConverter(typeof(CoachDisplayConverter))]
 public enum CoachDisplay
 {
+    /// <summary>
+    /// Starter is the fallback the converter uses for an unreadable value.
+    /// </summary>
     Starter,
     Full,
 }
 
 /// <summary>
+/// How long each finding holds, standing still once the reader has asked (ADR 32 §5.2).
 /// Goes through its own JSON converter; member names and stored values must stay in step with it.
 /// </summary>
 [System.Text.Json.Serialization.JsonConverter(typeof(CoachDwellConverter))]
 public enum CoachDwell
 {
     Brief,
+    /// <summary>No field written: a fresh install inherits the shipped default (ADR 32 §5.3).</summary>
     Standard,
     Long,
 }
