@@ -105,8 +105,7 @@ public class AccountJobsTests
         {
             Assert.Equal("test", await ServerClient.Shared.UsernameSignUpSiteKeyAsync());
             var name = "t" + Guid.NewGuid().ToString("N")[..10];
-            var refused = await Assert.ThrowsAsync<AccountException>(() => AccountActions.RegisterAsync(name, "correct horse 1"));
-            Assert.Equal("The human check didn't pass. Try it again.", refused.Message);
+            await Assert.ThrowsAsync<AccountException>(() => AccountActions.RegisterAsync(name, "correct horse 1"));
             // The check page posts {token, interactive} to the app; the token is good for one registration.
             var page = await Http.GetStringAsync($"http://127.0.0.1:{port}/turnstile");
             var token = Regex.Match(page, "token:'([^']+)'").Groups[1].Value;

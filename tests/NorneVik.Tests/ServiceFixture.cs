@@ -6,6 +6,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using NorneVik.Core;
+using NorneVik.Ui;
 using Xunit;
 
 namespace NorneVik.Tests;
@@ -92,6 +93,14 @@ public sealed class ServiceFixture : IDisposable
         }
         Stop(stub);
         lock (said) throw new InvalidOperationException($"The service stand-in ({dll}) did not answer on port {port}:\n{said}");
+    }
+
+    /// <summary>A new account, registered and adopted as the create-account and save-code screens do.</summary>
+    public static async Task<AuthStep.SaveCode> SignedInAsync()
+    {
+        var step = (AuthStep.SaveCode)await AccountActions.RegisterAsync("u" + Guid.NewGuid().ToString("N")[..12], "correct horse 1");
+        await AccountActions.AdoptAsync(step.Pending);
+        return step;
     }
 
     public static void Stop(Process stub)

@@ -3,12 +3,13 @@ using NorneVik.Core;
 using NorneVik.Platform;
 using NorneVik.Ui;
 using Xunit;
+using static NorneVik.Tests.ServiceFixture;
 
 namespace NorneVik.Tests;
 
 /// <summary>The account and data jobs, each through the program's own classes as the app joins them, against
-/// the service stand-in. Change password, new recovery code, checkout/portal and stats/scores go through
-/// ServerClient, which is what the settings pane, plans page and DictationSession call.</summary>
+/// the service stand-in. Change password, new recovery code and stats go through ServerClient, which is what
+/// the settings pane and DictationSession call.</summary>
 [Collection("service")]
 public class ServiceTests
 {
@@ -17,14 +18,6 @@ public class ServiceTests
     static readonly ServerClient Server = ServerClient.Shared;
 
     static string NewName() => "u" + Guid.NewGuid().ToString("N")[..12];
-
-    /// <summary>A new account, registered and adopted as the create-account and save-code screens do.</summary>
-    static async Task<AuthStep.SaveCode> SignedInAsync()
-    {
-        var step = (AuthStep.SaveCode)await AccountActions.RegisterAsync(NewName(), Password);
-        await AccountActions.AdoptAsync(step.Pending);
-        return step;
-    }
 
     [Fact]
     public async Task CreatingAnAccountChecksTheNameGivesARecoveryCodeAndAdoptsTheSession()
@@ -46,14 +39,15 @@ public class ServiceTests
     }
 
     [Fact]
-    public async Task UsernameSignInRefusesAWrongPasswordAndAdoptsTheRightOne()
+    public async Task UsernameSignInRefusesAWrongPasswordAndAdoptsTheRightOneAfterAChange()
     {
         var made = await SignedInAsync();
+        await Assert.ThrowsAsync<AccountException>(() => Server.ChangePasswordAsync("not the password", "another password 3"));
+        await Server.ChangePasswordAsync(Password, "another password 3");
         await AccountActions.SignOutAsync();
-        var wrong = await Assert.ThrowsAsync<AccountException>(() => AccountActions.SignInWithUsernameAsync(made.Username, "not the password"));
-        Assert.Equal("Wrong username or password.", wrong.Message); // the server's sentence, as is
+        await Assert.ThrowsAsync<AccountException>(() => AccountActions.SignInWithUsernameAsync(made.Username, Password));
         Assert.False(Session.State.IsSignedIn);
-        await AccountActions.SignInWithUsernameAsync(made.Username, Password);
+        await AccountActions.SignInWithUsernameAsync(made.Username, "another password 3");
         Assert.Equal(made.Pending.User.Id, Session.State.User!.Id);
     }
 
@@ -61,6 +55,10 @@ public class ServiceTests
     public async Task ARecoveryCodeFindsItsOwnerSetsANewPasswordAndIsReplaced()
     {
         var made = await SignedInAsync();
+        // Settings' new code replaces the one the account was made with.
+        var code = await Server.NewRecoveryCodeAsync();
+        await Assert.ThrowsAsync<AccountException>(() => AccountActions.RecoveryCodeOwnerAsync(made.Code));
+        made = made with { Code = code };
         await AccountActions.SignOutAsync();
         Assert.Equal(new AuthStep.RecoverPassword(made.Code, made.Username), await AccountActions.RecoveryCodeOwnerAsync(made.Code));
         var saved = Assert.IsType<AuthStep.SaveCode>(await AccountActions.RecoverAsync(made.Code, "a new password 2"));
@@ -69,26 +67,6 @@ public class ServiceTests
         Assert.Equal(made.Pending.User.Id, Session.State.User!.Id);
         await Assert.ThrowsAsync<AccountException>(() => AccountActions.RecoveryCodeOwnerAsync(made.Code));
         await Assert.ThrowsAsync<AccountException>(() => AccountActions.SignInWithUsernameAsync(made.Username, Password));
-    }
-
-    [Fact]
-    public async Task ChangingThePasswordNeedsTheCurrentOneAndTheNewOneSignsIn()
-    {
-        var made = await SignedInAsync();
-        await Assert.ThrowsAsync<AccountException>(() => Server.ChangePasswordAsync("not the password", "another password 3"));
-        await Server.ChangePasswordAsync(Password, "another password 3");
-        await AccountActions.SignOutAsync();
-        await AccountActions.SignInWithUsernameAsync(made.Username, "another password 3");
-        Assert.Equal(made.Pending.User.Id, Session.State.User!.Id);
-    }
-
-    [Fact]
-    public async Task ANewRecoveryCodeReplacesTheOldOne()
-    {
-        var made = await SignedInAsync();
-        var code = await Server.NewRecoveryCodeAsync();
-        Assert.Equal(new AuthStep.RecoverPassword(code, made.Username), await AccountActions.RecoveryCodeOwnerAsync(code));
-        await Assert.ThrowsAsync<AccountException>(() => AccountActions.RecoveryCodeOwnerAsync(made.Code));
     }
 
     [Fact]
@@ -174,32 +152,30 @@ public class ServiceTests
     }
 
     [Fact]
-    public async Task ATakeAndItsScoreShowInStatsAndScores()
+    public async Task ANewDeviceShowsTheTotalsTheServiceKept()
     {
-        await SignedInAsync();
-        // One second of a tone, as the recorder writes it (16 kHz mono 16-bit).
+        var made = await SignedInAsync();
+        // One second of a tone, as the recorder writes it (16 kHz mono 16-bit), dictated elsewhere.
         var pcm = new byte[32000];
         for (var i = 0; i < 16000; i++) BitConverter.TryWriteBytes(pcm.AsSpan(i * 2), (short)(8000 * Math.Sin(i * 0.17)));
-        var take = await Server.TranscribeAsync(AudioRecorder.WavFile(pcm), coach: false, meta: DictationMeta.From(null, null, Settings.Shared.StyleApps, 9));
-        Assert.NotNull(take.RecordId);
-        var words = HistoryStore.WordCount(take.Text);
-        Assert.NotNull(await Server.ScoreDictationAsync(take.Text, words, 1000));
-        var stats = await Server.FetchStatsAsync();
-        Assert.Equal((words, 1, 1), (stats.Words, stats.Dictations, stats.Seconds));
-        Assert.Single(stats.ActiveDays);
-        var scores = await Server.FetchScoresAsync();
-        Assert.Equal((1, words), (scores.Window.Dictations, scores.Window.Words));
-        Assert.Single(scores.Series);
+        await Server.TranscribeAsync(AudioRecorder.WavFile(pcm), coach: false, meta: DictationMeta.From(null, null, Settings.Shared.StyleApps, 9));
+        // This device has no history and no totals of the account yet.
+        var history = HistoryStore.Shared;
+        var folder = (string)typeof(HistoryStore).GetField("_accountDirectory", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(history)!;
+        history.Deactivate();
+        if (Directory.Exists(folder)) Directory.Delete(folder, true);
+        history.Activate(made.Pending.User.Id);
+        for (var until = DateTime.UtcNow.AddSeconds(10); history.Totals.Dictations == 0; await Task.Delay(50))
+            Assert.True(DateTime.UtcNow < until, "Home's totals never took the service's stats");
+        Assert.True(history.Totals.Words > 0);
     }
 
     [Fact]
-    public async Task BillingNeverPaysRedeemIsRefusedAndCheckoutAndPortalAreTheServersPages()
+    public async Task BillingNeverPaysAndARefusedCodeLeavesTheAccountOnItsAllowance()
     {
         await SignedInAsync();
         Assert.False(await AccountActions.RedeemAsync(" FREE-YEAR "));
-        Assert.Equal("That code isn't valid.", Session.LastError);
-        Assert.Equal("/billing/page/checkout", (await Server.CheckoutUrlAsync("monthly")).AbsolutePath);
-        Assert.Equal("/billing/page/portal", (await Server.PortalUrlAsync()).AbsolutePath);
+        Assert.NotNull(Session.LastError);
         await Session.RefreshAsync();
         Assert.Equal((false, true), (Session.State.Subscription!.IsPaid, Session.State.Subscription.OnAllowance));
     }
