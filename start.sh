@@ -29,7 +29,7 @@ fi
 RID=win-x64; [ "$(uname -m)" = aarch64 ] && RID=win-arm64
 # Two starts at once would share src/obj: the lock takes them in turn.
 flock "${TMPDIR:-/tmp}/nornevik-build.lock" dotnet publish "$ROOT/src/NorneVik.csproj" -c Release -r "$RID" --self-contained true -nologo -v q \
-    -p:ServerUrl="$SERVICE" -o "$RUN/app"
+    -p:ServerUrl="$SERVICE" -p:UpdateFeedUrl="${SERVICE}downloads/win/" -o "$RUN/app"
 
 # The service stand-in.
 flock "${TMPDIR:-/tmp}/nornevik-build.lock" dotnet build "$ROOT/stubs/ServiceStub" -c Release -nologo -v q -o "$RUN/service" >/dev/null

@@ -23,8 +23,8 @@ namespace NorneVik.Platform;
 /// </summary>
 public sealed class Updater : IDisposable, ForceUpdate.IUrgentInstaller
 {
-    public const string StableFeed = "https://updates.example/downloads/win/appcast.xml";
-    public const string DogfoodFeed = "https://updates.example/downloads/win/dogfood/appcast.xml";
+    public const string StableFeed = Env.BuildUpdateFeedUrl + "appcast.xml";
+    public const string DogfoodFeed = Env.BuildUpdateFeedUrl + "dogfood/appcast.xml";
     private const string PublicKey = "7TfgtMG1NSiXAhUeJWvV8Lg+8Es4bZfTCNjL72Ct63c=";
 
     private static readonly TimeSpan CheckInterval = TimeSpan.FromHours(1);

@@ -13,6 +13,7 @@
 //   --state PATH             keep the state in this JSON file (default: in memory only)
 //   --free-words N           the free-words allowance (default 2000)
 //   --learning-threshold N   coached words before skills and learning leave "below threshold" (default 100)
+//   --update-version V       the update feed (Updates.cs) offers version V (default: no version at all)
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -37,17 +38,18 @@ app.Use(async (c, next) =>
     await next(c);
 });
 service.Map(app);
+Updates.Map(app, opt.UpdateVersion);
 app.Run();
 
 namespace ServiceStub
 {
-    public sealed record Options(Version? MinVersion, string? SiteKey, string? StatePath, int FreeWords, int LearningThreshold)
+    public sealed record Options(Version? MinVersion, string? SiteKey, string? StatePath, int FreeWords, int LearningThreshold, string? UpdateVersion)
     {
         public static Options Parse(string[] args)
         {
             string? Arg(string name) => Array.IndexOf(args, name) is var i and >= 0 && i + 1 < args.Length ? args[i + 1] : null;
             return new(Arg("--min-version") is { } m ? Version.Parse(m) : null, Arg("--turnstile-site-key"), Arg("--state"),
-                int.Parse(Arg("--free-words") ?? "2000"), int.Parse(Arg("--learning-threshold") ?? "100"));
+                int.Parse(Arg("--free-words") ?? "2000"), int.Parse(Arg("--learning-threshold") ?? "100"), Arg("--update-version"));
         }
     }
 
