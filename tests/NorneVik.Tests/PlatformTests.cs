@@ -6,7 +6,8 @@ using Xunit;
 namespace NorneVik.Tests;
 
 /// <summary>The Platform rules that run without Windows: the hook's matching through its own per-event path, the
-/// menu mask, the transform events, the context terms, and the browser sign-in's PKCE and loopback redirect.</summary>
+/// menu mask, the transform events, the context terms, the browser sign-in's PKCE and loopback redirect, and the
+/// speech gate on its real voice detector.</summary>
 public class PlatformTests
 {
     private const ushort LWin = ModifierKey.LeftWin, LAlt = ModifierKey.LeftAlt, LCtrl = ModifierKey.LeftControl,
@@ -132,5 +133,32 @@ public class PlatformTests
         abandoned.Stop();
         var error = await Assert.ThrowsAsync<SignInException>(() => abandoned.AwaitCallbackAsync(TimeSpan.FromSeconds(10)));
         Assert.Equal(SignInFailure.Canceled, error.Kind);
+    }
+
+    [Fact]
+    public void SpeechGateOpensOnSpeechAndSendsNothingOfSteadyNoise()
+    {
+        // Spoken: espeak-ng's "Please write this down." at 16 kHz mono, behind its 44-byte header.
+        var spoken = SpeechGate.Samples(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Data", "spoken.wav"))[44..]);
+        using (var detector = new SileroVoiceDetector())
+        {
+            var gate = new SpeechGate(detector, 0);
+            gate.Ingest(spoken, spoken.Length / 16000.0);
+            gate.Flush();
+            Assert.False(detector.Failed);
+            Assert.True(gate.SentSamples > 0);
+        }
+        // Two seconds of brown noise at the level of the speech.
+        var random = new Random(7);
+        var noise = new short[32000];
+        double level = 0;
+        for (var i = 0; i < noise.Length; i++) noise[i] = (short)((level = Math.Clamp(level + random.Next(-400, 401), -6000, 6000)));
+        using (var detector = new SileroVoiceDetector())
+        {
+            var gate = new SpeechGate(detector, 0);
+            Assert.Empty(gate.Ingest(noise, 2));
+            Assert.Empty(gate.Flush());
+            Assert.False(detector.Failed);
+        }
     }
 }
