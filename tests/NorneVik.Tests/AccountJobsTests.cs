@@ -120,8 +120,7 @@ public class AccountJobsTests
         var flow = OnboardingFlow.Shared;
         flow.DismissForNow();
         Session.SignOut();
-        var made = (AuthStep.SaveCode)await AccountActions.RegisterAsync("w" + Guid.NewGuid().ToString("N")[..10], "correct horse 1");
-        await AccountActions.AdoptAsync(made.Pending);
+        await ServiceFixture.SignedInAsync();
         Assert.Equal((true, Step.Setting, false), (flow.IsActive, flow.CurrentStep, flow.IsUserRequested));
         var order = flow.Order.SkipWhile(s => s != Step.Setting).ToList();
         var walked = new List<Step> { flow.CurrentStep };
@@ -236,8 +235,7 @@ public class AppResetTests
     {
         await AccountJobsTests.WithStubAsync([], async _ =>
         {
-            var made = (AuthStep.SaveCode)await AccountActions.RegisterAsync("r" + Guid.NewGuid().ToString("N")[..10], "correct horse 1");
-            await AccountActions.AdoptAsync(made.Pending);
+            await ServiceFixture.SignedInAsync();
             Defaults.Standard.Set("test.kept", true);
             AppReset.Perform(); // the relaunch cannot start here (no cmd.exe) and is only logged
             Assert.False(SessionStore.Shared.State.IsSignedIn);
