@@ -63,6 +63,12 @@ public static class Redactor
         "Tomorrow", "Yesterday", "English",
     };
 
+    // Abbreviated titles whose closing period does not end a sentence.
+    private static readonly HashSet<string> Titles = new(StringComparer.Ordinal)
+    {
+        "Mr", "Mrs", "Ms", "Mx", "Dr", "Prof", "Rev", "Capt", "Col", "Gen", "Lt", "Sgt", "Hon",
+    };
+
     /// <summary>Replaces confidential spans with placeholders.</summary>
     public static string Redact(string text)
     {
@@ -142,9 +148,12 @@ public static class Redactor
         for (var i = index - 1; i >= 0; --i)
         {
             if (char.IsWhiteSpace(text[i])) continue;
-            // Only the nearest non-whitespace character counts: after "Dr." a name is treated as
-            // starting a sentence.
-            return text[i] is '!' or '.' or '?';
+            // Only the nearest non-whitespace character counts, except that a period closing an
+            // abbreviated title such as "Dr." does not start a sentence.
+            if (text[i] != '.') return text[i] is '!' or '?';
+            var end = i;
+            while (i > 0 && char.IsLetter(text[i - 1])) --i;
+            return !Titles.Contains(text[i..end]);
         }
         // Start of text, or only whitespace before it.
         return true;

@@ -28,6 +28,12 @@ public class CoreTests
     }
 
     [Fact]
+    public void TextSentForScoringHidesANameAfterATitleButNotASentencesFirstWord()
+    {
+        Assert.Equal("Dr. [name] called. Lunch was late.", Redactor.Redact("Dr. Smith called. Lunch was late."));
+    }
+
+    [Fact]
     public void ReleaseGraceIsEarnedByACutAndHoldsTheNextRelease()
     {
         var key = new Shortcut.ModifierChord([ModifierKey.LeftWin, ModifierKey.LeftAlt]);
