@@ -295,7 +295,7 @@ public sealed class UpdateModel
                     case Trigger.Quiet when s.Fetching == null && s.Ready != null: actions.Add(new Action.Install(s.Ready!)); break;
                     // While a fetch runs, nothing is emitted here. IsForced makes the later Ready
                     // or DownloadFailed do the install.
-                    case Trigger.Forced when s.Fetching == null: actions.Add(s.Ready != null ? new Action.Install(s.Ready!) : new Action.NothingToInstall()); break;
+                    case Trigger.Forced when s.Fetching == null: actions.Add(s.Ready != null ? new Action.Install(s.Ready!) : new Action.NothingToInstall()); s.IsForced = false; break;
                 }
                 if (s.UserWaiting == Waiting.ForCheck)
                 {
@@ -346,6 +346,7 @@ public sealed class UpdateModel
                 if ((s.IsForced || s.InstallWhenReady))
                 {
                     s.InstallWhenReady = false;
+                    s.IsForced = false;
                     acts.Add(new Action.Install(v));
                 }
                 else if (s.UserWaiting != Waiting.No && !s.Confirming)
@@ -372,6 +373,7 @@ public sealed class UpdateModel
                     // With nothing staged, a forced request ends in NothingToInstall. A confirmed
                     // restart whose fetch failed ends in SayCheckFailed.
                     fails.Add(s.Ready != null ? new Action.Install(s.Ready) : !s.IsForced ? new Action.SayCheckFailed() : new Action.NothingToInstall());
+                    s.IsForced = false;
                 }
                 else if (s.UserWaiting != Waiting.No)
                 {

@@ -170,6 +170,12 @@ public class AccountJobsTests
         Assert.Empty(model.Reduce(state, new UpdateModel.Event.FeedSaw(null!, Failed: true)));
         Assert.Equal([new UpdateModel.Action.StartCheck()], model.Reduce(state, new UpdateModel.Event.UserClicked()));
         Assert.Equal([new UpdateModel.Action.SayCheckFailed()], model.Reduce(state, new UpdateModel.Event.FeedSaw(null!, Failed: true)));
+        // A forced request that found nothing to install leaves a later download to ask first.
+        Assert.Equal([new UpdateModel.Action.StartCheck()], model.Reduce(state, new UpdateModel.Event.Forced()));
+        Assert.Equal([new UpdateModel.Action.NothingToInstall()], model.Reduce(state, new UpdateModel.Event.FeedSaw(null!, Failed: true)));
+        model.Reduce(state, new UpdateModel.Event.UserClicked());
+        model.Reduce(state, new UpdateModel.Event.FeedSaw("2.0.0", Failed: false));
+        Assert.Equal([new UpdateModel.Action.ConfirmRestart("2.0.0")], model.Reduce(state, new UpdateModel.Event.Ready("2.0.0")));
     }
 
     [Fact]
