@@ -108,7 +108,7 @@ public static class WordCount
                 continue;
             }
 
-            run.Append(char.ConvertFromUtf32(cp));
+            run.Append(cp <= 0xFFFF ? ((char)cp).ToString() : char.ConvertFromUtf32(cp));
 
             if (IsLatinLetter(cp)) runHasLatin = true;
         }
