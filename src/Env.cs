@@ -18,7 +18,7 @@ public static partial class Env
     public const string FeedbackAddress = "support@service.example";
 
     /// <summary>Whether this process resolves like a developer build.</summary>
-    public static bool LooksDev => IsDevBuild || PreviewAsRelease;
+    public static bool LooksDev => IsDevBuild && !PreviewAsRelease;
 
     /// <summary>The product name as this running build presents it.</summary>
     public static string DisplayName => LooksDev ? "NorneVik (Dev)" : "NorneVik";
