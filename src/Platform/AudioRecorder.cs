@@ -228,7 +228,8 @@ public sealed class AudioRecorder
             // on.
             _source = null;
             source.OnStopped = null;
-            source.Dispose();
+            try { source.Dispose(); }
+            catch (Exception) { /* a release that throws must not stop the recovery */ }
 
             bool dead = false;
             // A handover whose device then refuses to open must not stop the recovery — it stops being a
