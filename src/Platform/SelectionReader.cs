@@ -169,7 +169,7 @@ namespace NorneVik.Platform
                 var ranges = text.GetSelection();
                 if (ranges == null || ranges.Length == 0) return null;
                 
-                const int EntireRange = 6001;
+                const int EntireRange = -1;
                 // Several selected ranges are joined with no separator between them.
                 var combined = string.Concat(ranges.Select(r => r.GetText(EntireRange)));
                 // Empty text becomes null, so callers treat it as nothing selected.
