@@ -98,9 +98,10 @@ public sealed class FeedbackModel : Observable
     {
         _surface = surface;
         Selected = FeedbackReport.Kind.Bug;
-        // Every reopening resets the text, so only edits between one Prepare and the next survive
-        // a close.
-        Text = "";
+        // The text is reset only once the last report was sent, so unsent text survives a close
+        // and reopen.
+        if (Phase == PhaseKind.Sent)
+            Text = "";
         IncludeDiagnostics = true;
         IncludeScreenshot = false;
         FailureMessage = null;

@@ -149,6 +149,12 @@ public class ServiceTests
             return form.SentSeq;
         }
         Assert.Equal(new[] { 1, 2 }, new[] { await FileAsync("The bar stayed up."), await FileAsync("It did it again.") });
+        // A sent report's text goes with it; an unsent one is still there when the form opens again.
+        form.Prepare("app_shell");
+        Assert.Empty(form.Text);
+        form.Text = "Half a thought";
+        form.Prepare("app_shell");
+        Assert.Equal("Half a thought", form.Text);
     }
 
     [Fact]
