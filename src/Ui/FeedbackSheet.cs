@@ -2,6 +2,7 @@ using Avalonia;
 using System;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
@@ -123,7 +124,7 @@ public sealed class FeedbackSheet : UserControl
             };
             // A null Text becomes an empty string so the model never stores null.
             editor.TextChanged += (_, _) => _model.Text = editor.Text ?? "";
-            editor.KeyDown += (_, e) =>
+            editor.AddHandler(InputElement.KeyDownEvent, (_, e) =>
             {
                 // Plain Enter is left to the TextBox because AcceptsReturn makes it insert a
                 // newline; only Ctrl+Enter sends.
@@ -136,7 +137,7 @@ public sealed class FeedbackSheet : UserControl
                     // as a newline.
                     e.Handled = true;
                 }
-            };
+            }, RoutingStrategies.Tunnel);
             stack.Children.Add(editor);
 
             // Screenshot row, only when the capture took.
