@@ -131,6 +131,8 @@ public static class FrameKit
         {
             // A disabled element ignores the release and leaves it unhandled.
             if (!target.IsEnabled) return;
+            // Only a release of the left button activates; other buttons leave it unhandled.
+            if (e.InitialPressMouseButton != MouseButton.Left) return;
             // Activate only while the cursor is still over the element (slide off to cancel).
             var p = e.GetPosition(target);
             // The position is relative to the element, so anything outside 0..Width by 0..Height
@@ -139,7 +141,7 @@ public static class FrameKit
             // The event is marked handled before the action runs, so a parent Pressable is not
             // activated by the same release.
             e.Handled = true;
-            // The action runs only on an in-bounds, enabled, left-or-other release; focus and
+            // The action runs only on an in-bounds, enabled, left-button release; focus and
             // keyboard activation are left to PressableBorder.
             action();
         };
