@@ -56,9 +56,10 @@ public sealed class MainWindow : Window
         Content = _root;
         // Model changes may be raised off the UI thread, so every rebuild is posted to the
         // dispatcher rather than run inline.
-        _model.PropertyChanged += (_, _) => Dispatcher.UIThread.Post(Rebuild);
-        OnboardingFlow.Shared.PropertyChanged += (_, _) => Dispatcher.UIThread.Post(Rebuild);
-        SignInGate.Shared.PropertyChanged += (_, _) => Dispatcher.UIThread.Post(Rebuild);
+        PropertyChangedEventHandler onChanged = (_, _) => Dispatcher.UIThread.Post(Rebuild);
+        _model.PropertyChanged += onChanged;
+        OnboardingFlow.Shared.PropertyChanged += onChanged;
+        SignInGate.Shared.PropertyChanged += onChanged;
         FeedbackModel.CaptureWindow = Capture;
         // Refresh microphone permission on foreground and reconcile the
         // cloud-reported plan/device allowance while the application is in view.
@@ -84,6 +85,9 @@ public sealed class MainWindow : Window
         Closed += (_, _) =>
         {
             _closed = true;
+            _model.PropertyChanged -= onChanged;
+            OnboardingFlow.Shared.PropertyChanged -= onChanged;
+            SignInGate.Shared.PropertyChanged -= onChanged;
             // Clear the hook only if it still points at this window's Capture, so a newer window
             // that has since set its own delegate keeps it.
             if (FeedbackModel.CaptureWindow == Capture) FeedbackModel.CaptureWindow = null;
