@@ -476,6 +476,12 @@ public static class PageKit
 
             stage.PointerReleased += (_, e) =>
             {
+                // Only a release of the left button activates, as only its press was claimed.
+                if (e.InitialPressMouseButton != MouseButton.Left)
+                {
+                    return;
+                }
+
                 // Only a press that ended over the row counts – a press that starts inside and is let go outside
                 // opens nothing.
                 Point release = e.GetPosition(stage);
