@@ -727,7 +727,7 @@ public sealed class PillStage : Panel
     public bool SessionOver(Point local, bool onBar)
     {
         // A press on the bar always belongs to the session.
-        if (onBar) return false;      // always yours while the session runs
+        if (onBar) return true;       // always yours while the session runs
         if (!_state.Surface.AnswersBarPointer &&
             _surface.TranslatePoint(default, this) is { } o &&
             _surface.Spec.HitRects.Any(r => FloatBar.Contains(r.Translate(o), local)))
