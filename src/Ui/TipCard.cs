@@ -45,7 +45,12 @@ public sealed class TipCard : Border
         };
         // Every change to the chat, including a pending reply being replaced, rebuilds the whole
         // card.
-        _state.Chat.CollectionChanged += (_, _) => Build();
+        _state.Chat.CollectionChanged += (_, _) =>
+        {
+            if (_state.ComposerFocused)
+                _refocusComposer = true;
+            Build();
+        };
         PointerPressed += (_, e) =>
         {
             // A click only opens a collapsed tip. Once open, clicks fall through to the card's own
@@ -323,7 +328,11 @@ public sealed class TipCard : Border
             // Once the user types, any notice shown as the watermark is dropped, and the send
             // button follows the draft.
             _state.Draft = box.Text ?? "";
-            _state.ComposerNotice = null;
+            if (_state.ComposerNotice != null)
+            {
+                _refocusComposer = true;
+                _state.ComposerNotice = null;
+            }
             SyncSendButton();
         };
         field.KeyDown += (_, e) =>
