@@ -695,6 +695,8 @@ public sealed class PillStage : Panel
 
     void OnPressed(object sender, PointerPressedEventArgs e)
     {
+        // Only the left button presses the pill's controls, as it does every other button.
+        if (!e.GetCurrentPoint(this).Properties.IsLeftButtonPressed) return;
         // The mic menu takes presses first, ahead of the checks on interactivity and bar ownership
         // below.
         if (HitMicMenuRow(e) is { } row)
