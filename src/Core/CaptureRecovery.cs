@@ -1,7 +1,7 @@
 namespace NorneVik.Core;
 
 /// <summary>
-/// Self-healing capture (2.24.25): one device's view goes silent mid-take — Win+H holds the
+/// Self-healing capture: one device's view goes silent mid-take — Win+H holds the
 /// device exclusively for its transcription — and the old answer was a dead reel until the
 /// hotkey was pressed again. The stall detector restarts capture instead: first on the
 /// active device, and when restarts run out, on the first unused connected device of the

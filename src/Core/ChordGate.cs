@@ -1,7 +1,7 @@
 namespace NorneVik.Core;
 
 /// <summary>
-/// Fire-on-complete chord semantics for the gestures binder (2.24.27/.28): the first
+/// Fire-on-complete chord semantics for the gestures binder: the first
 /// complete press of an armed chord fires and disarms the gate; further complete presses
 /// bounce until every button of the chord has been released, which re-arms it. A complete
 /// press within <see cref="RelinkMs"/> of that release is a bounce too.

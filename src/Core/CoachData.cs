@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 namespace NorneVik.Core;
 
 /// <summary>
-/// The Coach tab's data (ADR 23): one overview + skill network, then each habit's own summary,
+/// The Coach tab's data: one overview + skill network, then each habit's own summary,
 /// blurb and clusters fanned out in parallel as the response lands. Shared by its own tab and
 /// the settings panel below it, so the panel's sentences need no fetch of their own. Core, no
 /// UI: the rendering lives in the Orbit stage.
@@ -46,7 +46,7 @@ public sealed class CoachData : Observable
     /// </summary>
     private readonly Dictionary<string, SkillDetailPayload> _details = new();
     /// <summary>
-    /// In-flight clusters-settling polls, keyed by habit id (§23.4): replaced when a poll lands,
+    /// In-flight clusters-settling polls, keyed by habit id: replaced when a poll lands,
     /// dropped when the tab goes away.
     /// </summary>
     private readonly Dictionary<string, CancellationTokenSource> _polls = new();
@@ -219,7 +219,7 @@ public sealed class CoachData : Observable
         {
             var started = DateTimeOffset.UtcNow;
             var client = ServerClient.Shared;
-            // The three calls are independent (§23.1); a failed optional one just leaves its
+            // The three calls are independent; a failed optional one just leaves its
             // facet honestly empty. The generation check after the await keeps a late landing
             // from repopulating what a sign-out just cleared.
             var overviewTask = Quietly(client.FetchLearningOverviewAsync());
@@ -272,7 +272,7 @@ public sealed class CoachData : Observable
     }
 
     /// <summary>
-    /// One habit's own summary + blurb + clusters (§20.2 / the orbit amendment): all three land
+    /// One habit's own summary + blurb + clusters: all three land
     /// in one payload, so the detail panel never waits on the full corpus sweep. Its own request
     /// failing is just that one panel coming up incomplete when it arrives in time.
     /// </summary>
@@ -336,7 +336,7 @@ public sealed class CoachData : Observable
 
     /// <summary>
     /// The most recent day's CEFR reading, spelled out ("B1"...), or nothing before the first
-    /// scored day, on any platform (§20.4 / ADR 22): the headline chip and the subtitle never
+    /// scored day, on any platform: the headline chip and the subtitle never
     /// disagree, and the history series behind them carries no band of its own.
     /// </summary>
     public string? Band => Scores?.Window.Overall is { } overall ? ScoreBands.Label(overall) : null;
@@ -371,14 +371,14 @@ public sealed class CoachData : Observable
         }
     }
 
-    /// <summary>Every habit in the loaded network, blurbed or not (§20.2).</summary>
+    /// <summary>Every habit in the loaded network, blurbed or not.</summary>
     public IReadOnlyList<SkillSummary> AllHabits =>
         Skills?.Habits.Select(c => c.Skill).ToArray()
         ?? Array.Empty<SkillSummary>();
 
     /// <summary>
     /// A habit by id, blurbed or not: the detail's own summary once it lands, else its place in
-    /// the network. The title header (§20.5) needs the ~blurb metaphor on first paint, before
+    /// the network. The title header needs the ~blurb metaphor on first paint, before
     /// this habit's own call has finished.
     /// </summary>
     public SkillSummary? Habit(string id)
@@ -388,7 +388,7 @@ public sealed class CoachData : Observable
     // ===================== Screenshot fixture =====================
 
     /// <summary>
-    /// Pins the tab to the committed sample fixtures (§23.8) and switches off every refresh and
+    /// Pins the tab to the committed sample fixtures and switches off every refresh and
     /// polling loop, so the showcase screenshot renders the network deterministically, on any
     /// platform, with no network call.
     /// </summary>

@@ -3,8 +3,8 @@ using System;
 namespace NorneVik.Core;
 
 /// <summary>
-/// Turns the server's canonical day key (`YYYY-MM-DD`, never a display format off the wire,
-/// §23.6) into local-calendar dates for on-screen badges: "most recent" is the newest key by
+/// Turns the server's canonical day key (`YYYY-MM-DD`, never a display format off the wire)
+/// into local-calendar dates for on-screen badges: "most recent" is the newest key by
 /// string comparison, a key's weekday reads on the user's own calendar.
 /// </summary>
 public static class CoachDays
@@ -34,7 +34,7 @@ public static class CoachDays
     /// The day key's own local-calendar short form: an abbreviated weekday once the day is fresh
     /// enough to read as one, the fuller month-and-day date for anything older. Two different
     /// questions get two shapes: activity's heatmap columns wear the date, the recent-scores row
-    /// wears the weekday once a strip has filled in (§24.8). Today is injected so the caller
+    /// wears the weekday once a strip has filled in. Today is injected so the caller
     /// resolves it once per paint rather than the library reading the clock on its own.
     /// </summary>
     public static string ShortDay(string day, bool weekday = false, DateTime? today = null)

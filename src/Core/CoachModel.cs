@@ -5,8 +5,7 @@ using System.Text.Json.Serialization;
 
 namespace NorneVik.Core;
 
-// The coach's presentation model: the ordered display flow's cursor and its advance rules
-// (ADR 24 §4).
+// The coach's presentation model: the ordered display flow's cursor and its advance rules.
 
 /// <summary>The flow's positions, left to right: whatever has landed paints, nothing ahead of it.</summary>
 public enum CoachPhase
@@ -56,7 +55,7 @@ public readonly record struct CoachCursor(int Attempt, CoachPhase Phase, int Cou
     public static bool operator >(CoachCursor a, CoachCursor b) => a.CompareTo(b) > 0;
 
     /// <summary>
-    /// The shared row's payload shape (ADR 25 §1): the published completion carries the producer
+    /// The shared row's payload shape: the published completion carries the producer
     /// context's own string key, so a reader on another platform compares it and resumes without
     /// any platform-specific form.
     /// </summary>

@@ -42,7 +42,7 @@ public static class CoachDisplayInfo
 /// <summary>The dwell's literal, localized word, and the seconds it resolves to.</summary>
 public static class CoachDwellInfo
 {
-    /// <summary>What a fresh install inherits while no dwell field has ever been written (ADR 32 §5.3).</summary>
+    /// <summary>What a fresh install inherits while no dwell field has ever been written.</summary>
     public const CoachDwell StandardDefault = CoachDwell.Standard;
 
     /// <summary>Every dwell, briefest first.</summary>
@@ -65,7 +65,7 @@ public static class CoachDwellInfo
         _ => null,
     };
 
-    /// <summary>How long each beat holds on screen (ADR 38 §1.3.3), the full-display standard 20 s.</summary>
+    /// <summary>How long each beat holds on screen, the full-display standard 20 s.</summary>
     public static double Seconds(this CoachDwell dwell, CoachDisplay display) => dwell switch
     {
         CoachDwell.Brief => display == CoachDisplay.Starter ? 5 : 10,
@@ -82,7 +82,7 @@ public static class CoachDwellInfo
         _ => L.T("coach.dwell.standard"),
     };
 
-    /// <summary>What each setting means against THIS display's readings, the beat seconds written directly (ADR 38 §1.3.3).</summary>
+    /// <summary>What each setting means against THIS display's readings, the beat seconds written directly.</summary>
     public static string Blurb(this CoachDwell d, CoachDisplay display)
     {
         // Truncated to whole seconds for the blurb; every value Seconds yields is already whole.
@@ -96,7 +96,7 @@ public static class CoachDwellInfo
     }
 }
 
-/// <summary>The display preference serialized as its string (ADR 32 §5.4's shape, same as every other enum field).</summary>
+/// <summary>The display preference serialized as its string (the same shape as every other enum field).</summary>
 public sealed class CoachDisplayConverter : JsonConverter<CoachDisplay>
 {
     /// <summary>

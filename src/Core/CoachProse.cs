@@ -4,21 +4,21 @@ using System.Collections.Generic;
 namespace NorneVik.Core;
 
 /// <summary>
-/// The narrated reply's prose: the daemon's own markdown-lite, a bounded subset read here
-/// (ADR 24 §3.1). Only `**bold**` spans are interpreted; every other character (the staff lines'
+/// The narrated reply's prose: the daemon's own markdown-lite, a bounded subset read here.
+/// Only `**bold**` spans are interpreted; every other character (the staff lines'
 /// backticks and square brackets included) stays literal text, so the same prose renders the
 /// same way read from the abbreviated text.
 /// </summary>
 public static class CoachProse
 {
     /// <summary>
-    /// One run of the prose with its bold attribute (ADR 33 §3): contiguous and covering the
+    /// One run of the prose with its bold attribute: contiguous and covering the
     /// canonical string exactly, <c>**</c> delimiters consumed as structure rather than content.
     /// </summary>
     public readonly record struct Piece(string Text, bool Bold);
 
     /// <summary>
-    /// Spans within one sentence (ADR 24 §3.1: keep bolds per sentence and short, because marked
+    /// Spans within one sentence (keep bolds per sentence and short, because marked
     /// glyphs are raised past ascender clearance and can touch the preceding line): an opening
     /// marker directly followed by a space isn't one, so an ordinary star sequence stays plain,
     /// and a span with no closing marker on the same piece falls back to the same rule.

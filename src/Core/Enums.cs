@@ -74,14 +74,14 @@ public enum CoachDisplay
 }
 
 /// <summary>
-/// How long each finding holds, standing still once the reader has asked (ADR 32 §5.2).
+/// How long each finding holds, standing still once the reader has asked.
 /// Goes through its own JSON converter; member names and stored values must stay in step with it.
 /// </summary>
 [System.Text.Json.Serialization.JsonConverter(typeof(CoachDwellConverter))]
 public enum CoachDwell
 {
     Brief,
-    /// <summary>No field written: a fresh install inherits the shipped default (ADR 32 §5.3).</summary>
+    /// <summary>No field written: a fresh install inherits the shipped default.</summary>
     Standard,
     Long,
 }

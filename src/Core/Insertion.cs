@@ -3,7 +3,7 @@ using System.Text;
 namespace NorneVik.Core;
 
 /// <summary>
-/// The runs of a single-insertion edit (2.24.32): which words the edit added, so the
+/// The runs of a single-insertion edit: which words the edit added, so the
 /// backend can surround only those rather than lining up words by position.
 ///
 /// Words are matched from the front as a subsequence: every old word must appear in the

@@ -4,17 +4,17 @@ namespace NorneVik.Core;
 
 /// <summary>
 /// The Learning Sidebar's model. Holds the latest `/sidebar` payload, which
-/// both floating presentations — the compact pill popover (task TTTT-82) and
-/// the full-size sidebar window (task TTTT-83) — render by observing this
+/// both floating presentations — the compact pill popover and
+/// the full-size sidebar window — render by observing this
 /// singleton.
 ///
-/// With the live overlay transcript removed (Transcript (TTT-9) Task 9), the
+/// With the live overlay transcript removed, the
 /// sidebar no longer follows the *live* dictation. It has two refresh sources
 /// already on the client, so there is no new polling and no new endpoint call:
 ///   - after a dictation clip (history-entry-saved) — and only then, not while
 ///     dictating, so the countable distribution cannot shift under the speaker
 ///     mid-use. That is the whole point of the sidebar as distinct from the
-///     History expand strip (R10 §2.3). A burst of saves debounces into one
+///     History expand strip. A burst of saves debounces into one
 ///     fetch.
 ///   - on sign-in, which is what reveals History at all.
 /// </summary>
@@ -39,9 +39,9 @@ public sealed class LearningSidebar : Observable
 
     /// <summary>
     /// How long after a committed take the refresh waits. The take's history
-    /// save (§3) lands a beat before the dictation has scored — the quaternary
-    /// insight extraction is asynchronous (src/dictation_score.py,
-    /// §4.2 p.19) — so re-reading immediately would render a measure that is
+    /// save lands a beat before the dictation has scored — the quaternary
+    /// insight extraction is asynchronous (src/dictation_score.py) —
+    /// so re-reading immediately would render a measure that is
     /// one dictation stale.
     /// </summary>
     public static readonly TimeSpan AfterDictation = TimeSpan.FromSeconds(8);
@@ -68,7 +68,7 @@ public sealed class LearningSidebar : Observable
     Guid? _newestEntry;
 
     /// <summary>
-    /// The user the shown payload belongs to. `/sidebar` is send-bearer (§5.2),
+    /// The user the shown payload belongs to. `/sidebar` is send-bearer,
     /// so a change of user must drop the previous user's measure before diffing
     /// — otherwise signing out and back in (or into another account) with the
     /// same newest-entry id would skip the refresh and keep the old user's
@@ -200,7 +200,7 @@ public sealed class LearningSidebar : Observable
 
     /// <summary>
     /// Fixed payload so the sidebar renders with real content in the unmounted
-    /// app and under the screenshot harness (TTTT-83 Q2: the class of UI that
+    /// app and under the screenshot harness (the class of UI that
     /// needed an unmount is exactly the class the capture API cannot see).
     /// Mirrors the Swift fixture.
     /// </summary>

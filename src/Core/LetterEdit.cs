@@ -1,7 +1,7 @@
 namespace NorneVik.Core;
 
 /// <summary>
-/// A word change between two fields, reduced to the part that changed (2.24.43): the
+/// A word change between two fields, reduced to the part that changed: the
 /// common head and tail of both words are kept, and only a short pure insertion or
 /// deletion of letters between them is reported. Anything else — whitespace in either
 /// word, no change, a replacement, too many changed letters, too little kept, or a change

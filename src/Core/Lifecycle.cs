@@ -4,8 +4,7 @@ namespace NorneVik.Core;
 
 /// <summary>
 /// Mirrors the Swift `TakeEffect`: a <see cref="TakeEvent"/>'s consequence
-/// for the take lifecycle (spec "The take lifecycle" / "Lifecycle mapping";
-/// R09 p.14-16).
+/// for the take lifecycle (spec "The take lifecycle" / "Lifecycle mapping").
 ///
 /// Carries an explicit <see cref="CopyWords"/>: the timeout event ends the
 /// take WITH copying, but the phased event's own labelling conflates the
@@ -71,7 +70,7 @@ public readonly record struct TakeEffect(TakeEffectKind Kind, bool CopyWords = f
 /// Explicit <see cref="Signal"/> clears key on the signal: a stale occurrence
 /// delivered late while a newer one of the same signal holds the slot leaves
 /// the newer one alone (the retained watcher re-sees the event at flush, so
-/// no transition is lost). Task 21: this was a reason string back when the
+/// no transition is lost). This was a reason string back when the
 /// decision crossed a process boundary as text; the signal itself now travels
 /// the actor message unchanged, with no encode/decode in between.
 /// </summary>
@@ -93,7 +92,7 @@ public readonly record struct MessageExit(
     public static readonly MessageExit TakeEnds =
         new(MessageExitKind.TakeEnds);
 
-    /// <summary>The message's timeout (TTTT-17 alpha) element elapsed.</summary>
+    /// <summary>The message's timeout element elapsed.</summary>
     public static MessageExit Timeout(double seconds) =>
         new(MessageExitKind.Timeout, seconds);
 
@@ -103,8 +102,8 @@ public readonly record struct MessageExit(
 }
 
 /// <summary>
-/// Mirrors the Swift <c>MessageAction.overlayTitleKey</c> (i18n consolidation,
-/// Phase A pair 1): each action's overlay-button localization key, so the
+/// Mirrors the Swift <c>MessageAction.overlayTitleKey</c>: each action's
+/// overlay-button localization key, so the
 /// overlay renders a translated title instead of the raw locale string it
 /// used to receive over the wire (<c>OverlayPillState.LocaleStrings</c> still
 /// carries all the keys in every state; only the visible button tracks the

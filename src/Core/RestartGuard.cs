@@ -1,7 +1,7 @@
 namespace NorneVik.Core;
 
 /// <summary>
-/// The chord gate's synchronous edge (2.24.30): a capture that just ended is stamped with
+/// The chord gate's synchronous edge: a capture that just ended is stamped with
 /// <see cref="Ended"/>, and a trigger edge that would start a new capture shortly after is
 /// refused once, so the release that finished one capture cannot also start the next.
 /// </summary>

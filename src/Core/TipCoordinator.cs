@@ -11,13 +11,12 @@ namespace NorneVik.Core;
 /// </summary>
 public static class TipCoordinator
 {
-    /// <summary>§11h: no tip reaches the user sooner than this after the last one.</summary>
+    /// <summary>No tip reaches the user sooner than this after the last one.</summary>
     public static readonly TimeSpan MinGap = TimeSpan.FromMinutes(45);
 
-    /// <summary>§11h: at most this many per calendar day of the user's zone.</summary>
+    /// <summary>At most this many per calendar day of the user's zone.</summary>
     public const int MaxPerDay = 2;
 
-    /// <summary>§11h</summary>
     public const int MaxAmbientPerDay = 1;
 
     /// <summary>
@@ -43,7 +42,7 @@ public static class TipCoordinator
     {
         if (!context.TipsEnabled) return null;
 
-        // §11h: once a tip has spoken this take, only exempt kinds may follow.
+        // Once a tip has spoken this take, only exempt kinds may follow.
         var shownThisTake = context.ShownThisTake || e is TipEvent.TakeFinished { Evidence.TipShownDuringTake: true };
 
         var kinds = e.Kinds;
@@ -84,7 +83,7 @@ public static class TipCoordinator
             };
 
     /// <summary>
-    /// §11h's pacing: two a day and never closer than 45 minutes, no kind on two days running,
+    /// The pacing: two a day and never closer than 45 minutes, no kind on two days running,
     /// and one ambient a day, only when nothing else has spoken that day. Retired kinds never
     /// pass; exempt kinds pass otherwise.
     /// </summary>
@@ -117,7 +116,7 @@ public static class TipCoordinator
 
     /// <summary>
     /// Whether one outranks another, same event. Priority, then which of the two has been shown
-    /// less, then the order §11g puts them in: nothing else decides.
+    /// less, then the order the registry puts them in: nothing else decides.
     /// </summary>
     private static bool Outranks(TipDef a, TipDef b, TipLedger ledger)
     {

@@ -26,31 +26,31 @@ public sealed class TipLedger : IEquatable<TipLedger>
         Retired,
     }
 
-    /// <summary>The protocol limit and §11f, one constant.</summary>
+    /// <summary>The protocol limit.</summary>
     public const int MaxDismissals = 2;
 
-    /// <summary>The protocol limit and §11f, one constant.</summary>
+    /// <summary>The protocol limit.</summary>
     public const int MaxShowings = 3;
 
-    /// <summary>§11h: history is kept for this many calendar days before rollover.</summary>
+    /// <summary>History is kept for this many calendar days before rollover.</summary>
     public const int KeptDays = 7;
 
     /// <summary>The kinds that are retired, keyed by the wire string.</summary>
     public HashSet<string> Retired { get; } = new();
 
-    /// <summary>§7.4, keyed by the wire string.</summary>
+    /// <summary>Keyed by the wire string.</summary>
     public Dictionary<string, int> Dismissals { get; } = new();
 
-    /// <summary>§11f: how many times each kind has been spoken.</summary>
+    /// <summary>How many times each kind has been spoken.</summary>
     public Dictionary<string, int> Showings { get; } = new();
 
-    /// <summary>§11h: which kinds spoke on which day, calendar dates in the user's zone.</summary>
+    /// <summary>Which kinds spoke on which day, calendar dates in the user's zone.</summary>
     public Dictionary<string, List<string>> ShownDays { get; } = new();
 
-    /// <summary>§11h: when something was last spoken at all.</summary>
+    /// <summary>When something was last spoken at all.</summary>
     public DateTimeOffset? LastShownAt { get; set; }
 
-    /// <summary>§11h: the days an ambient kind spoke on, one entry per day at most.</summary>
+    /// <summary>The days an ambient kind spoke on, one entry per day at most.</summary>
     public List<string> AmbientDays { get; } = new();
 
     public static TipLedger Empty => new();
@@ -58,7 +58,7 @@ public sealed class TipLedger : IEquatable<TipLedger>
     /// <summary>Retired, either by the user or because dismissed twice.</summary>
     public bool IsRetired(ProTipId id) => Retired.Contains(ProTipIds.Wire(id));
 
-    /// <summary>§11f: how many times a kind has been spoken, over its lifetime.</summary>
+    /// <summary>How many times a kind has been spoken, over its lifetime.</summary>
     public int ShowingsOf(ProTipId id) => Showings.TryGetValue(ProTipIds.Wire(id), out var n) ? n : 0;
 
     /// <summary>What has been shown today, in order. The coordinator's pacing input.</summary>
@@ -113,7 +113,7 @@ public sealed class TipLedger : IEquatable<TipLedger>
                 // Only counted showings move the 45-minute gap forward.
                 next.LastShownAt = now.Date;
 
-                // §11h, one per day, ambient only.
+                // One per day, ambient only.
                 if (def.Trigger.IsAmbient && !next.AmbientDays.Contains(now.Today))
                     next.AmbientDays.Add(now.Today);
 

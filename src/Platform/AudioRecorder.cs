@@ -402,7 +402,7 @@ public sealed class AudioRecorder
     public float PeakRms { get { lock (_samplesLock) return _peakRms; } }
 
     /// <summary>
-    /// AND-1835 — every byte captured but not yet handed out. One copy, frozen at call time: the
+    /// Every byte captured but not yet handed out. One copy, frozen at call time: the
     /// streaming sender reads it on its own thread while the audio thread may be about to write
     /// more, and handing it out as we go would both block that thread and let samples count twice.
     /// </summary>

@@ -24,7 +24,7 @@ public sealed class AudioUploader
     private bool _abandoned;
 
     /// <summary>
-    /// The word list rides on every slice, not just the first (AND-1615).
+    /// The word list rides on every slice, not just the first.
     /// </summary>
     private readonly string? _keywords;
 
@@ -32,7 +32,7 @@ public sealed class AudioUploader
     private Task<bool>? _inFlight;
 
     /// <summary>
-    /// Identifies the dictation the slices belong to, sent along with every slice (AND-1907).
+    /// Identifies the dictation the slices belong to, sent along with every slice.
     /// </summary>
     private readonly DictationMeta? _meta;
 

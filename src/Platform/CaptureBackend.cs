@@ -24,7 +24,7 @@ internal abstract class CaptureBackend
     public abstract bool IsConnected(string uid);
 
     /// <summary>
-    /// The current default capture device's UID — read live, never cached (AND-1834), and null
+    /// The current default capture device's UID — read live, never cached, and null
     /// when none is usable.
     /// </summary>
     public abstract string? LiveDefault();

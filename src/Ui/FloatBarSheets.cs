@@ -20,7 +20,7 @@ internal static class FloatBarSheets
     private static readonly IBrush Ink = Palette.Ink;
     private static readonly IBrush Muted = Palette.Secondary;
 
-    /// <summary>Corner radius of every sheet, less than the capsule's (A4.3 §5.5).</summary>
+    /// <summary>Corner radius of every sheet, less than the capsule's.</summary>
     public const double Corner = 14;
 
     /// <summary>Wraps a sheet's body in its card with its own shadow, plus the transitions its animated
@@ -52,7 +52,7 @@ internal static class FloatBarSheets
         _ => "\uE774",
     };
 
-    /// <summary>The transforms, each opening in its one fixed mode, no menus inside (A4.7 §3).</summary>
+    /// <summary>The transforms, each opening in its one fixed mode, no menus inside.</summary>
     public static Control Transforms(PillState state, Action rebuild)
     {
         // Each sheet that opens takes over the single rebuild target, so only the most recently
@@ -209,7 +209,7 @@ internal static class FloatBarSheets
     }
 
     /// <summary>Whether the history entry behind a Recent row is a translation, whatever its shape —
-    /// the flag is what makes the row wear the badge, not the text (translate.md §5.6).</summary>
+    /// the flag is what makes the row wear the badge, not the text.</summary>
     private static bool IsTranslated(FloatBar.RecentItem item) =>
         HistoryStore.Shared.Entries.FirstOrDefault(e => e.CreatedAt == item.CreatedAt && e.Text == item.Text) is { IsTranslated: true };
 
@@ -219,7 +219,7 @@ internal static class FloatBarSheets
     private static string OneLine(string text) => text.ReplaceLineEndings(" ").Trim();
 
     /// <summary>The row's second line: how long ago, what it went to. Coarse steps — a row refreshing
-    /// every second says nothing more and reads as activity (design-system.md: state changes slowly).</summary>
+    /// every second says nothing more and reads as activity (state changes slowly).</summary>
     private static string Meta(FloatBar.RecentItem item, DateTimeOffset now)
     {
         var age = now - item.CreatedAt;
@@ -565,7 +565,7 @@ internal static class FloatBarSheets
             : string.Join(" + ", preferred.Select(DictationLanguage.NameFor));
     }
 
-    /// <summary>Common-first list (§5.5): the common languages lead, any other code you hold
+    /// <summary>Common-first list: the common languages lead, any other code you hold
     /// sorts after so a saved set never reads as missing its own entries.</summary>
     private static readonly string[] CommonLanguages = { "en", "zh-cn", "ja", "es", "ko", "fr" };
 
@@ -673,7 +673,7 @@ internal static class FloatBarSheets
     private static readonly IBrush KeyBorderRecording = Palette.DynamicAlpha(0x2F7042u, 0.55, 0x7FB98Fu, 0.60);
     private static readonly IBrush SwitchOff = Palette.DynamicAlpha(0x1F2F24u, 0.18, 0xFFFFFFu, 0.22);
 
-    /// <summary>The key beside its binding (floatbar-knob.md §8.4) — click, press the combination,
+    /// <summary>The key beside its binding — click, press the combination,
     /// and the recorded shortcut is assigned; click again to leave recording.</summary>
     private static Control Keycap(ShortcutBinding binding, ShortcutCapture capture)
     {
@@ -734,8 +734,8 @@ internal static class FloatBarSheets
     public static IReadOnlyList<NorneVik.Core.FloatBar.RecentItem>? PreviewItems = null;
     private static readonly IReadOnlyList<NorneVik.Core.FloatBar.RecentItem>? EnvPreviewItems = null;
 
-    /// <summary>Which dependent-settings drawer is open (floatbar-quick-settings.md §5.7 —
-    /// mic/languages/shortcuts inside this sheet). Starts closed.</summary>
+    /// <summary>Which dependent-settings drawer is open (mic/languages/shortcuts inside this
+    /// sheet). Starts closed.</summary>
     private static Drawer? _drawer;
     private enum Drawer { Mic, Languages, Shortcuts }
 

@@ -170,7 +170,7 @@ public static class StyleAppChips
 
     /// <summary>
     /// The record named by <paramref name="id"/>, under <paramref name="category"/>. Built in full
-    /// rather than mutated so `Settings.StyleApps` replaces as a value (DESIGN.md §5).
+    /// rather than mutated so `Settings.StyleApps` replaces as a value.
     /// </summary>
     private static void File(string? id, StyleCategory category)
     {
@@ -222,7 +222,7 @@ public static class StyleAppChips
 
     /// <summary>
     /// Top-level windows with a resolvable exe and an unclaimed id, named by the file's own
-    /// description. The slugs *are* the identities (DESIGN.md §7), so a second app that slugs to
+    /// description. The slugs *are* the identities, so a second app that slugs to
     /// a claimed id is the same app and is not offered twice.
     /// </summary>
     private static IReadOnlyList<(string Id, string Name)> RunningApps()
