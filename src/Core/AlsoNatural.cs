@@ -51,27 +51,27 @@ public static class AlsoNatural
     /// </summary>
     public static IReadOnlyList<(int Start, int End)> Keywords(string text, string said)
     {
-        var position = Words(text);
+        var words = Words(text);
         var uttered = Words(said).Select(w => w.Text).ToList();
         // An empty text or an empty utterance marks nothing, rather than marking every word.
-        if (position.Count == 0 || uttered.Count == 0) return [];
+        if (words.Count == 0 || uttered.Count == 0) return [];
 
         // Longest common subsequence over suffixes, a forward reconstruction of the matched words, then the
         // break-even line.
-        int[,] lcs = new int[position.Count + 1, uttered.Count + 1];
+        int[,] lcs = new int[words.Count + 1, uttered.Count + 1];
         // lcs[i, j] is the common-subsequence length of the words from position i and utterance
         // word j onward. The extra row and column stay zero as the base case.
-        for (int i = position.Count - 1; i >= 0; i--)
+        for (int i = words.Count - 1; i >= 0; i--)
             for (int j = uttered.Count - 1; j >= 0; j--)
-                lcs[i, j] = position[i].Text == uttered[j]
+                lcs[i, j] = words[i].Text == uttered[j]
                     ? lcs[i + 1, j + 1] + 1
                     : Math.Max(lcs[i + 1, j], lcs[i, j + 1]);
-        var kept = new bool[position.Count];
-        for (int i = 0, j = 0; i < position.Count && j < uttered.Count;)
+        var kept = new bool[words.Count];
+        for (int i = 0, j = 0; i < words.Count && j < uttered.Count;)
         {
             // Taking a match as soon as the words agree never shortens the common subsequence, so
             // the forward walk reconstructs one optimal alignment.
-            if (position[i].Text == uttered[j])
+            if (words[i].Text == uttered[j])
             {
                 kept[i] = true;
                 i++;
@@ -84,18 +84,18 @@ public static class AlsoNatural
         }
         int markedCount = kept.Count(k => !k);
         // Example: with 6 words, 3 unmatched are marked but 4 are not, because 4 × 2 > 6.
-        if (markedCount == 0 || markedCount * 2 > position.Count) return [];
+        if (markedCount == 0 || markedCount * 2 > words.Count) return [];
 
         var ranges = new List<(int, int)>();
-        for (int i = 0; i < position.Count; i++)
+        for (int i = 0; i < words.Count; i++)
         {
             if (kept[i]) continue;
             // A marked word continues the previous range only when the word just before it was
             // also marked, so the range spans the whitespace between them.
             if (ranges.Count > 0 && i > 0 && !kept[i - 1])
-                ranges[^1] = (ranges[^1].Item1, position[i].End);
+                ranges[^1] = (ranges[^1].Item1, words[i].End);
             else
-                ranges.Add((position[i].Start, position[i].End));
+                ranges.Add((words[i].Start, words[i].End));
         }
         return ranges;
     }

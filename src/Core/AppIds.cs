@@ -65,10 +65,9 @@ public static class AppIds
         if (Names.TryGetValue(id, out var known)) return known;
         if (id.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
         {
-            var exe = id;
             // Dropping the last four characters removes ".exe". For example, "foo-bar.exe" becomes
             // "Foo-bar".
-            return Capitalise(exe[..^4]);
+            return Capitalise(id[..^4]);
         }
         // A reverse-DNS id shows its last non-empty segment, so "com.example.widget" becomes
         // "Widget". If no segment has text, the whole id is used.

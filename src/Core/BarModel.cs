@@ -56,43 +56,43 @@ public sealed class BarModel
         // Distance is always measured from the resting center, so speed and polling stay
         // comparable when the bar changes stage; only the hit rects below use the current stage's
         // center.
-        double dx = FloatBar.Distance(p, layout?.BarCenter(BarStage.Rest) ?? anchor);
+        double distance = FloatBar.Distance(p, layout?.BarCenter(BarStage.Rest) ?? anchor);
         anchor = layout?.BarCenter(Stage, Status) ?? anchor;
         // Speed must be computed before LastDistance and LastTick are overwritten, since it reads
         // the previous sample.
-        ApproachSpeed = FloatBar.ApproachSpeed(ApproachSpeed, LastDistance, LastTick, dx, now);
-        LastDistance = dx;
+        ApproachSpeed = FloatBar.ApproachSpeed(ApproachSpeed, LastDistance, LastTick, distance, now);
+        LastDistance = distance;
         LastTick = now;
         Avalonia.Rect rect = FloatBar.DrawnRect(Stage, anchor, Status);
         // The card keeps the current stage only while the pointer is off the bar but within 4
         // units of the card.
-        bool keepsCore = card is { } c && !FloatBar.Contains(rect, pointer) && FloatBar.Contains(c.Inflate(4d), pointer);
+        bool keepsStage = card is { } c && !FloatBar.Contains(rect, pointer) && FloatBar.Contains(c.Inflate(FloatBar.CardSlop), pointer);
         BarStage desired;
         if (card is { })
         {
             // With a card shown, the open stage is held rather than re-derived, and the tighter
             // 9/3 distances apply otherwise.
-            desired = keepsCore ? Stage.IsOpen ? BarStage.Open : BarStage.Rest : FloatBar.StageFor(dx, 9d, 3d);
+            desired = keepsStage ? Stage.IsOpen ? BarStage.Open : BarStage.Rest : FloatBar.StageFor(distance, FloatBar.CardWakeEnter, FloatBar.CardOpenEnter);
         }
         else // no card shown — the speed-adjusted lead distance rules the approach (FloatBar.LeadDistance)
         {
-            desired = FloatBar.StageFor(FloatBar.LeadDistance(dx, ApproachSpeed), 28d, 10d);
+            desired = FloatBar.StageFor(FloatBar.LeadDistance(distance, ApproachSpeed), FloatBar.WakeEnter, FloatBar.OpenEnter);
         }
         // Touching the drawn bar, plus a 4-unit margin, opens it even when distance alone would
         // rest it.
-        if (!desired.IsOpen && !keepsCore && FloatBar.Contains(rect.Inflate(4d), p))
+        if (!desired.IsOpen && !keepsStage && FloatBar.Contains(rect.Inflate(FloatBar.OpenSlop), p))
         {
             desired = BarStage.Open;
         }
-        bool overSheet = Sheet is { } && FloatBar.Contains(SheetFrame.Inflate(8d), p);
+        bool overSheet = Sheet is { } && FloatBar.Contains(SheetFrame.Inflate(FloatBar.SheetSlop), p);
         bool overLabel = LabelFrame is { Width: > 0, Height: > 0 } && FloatBar.Contains(LabelFrame.Inflate(8d), p);
         bool recentLeft;
         if (Stage.IsOpen)
         {
-            bool underCursor = FloatBar.Contains(FloatBar.OpenRect(layout?.BarCenter(BarStage.Open, Status) ?? anchor, Status).Inflate(10d), pointer);
+            bool underCursor = FloatBar.Contains(FloatBar.OpenRect(layout?.BarCenter(BarStage.Open, Status) ?? anchor, Status).Inflate(FloatBar.OpenMargin), pointer);
             // Recent holds the bar open until 0.26s after the pointer left; a null RecentLeftAt
             // means it has not left yet.
-            recentLeft = Sheet == BarSheet.Recent && (RecentLeftAt is not { } ts || now - ts < 0.26);
+            recentLeft = Sheet == BarSheet.Recent && (RecentLeftAt is not { } ts || now - ts < FloatBar.RecentGrace);
             if (underCursor || overSheet || overLabel || recentLeft || Flashing(now)) desired = BarStage.Open;
         }
         // Expired flashes are cleared here, after the open check above still saw the final tick of
@@ -123,9 +123,9 @@ public sealed class BarModel
             RecentSpent = false;
             RecentLeftAt = null;
         }
-        PollInterval = FloatBar.PollInterval(dx, PollInterval);
+        PollInterval = FloatBar.PollInterval(distance, PollInterval);
         // An open sheet forces polling at 0.05s or faster.
-        if (Sheet is { }) PollInterval = Math.Min(PollInterval, 0.05);
+        if (Sheet is { }) PollInterval = Math.Min(PollInterval, FloatBar.MediumPoll);
     }
     void HoverOver(ButtonId? id, double now)
     {
@@ -135,7 +135,7 @@ public sealed class BarModel
         else if (LabelWarmUntil is not { }) Hovering = null;
     }
 
-    public bool IsSwollen(ButtonId id, double now) => Hovering is { } h && h.Id == id && (h.Warm || now - h.Since >= 0.2);
+    public bool IsSwollen(ButtonId id, double now) => Hovering is { } h && h.Id == id && (h.Warm || now - h.Since >= FloatBar.SwellDelay);
     /// <summary>
     /// Precedence: a running flash shows Paste, then a hover swollen for 0.2s, then a steady hold
     /// until LabelWarmUntil.
@@ -150,7 +150,7 @@ public sealed class BarModel
         double? t;
         if (Sheet != BarSheet.Recent) RecentLeftAt = null;
         else if (atPaste || overSheet) RecentLeftAt = null;
-        else if ((t = RecentLeftAt) is { } ts && now - ts >= 0.26) { Sheet = null; RecentLeftAt = null; }
+        else if ((t = RecentLeftAt) is { } ts && now - ts >= FloatBar.RecentGrace) { Sheet = null; RecentLeftAt = null; }
         else if (t is null) RecentLeftAt = now;
     }
     public void Toggle(BarSheet wanted)
@@ -164,7 +164,7 @@ public sealed class BarModel
     {
         Flash = kind;
         // A flash lasts 1.3s, so one shown at 5.0 stops showing once now reaches 6.3.
-        FlashUntil = now + 1.3;
+        FlashUntil = now + FloatBar.FlashDuration;
         Sheet = null;
         RecentLeftAt = null;
         RecentSpent = true; // a post-flash pointer at Paste doesn't spring Recent open by itself

@@ -141,9 +141,9 @@ public sealed class SurfaceTrace {
 
 	/// <summary>How long a move takes, in seconds.</summary>
 	public static double Duration(SurfaceMetrics.Move move) => move switch {
-		SurfaceMetrics.Move.Glide => 0.34,
+		SurfaceMetrics.Move.Glide => SurfaceMetrics.GlideDuration,
 		SurfaceMetrics.Move.Drop => SurfaceMetrics.DropDuration,
-		SurfaceMetrics.Move.Settle => 0.24,
+		SurfaceMetrics.Move.Settle => SurfaceMetrics.SettleDuration,
 		SurfaceMetrics.Move.Track => 0.06,
 		_ => 0.08,
 	};

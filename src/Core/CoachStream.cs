@@ -129,7 +129,7 @@ public static class CoachStream
         var state = CoachStreamState.Initial;
         var started = now();
         int? leadMs = null;
-        var rest = false;
+        var fresh = false;
         var rescues = 0;
 
         while (true)
@@ -143,10 +143,10 @@ public static class CoachStream
             CoachPoll chunk;
             try
             {
-                chunk = await poll(state.Cursor, rest, stop);
+                chunk = await poll(state.Cursor, fresh, stop);
                 // The busy flag applies to exactly one poll after a retry; any successful poll
                 // clears it.
-                rest = false;
+                fresh = false;
             }
             catch (OperationCanceledException) when (stop.IsCancellationRequested)
             {
@@ -158,7 +158,7 @@ public static class CoachStream
                 rescues++;
                 // continue skips the snapshot handling, but the loop still checks stop and the
                 // deadline before the retry.
-                rest = true;
+                fresh = true;
                 continue;
             }
             catch (ServerException e) when (e.Kind == ServerErrorKind.CoachGone)

@@ -395,7 +395,7 @@ public sealed partial class DictationSession
 
     private void ApplyBindings()
     {
-        var bindings = new HotkeyBindings
+        _hotkey.Bindings = new HotkeyBindings
         {
             Dictate = Settings.Shared.Dictation,
             PasteAgain = Settings.Shared.PasteAgain,
@@ -404,7 +404,6 @@ public sealed partial class DictationSession
             Transforms = TransformInfo.All.Where(k => Settings.Shared.TransformKeys(k).Count > 0)
                 .ToDictionary(k => k, k => Settings.Shared.TransformKeys(k)),
         };
-        _hotkey.Bindings = bindings;
     }
 
     /// The hold and grace rules live in `HoldKey`; this maps the session's phase onto it.
@@ -905,7 +904,7 @@ public sealed partial class DictationSession
             _pillState.FindingsPending = shownAlso.Length < MaxAsidesShown;
         }
         // Streaming continues only while this stream's card is the one on screen.
-        return _visibleBatch is { } now && now.StreamId == streamId && _pillState.IsShowingTip;
+        return _visibleBatch is { } visibleNow && visibleNow.StreamId == streamId && _pillState.IsShowingTip;
     }
 
     /// <summary>
@@ -1375,7 +1374,7 @@ public sealed partial class DictationSession
         {
             // Leaving a card that was read gives it 4 s of its own, started with the time that was
             // left when it was read.
-            _tipCountdown = new TipCountdown(4, PillState.Clock.Now, _afterReadLeft);
+            _tipCountdown = new TipCountdown(TipCountdown.AfterReadSeconds, PillState.Clock.Now, _afterReadLeft);
             RunTipCountdown();
             return;
         }
@@ -1976,12 +1975,12 @@ public sealed partial class DictationSession
         {
             pendingUpload?.Discard();
             // A cancelled take that held real sound is still kept as a failed entry.
-            if (wav.Length > 44 + minimumBytes && peak >= 0.0008f)
+            if (wav.Length > 44 + minimumBytes && peak >= AudioLevelMonitor.SoundRms)
                 HistoryStore.Shared.RecordFailure(wav, Seconds(wav), take.Meta?.AppId);
             return;
         }
         // An accidental press is dropped without audio, transcription, or delivery.
-        bool accidental = AccidentalTake.IsAccidental(Seconds(wav), peak, 0.01f);
+        bool accidental = AccidentalTake.IsAccidental(Seconds(wav), peak, MicSummary.QuietRms);
         if (accidental)
             Log.Notice("Session", $"dropped an empty {(int)(Seconds(wav) * 1000)} ms take (peak {peak:0.0000}) — nothing sent");
         if (wav.Length <= 44 + minimumBytes || accidental)
@@ -2020,7 +2019,7 @@ public sealed partial class DictationSession
 
         var duration = Seconds(wav);
         // Below 0.01 the take is marked quiet for the delivery that follows.
-        var wasQuiet = peak < 0.01f;
+        var wasQuiet = peak < MicSummary.QuietRms;
         OfferAirPodsTip(stopped.Device);
         var wantsCoaching = Settings.Shared.Coaching;
         var wantsFormatting = Settings.Shared.Formatting;
@@ -2464,11 +2463,11 @@ public sealed partial class DictationSession
     /// under when it changed.
     private void AnnounceStyleIfSwitched()
     {
-        var current = Settings.Shared;
+        var settings = Settings.Shared;
         if (StyleTagRule.Announce(
-                current.Formatting != FormattingLevel.Off,
+                settings.Formatting != FormattingLevel.Off,
                 _current?.Destination == Destination.Cursor,
-                _current?.Meta?.StyleCategory, current.Styles, _lastAnnouncedStyle)
+                _current?.Meta?.StyleCategory, settings.Styles, _lastAnnouncedStyle)
             is not { } announcement) return;
         var (announced, words) = announcement;
         _lastAnnouncedStyle = words;

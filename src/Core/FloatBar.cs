@@ -58,7 +58,7 @@ public static class FloatBar
     public record RecentItem(string Text, DateTimeOffset CreatedAt, string AppId);
 
     /// <summary>Bottom center of the strip, for a window of the given client size.</summary>
-    public static Point AnchorIn(Size window, double bottomInset = 10) =>
+    public static Point AnchorIn(Size window, double bottomInset = SurfaceMetrics.BottomInset) =>
         new(window.Width / 2, window.Height - bottomInset);
 
     /// <summary>The row's middle line, for an anchor.</summary>
@@ -85,11 +85,11 @@ public static class FloatBar
         status is { } status_ ? StatusChipWidth(status_) : MarkWidth;
 
     /// <summary>The status shape at rest — the mark and the word, 30 high.</summary>
-    public static Size StatusRestSize(BarStatus status) => new(MarkWidth + status.WordWidth + 14, 30);
+    public static Size StatusRestSize(BarStatus status) => new(MarkWidth + status.WordWidth + 14, SurfaceMetrics.StatusHeight);
 
     /// <summary>The status shape with room for its close: mark, word, gap, the ×, and its trailing.</summary>
     public static Size StatusCloseSize(BarStatus status) =>
-        new(MarkWidth + status.WordWidth + 6 + CloseSize + SurfaceMetrics.StatusCloseTrailing, 30);
+        new(MarkWidth + status.WordWidth + 6 + CloseSize + SurfaceMetrics.StatusCloseTrailing, SurfaceMetrics.StatusHeight);
 
     /// <summary>The status chip: leading, dot, gap, the word, and a trailing that is wider when closable.</summary>
     public static double StatusChipWidth(BarStatus status) =>
@@ -153,15 +153,15 @@ public static class FloatBar
         // its own rest size by StatusWake.
         if (status is { } statused && !stage.IsOpen)
         {
-            var at = StatusRestSize(statused);
+            var restSize = StatusRestSize(statused);
             if (stage.Level != 1)
             {
-                return at;
+                return restSize;
             }
 
             var e = Math.Clamp(stage.T, 0, 1);
             var w = SurfaceMetrics.StatusWake;
-            return new Size(at.Width + w.Width * e, at.Height + w.Height * e);
+            return new Size(restSize.Width + w.Width * e, restSize.Height + w.Height * e);
         }
 
         var rest = SurfaceMetrics.RestSize;
@@ -177,7 +177,7 @@ public static class FloatBar
                 }
             // Any level above 1 is open, and the open shape is always 36 high at the full width
             // for this status.
-            default: return new Size(OpenWidthFor(status), 36);
+            default: return new Size(OpenWidthFor(status), SurfaceMetrics.OpenHeight);
         }
     }
 
@@ -208,12 +208,12 @@ public static class FloatBar
         var origin = anchor.X - OpenWidthFor(status) / 2 + Padding;
         // 14 is half of ButtonHeight, so the 28-high button is centred on the row's middle line.
         var top = RowMidY(anchor) - 14;
-        var status_ = status is null ? ButtonId.Mark : ButtonId.Status;
+        var leadSeat = status is null ? ButtonId.Mark : ButtonId.Status;
         if (id == ButtonId.Mark || id == ButtonId.Status)
         {
             // Asking for the mark while a status shows, or the reverse, gives an empty rect, which
             // contains no point.
-            return id != status_ ? default : new Rect(origin, top, LeadWidth(status), ButtonHeight);
+            return id != leadSeat ? default : new Rect(origin, top, LeadWidth(status), ButtonHeight);
         }
 
         origin += LeadWidth(status);
@@ -259,10 +259,10 @@ public static class FloatBar
 
     /// <summary>The floating label's bottom line — over the button's center, LabelLift above the open shape's 36-point height.</summary>
     public static Point LabelBottom(ButtonId id, Point anchor, BarStatus? status = null) =>
-        new(ButtonCenter(id, anchor, status).X, anchor.Y - 36 - LabelLift);
+        new(ButtonCenter(id, anchor, status).X, anchor.Y - SurfaceMetrics.OpenHeight - LabelLift);
 
     /// <summary>A quick-action sheet's bottom edge — SheetLift above the open shape's 36-point height.</summary>
-    public static double SheetBottom(Point anchor) => anchor.Y - 36 - SheetLift;
+    public static double SheetBottom(Point anchor) => anchor.Y - SurfaceMetrics.OpenHeight - SheetLift;
 
     /// <summary>Whether a rectangle contains a point — top/left edges inclusive, bottom/right exclusive.</summary>
     public static bool Contains(Rect rect, Point p) => p.X >= rect.X && p.X < rect.Right && p.Y >= rect.Y && p.Y < rect.Bottom;

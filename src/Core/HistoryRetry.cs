@@ -16,14 +16,14 @@ public static class HistoryRetry
 
 		try
 		{
-			var pcm = await File.ReadAllBytesAsync(path);
+			var wav = await File.ReadAllBytesAsync(path);
 			// The limit may have come up while this file was being read back.
 			if (DailyLimit.Active is not null) return Outcome.DailyLimit;
 
 			// The retry uses the current formatting and translate settings, not the ones in force
 			// when the entry was first recorded.
 			var result = await ServerClient.Shared.TranscribeAsync(
-				pcm, false, false,
+				wav, false, false,
 				Settings.Shared.Formatting, Settings.Shared.TranslateEnabled,
 				meta: DictationMeta.Retrying(entry.AppId));
 

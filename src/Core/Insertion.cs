@@ -48,8 +48,8 @@ public static class Insertion
         }
         // Every new word the map did not claim is an inserted one; with added of one or two, this
         // set has exactly that many entries.
-        var keptIdx = Enumerable.Range(0, now.Count).Except(map).ToHashSet(); // the inserted words
-        var keptSpans = keptIdx.Select(k => (start: now[k].start, end: now[k].end)).ToList();
+        var insertedIdx = Enumerable.Range(0, now.Count).Except(map).ToHashSet(); // the inserted words
+        var markedSpans = insertedIdx.Select(k => (start: now[k].start, end: now[k].end)).ToList();
 
         // Gap n lies between old word n-1 and old word n; n == 0 is the text before the first word
         // and n == old.Count the text after the last.
@@ -71,8 +71,8 @@ public static class Insertion
             for (var k = newFrom; k < newTo;)
             {
                 // An inserted word inside the gap is skipped whole here, because it is already in
-                // keptSpans and must not be read as punctuation.
-                if (keptIdx.Where(w => now[w].start == k).Select(w => (int?)w).FirstOrDefault() is int i) { k = now[i].end; continue; }
+                // markedSpans and must not be read as punctuation.
+                if (insertedIdx.Where(w => now[w].start == k).Select(w => (int?)w).FirstOrDefault() is int i) { k = now[i].end; continue; }
                 var end = k + Width(after, k);                             // one rune, two chars for a surrogate pair
                 if (!IsSpace(after, k)) runAdds.Add((k, end));
                 k = end;
@@ -83,14 +83,14 @@ public static class Insertion
                 // Greedy in-order match: the first new element equal to the next old one consumes
                 // it, and anything else becomes new punctuation.
                 if (matched < oldRun.Count && after[start..end] == oldRun[matched]) { matched++; continue; }
-                keptSpans.Add((start, end));                               // ours — mark it
+                markedSpans.Add((start, end));                             // ours — mark it
             }
             if (matched != oldRun.Count) return null;                      // lost or changed an old word
         }
 
         // Inserted words and new punctuation were gathered in two passes, so they are sorted by
         // start before the text is cut into runs.
-        keptSpans.Sort((x, y) => x.start.CompareTo(y.start));
+        markedSpans.Sort((x, y) => x.start.CompareTo(y.start));
         var coalesced = new List<Brief.Run>();
         void Add(Brief.Run run)
         {
@@ -102,12 +102,12 @@ public static class Insertion
         }
 
         var at = 0;
-        foreach (var (start, end) in keptSpans)
+        foreach (var (start, end) in markedSpans)
         {
             // Text between marked spans comes out Kept, spaces included.
             Add(Brief.Run.Kept(after[at..start]));
             // Inserted words are Added; any other new element is Punctuation.
-            Add(keptIdx.Any(w => now[w].start == start && now[w].end == end)
+            Add(insertedIdx.Any(w => now[w].start == start && now[w].end == end)
                 ? Brief.Run.Added(after[start..end])
                 : Brief.Run.Punctuation(after[start..end]));
             at = end;

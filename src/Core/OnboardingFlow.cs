@@ -206,8 +206,7 @@ public sealed class OnboardingFlow : Observable
     {
         // On the three translation practice pages the take is always translated, even with
         // translation off.
-        var adopted = step is Step.TryWithHelp or Step.TryMixed or Step.TryWhole;
-        return adopted || translateEnabled;
+        return step is Step.TryWithHelp or Step.TryMixed or Step.TryWhole || translateEnabled;
     }
 
     /// <summary>
@@ -291,7 +290,7 @@ public sealed class OnboardingFlow : Observable
             // The translated lesson marks the kept word beside its English one.
             string kept = sample is null ? "Wednesday" : $"{sample.Kept} → Wednesday";
             return TakeLines.ChangeMind(take.Said, take.Text, "Wednesday", "Tuesday", kept,
-                sample?.Cues ?? Array.Empty<string>(), (string?)TranslateLanguageName, fillers);
+                sample?.Cues ?? Array.Empty<string>(), TranslateLanguageName, fillers);
         }
 
         if (!take.Translated)

@@ -15,7 +15,7 @@ public sealed class ShortcutJsonConverter : JsonConverter<Shortcut>
         {
             // The code is written as an int but read back as a ushort, so a stored value outside 0
             // to 65535 makes this read throw rather than wrap.
-            case "key":         return new Shortcut.Key((ushort)root.GetProperty("code").GetUInt16(),
+            case "key":         return new Shortcut.Key(root.GetProperty("code").GetUInt16(),
                                                         (ModifierMask)root.GetProperty("modifiers").GetInt32());
             case "mouseButton": return new Shortcut.MouseButton(root.GetProperty("button").GetInt32());
             case "mouseChord":

@@ -27,7 +27,7 @@ public static class StyleTagCollapse {
 	/// <summary>
 	/// The shape width over the collapse's span, one sample per frame at 60fps, never below `floor`.
 	/// </summary>
-	public static double[] ShapeWidths(double from, double to, double floor = 160, double seconds = 0.6) {
+	public static double[] ShapeWidths(double from, double to, double floor = SurfaceMetrics.RecordingMinWidth, double seconds = 0.6) {
 		// Both ends are raised to the floor, so a collapse from 120 to 200 with the default floor
 		// runs from 160.
 		var lower = Math.Max(from, floor);
@@ -55,7 +55,7 @@ public static class StyleTagCollapse {
 /// </summary>
 public static class CapsuleRow {
 	/// <summary>The spacing between the row's items.</summary>
-	public static double Gap(bool endCaps) => endCaps ? 11 : 8;
+	public static double Gap(bool endCaps) => endCaps ? SurfaceMetrics.EndCapGap : SurfaceMetrics.CapsuleItemGap;
 
 	/// <summary>The chip's pull-in against its neighbour — none when the capsule has end caps.</summary>
 	public static double ChipPullIn(bool endCaps) => endCaps ? 0 : StyleTagCollapse.PullIn;
@@ -80,7 +80,7 @@ public static class CapsuleRow {
 			x += width;
 		}
 		if (endCaps) {
-			Put(CapsuleItem.Cancel, 34);
+			Put(CapsuleItem.Cancel, SurfaceMetrics.EndCapSize);
 			x += pad;
 		}
 		if (chipWidth is { } cw) {
@@ -91,15 +91,15 @@ public static class CapsuleRow {
 		}
 		Put(CapsuleItem.Wave, wave);
 		// The countdown gets a full gap before it, never scaled by the chip's progress.
-		if (countdown is { } clapper) {
+		if (countdown is { } countdownWidth) {
 			x += pad;
-			Put(CapsuleItem.Countdown, clapper);
+			Put(CapsuleItem.Countdown, countdownWidth);
 		}
 		if (endCaps) {
 			x += pad;
-			Put(CapsuleItem.Confirm, 34);
+			Put(CapsuleItem.Confirm, SurfaceMetrics.EndCapSize);
 		}
-		x += endCaps ? 0 : 16;
+		x += endCaps ? 0 : StyleTagCollapse.CapsulePadding;
 		return (items, x);
 	}
 }

@@ -11,7 +11,7 @@ namespace NorneVik.Core
     public static class StyleTagRule
     {
         /// <summary>How long a tag stays visible, how long its collapse takes, and how long it is kept collapsing before it is gone.</summary>
-        public static readonly TimeSpan Visible = TimeSpan.FromSeconds(2), Collapse = TimeSpan.FromSeconds(.34), DropAfter = TimeSpan.FromMilliseconds(500);
+        public static readonly TimeSpan Visible = TimeSpan.FromSeconds(2), Collapse = TimeSpan.FromSeconds(SurfaceMetrics.GlideDuration), DropAfter = TimeSpan.FromMilliseconds(500);
 
         public enum Stage { Shown, Collapsing, Gone }
 

@@ -43,7 +43,7 @@ public static class SurfaceLayout {
 			case SurfaceKind.Recording: {
 				circles = SurfaceItems.Circles;
 				glass = new Glass(
-					SurfaceItem.Capsule, new Size(System.Math.Max(state.Value, 160), 34),
+					SurfaceItem.Capsule, new Size(System.Math.Max(state.Value, SurfaceMetrics.RecordingMinWidth), SurfaceMetrics.RecordingHeight),
 					SurfaceTint.Glass, SurfaceContent.Recording, true);
 				break;
 			}
@@ -66,10 +66,10 @@ public static class SurfaceLayout {
 				glass = state.Look.Kind switch {
 					LookKind.Rest => new Glass(
 						SurfaceItem.StatusPill, FloatBar.ShapeSize(BarStage.Rest, status), SurfaceTint.Glass,
-						SurfaceContent.StatusRow, true, 14d),
+						SurfaceContent.StatusRow, true, SurfaceMetrics.StatusInset),
 					LookKind.Wake => new Glass(
 						SurfaceItem.StatusPill, FloatBar.ShapeSize(BarStage.Wake(state.Look.T), status), SurfaceTint.Glass,
-						SurfaceContent.StatusRow, true, 14d),
+						SurfaceContent.StatusRow, true, SurfaceMetrics.StatusInset),
 					LookKind.Open => new Glass(
 						SurfaceItem.StatusPill, FloatBar.ShapeSize(BarStage.Open, status), SurfaceTint.Glass,
 						SurfaceContent.StatusRow, true),
@@ -78,20 +78,20 @@ public static class SurfaceLayout {
 						state.Look.Pointed && status.Closable
 							? FloatBar.StatusCloseSize(status)
 							: FloatBar.StatusRestSize(status),
-						SurfaceTint.Glass, SurfaceContent.StatusWord, status.Closable, 14d),
+						SurfaceTint.Glass, SurfaceContent.StatusWord, status.Closable, SurfaceMetrics.StatusInset),
 				};
 				break;
 			}
 			case SurfaceKind.AllClear:
-				glass = new Glass(SurfaceItem.Tick, new Size(28, 28), SurfaceTint.Coin, SurfaceContent.Tick, false);
+				glass = new Glass(SurfaceItem.Tick, new Size(SurfaceMetrics.TickSize, SurfaceMetrics.TickSize), SurfaceTint.Coin, SurfaceContent.Tick, false);
 				break;
 			default: {
 				// The celebration's width is its value plus 31 and 13 points of fixed space,
 				// capped at 560; a value of 100 gives 144.
 				var width = 31 + state.Value + 13;
 				glass = new Glass(
-					SurfaceItem.Celebration, new Size(System.Math.Min(width, 560), 28),
-					SurfaceTint.Celebrate, SurfaceContent.Celebration, true, 10d);
+					SurfaceItem.Celebration, new Size(System.Math.Min(width, SurfaceMetrics.CelebrationMaxWidth), SurfaceMetrics.CelebrationHeight),
+					SurfaceTint.Celebrate, SurfaceContent.Celebration, true, SurfaceMetrics.CelebrationLeading);
 				break;
 			}
 		}
@@ -114,8 +114,8 @@ public static class SurfaceLayout {
 	/// 
 	/// <param name="spec">The surface's spec — carrying the glass's clearance.</param>
 	/// <param name="bottomInset">The cursor's breathing room below the glass.</param>
-	public static double CardInset(SurfaceSpec spec, double bottomInset = 10) =>
-		bottomInset + spec.Clearance + 8;
+	public static double CardInset(SurfaceSpec spec, double bottomInset = SurfaceMetrics.BottomInset) =>
+		bottomInset + spec.Clearance + SurfaceMetrics.Gap;
 
 	/// <summary>
 	/// Where each row item's frame sits, given where the row's anchor should go.
@@ -138,7 +138,7 @@ public static class SurfaceLayout {
 			x[item] = next;
 			// Each item advances the cursor by its width plus an 8-point gap; an item with no size
 			// takes up only the gap.
-			next += (row.Sizes.TryGetValue(item, out var size) ? size.Width : 0) + 8;
+			next += (row.Sizes.TryGetValue(item, out var size) ? size.Width : 0) + SurfaceMetrics.SatelliteGap;
 		}
 		var width = row.Sizes.TryGetValue(row.Anchor, out var anchorSize) ? anchorSize.Width : 0;
 		var left = anchorX - width / 2;
@@ -155,13 +155,13 @@ public static class SurfaceLayout {
 	}
 
 	/// <summary>The recording pair's row: both circles, then the capsule that anchors it.</summary>
-	public static SurfaceRow RecordingRow(double width = 160) {
-		var circle = new Size(34, 34);
+	public static SurfaceRow RecordingRow(double width = SurfaceMetrics.RecordingMinWidth) {
+		var circle = new Size(SurfaceMetrics.SatelliteSize, SurfaceMetrics.SatelliteSize);
 		return new SurfaceRow([SurfaceItem.Mic, SurfaceItem.Translate, SurfaceItem.Capsule], SurfaceItem.Capsule,
 			new Dictionary<SurfaceItem, Size> {
 				[SurfaceItem.Mic] = circle,
 				[SurfaceItem.Translate] = circle,
-				[SurfaceItem.Capsule] = new Size(System.Math.Max(width, 160), 34),
+				[SurfaceItem.Capsule] = new Size(System.Math.Max(width, SurfaceMetrics.RecordingMinWidth), SurfaceMetrics.RecordingHeight),
 			});
 	}
 
@@ -174,7 +174,7 @@ public static class SurfaceLayout {
 	/// </remarks>
 	private static (IReadOnlyDictionary<SurfaceItem, Rect> Frames, IReadOnlyDictionary<SurfaceItem, Rect> Paints) Place(
 		IReadOnlyList<SurfaceItem> circles, SurfaceItem glass, Size size, Point anchor) {
-		var circle = new Size(34, 34);
+		var circle = new Size(SurfaceMetrics.SatelliteSize, SurfaceMetrics.SatelliteSize);
 		var sizes = new Dictionary<SurfaceItem, Size> { [SurfaceItem.Mic] = circle, [SurfaceItem.Translate] = circle, [glass] = size };
 		// The recording row's layout, so a circle keeps its place whatever glass sits beside it.
 		var home = Layout(RecordingRow(), anchor.X, anchor.Y);
@@ -216,13 +216,13 @@ public static class SurfaceLayout {
 
 	/// <summary>The two end caps' frames, given where the capsule is: cancel's on the left, confirm's on the right.</summary>
 	public static (Rect Cancel, Rect Confirm) EndCapRects(Rect capsule) {
-		var cap = 34.0;
-		var rest = 0.0;
+		var cap = SurfaceMetrics.EndCapSize;
+		var inset = SurfaceMetrics.EndCapInset;
 		// Both caps are 34-point squares aligned to the capsule's bottom and flush with its left
 		// and right edges.
 		var top = capsule.Bottom - cap + 0;
-		return (new Rect(capsule.X + rest, top, cap, cap),
-			new Rect(capsule.Right - rest - cap, top, cap, cap));
+		return (new Rect(capsule.X + inset, top, cap, cap),
+			new Rect(capsule.Right - inset - cap, top, cap, cap));
 	}
 
 	/// <summary>

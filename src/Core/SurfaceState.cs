@@ -40,7 +40,7 @@ public readonly record struct SurfaceState(
     /// <summary>
     /// The parameter is stored as Value and shown as a width in ToString.
     /// </summary>
-    public static SurfaceState Celebration(double text) => new(SurfaceKind.Celebration, text);
+    public static SurfaceState Celebration(double width) => new(SurfaceKind.Celebration, width);
 
     /// <summary>From the threshold stage: level 0 is rest, otherwise open or wake.</summary>
     public static SurfaceState Of(BarStage stage) =>

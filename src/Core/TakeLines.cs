@@ -30,8 +30,8 @@ public static class TakeLines
         var listed = new List<TakeLine>();
         // Clamped at zero, because the tidy-up can add filler-looking words and a negative count
         // would mean nothing to report.
-        var falseStarts = Math.Max(FillerCount(said, others) - FillerCount(typed, others), 0);
-        if (falseStarts > 0) listed.Add(new TakeLine.Fillers(falseStarts));
+        var fillersRemoved = Math.Max(FillerCount(said, others) - FillerCount(typed, others), 0);
+        if (fillersRemoved > 0) listed.Add(new TakeLine.Fillers(fillersRemoved));
         if (PunctuationCount(typed) > PunctuationCount(said)) listed.Add(new TakeLine.Punctuation());
 
         // Filler words need not survive the tidy-up for the other words to count as kept.
@@ -64,10 +64,10 @@ public static class TakeLines
         var units = Units(said).Where(u => !FillerWords.Contains(u) && !fillers.Contains(u)).ToList();
         var output = Units(typed);
         var missing = Missing(units, output);
-        var omitForm = missing.Any(u => !IsLatin(u));
+        var otherScriptMissing = missing.Any(u => !IsLatin(u));
         // Nothing missing, or other-script words missing while the output still has other-script
         // text, means no translation is visible, so the dictation checks apply.
-        if (missing.Count == 0 || omitForm && output.Any(u => !IsLatin(u)))
+        if (missing.Count == 0 || otherScriptMissing && output.Any(u => !IsLatin(u)))
             return Dictation(said, typed, others);
         // More than three fifths missing counts as said in the other language, for example 4 of 6
         // units missing since 20 > 18.
@@ -86,7 +86,7 @@ public static class TakeLines
         if (passed.Count == 0) passed.Add(new TakeLine.OtherWordsInEnglish(language));
         // With other-script units missing, the Latin units are the English ones; otherwise the
         // English is whatever is left once the gap pieces' units are taken out.
-        var english = omitForm ? units.Where(IsLatin).ToList()
+        var english = otherScriptMissing ? units.Where(IsLatin).ToList()
             : gaps.Count > 0 ? Missing(units, gaps.SelectMany(g => Units(g.Jp)).ToList()) : [];
         // A single English word is too little to report English as kept.
         if (english.Count >= 2 && ContainsAll(output, english)) passed.Add(new TakeLine.EnglishKept());
@@ -147,14 +147,14 @@ public static class TakeLines
     /// in the text; any other is counted as a whole unit.</summary>
     public static int FillerCount(string text, IReadOnlyList<string>? otherFillers = null)
     {
-        var outputUnits = Units(text);
-        var count = outputUnits.Count(FillerWords.Contains);
+        var units = Units(text);
+        var count = units.Count(FillerWords.Contains);
         foreach (var filler in otherFillers ?? [])
         {
             // Unspaced-script text yields one unit per character, so a multi-character filler
             // there has to be counted by substring occurrences.
             if (filler.EnumerateRunes().Any(IsUnspaced)) count += Occurrences(text, filler);
-            else count += outputUnits.Count(w => w == filler.ToLowerInvariant());
+            else count += units.Count(w => w == filler.ToLowerInvariant());
         }
         return count;
     }

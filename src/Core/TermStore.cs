@@ -126,8 +126,8 @@ public sealed class TermStore : Observable
 		// below.
 		if (failed is not null) return new AddOutcome.Refused(failed);
 
-		var d = default(ServerClient.AddedTerm);
-		try { d = await ServerClient.Shared.AddTermAsync(raw); }
+		var added = default(ServerClient.AddedTerm);
+		try { added = await ServerClient.Shared.AddTermAsync(raw); }
 		catch (ServerException ex) { return new AddOutcome.Refused(Refusal(ex.Code, ex.Character, raw)); }
 		catch (Exception ex)
 		{
@@ -136,9 +136,9 @@ public sealed class TermStore : Observable
 		}
 		// Any older entry with the same term is dropped first, so the list never holds that term
 		// twice and the added one sits last.
-		Entries = Entries.Where(e => e.Term != d.Term.Term).Append(d.Term).ToArray();
-		FreshlyLearned = d.Term;
-		return new AddOutcome.Added(d.Term, d.CommonWord);
+		Entries = Entries.Where(e => e.Term != added.Term.Term).Append(added.Term).ToArray();
+		FreshlyLearned = added.Term;
+		return new AddOutcome.Added(added.Term, added.CommonWord);
 	}
 
 	/// Why a term can't be added before asking the server, or null when it can. Pure.

@@ -20,16 +20,16 @@ public sealed record TipEdit(int Start, int Length, string Replacement, int FixS
 	{
 		var old = Tokens(before); var replacement = Tokens(after);
 		var pool = replacement.Select(t => t.word).ToList();
-		var keysOnly = false;
+		var oldWordLost = false;
 		foreach (var token in old)
 		{
 			// Multiset match: each new word may absorb only one old copy, so a repeated word that
 			// appears fewer times in the new text marks a change.
 			if (pool.IndexOf(token.word) is var index and >= 0) pool.RemoveAt(index);
-			else keysOnly = true;
+			else oldWordLost = true;
 		}
 		// Null when every old word survives, so pure insertions and reorderings produce no edit.
-		if (!keysOnly) return null;
+		if (!oldWordLost) return null;
 		int p = 0;
 		while (p < old.Count && p < replacement.Count && old[p].word == replacement[p].word) p++;
 		int s = 0;
@@ -38,8 +38,8 @@ public sealed record TipEdit(int Start, int Length, string Replacement, int FixS
 			&& old[^(s + 1)].word == replacement[^(s + 1)].word) s++;
 		int removed = old.Count - p - s, added = replacement.Count - p - s;
 		if (removed == 0 || removed > MaxWords || added > MaxWords) return null;
-		int fixStart = old[p].start;
-		int fixEnd = old[p + removed - 1].end, left, right;
+		int start = old[p].start;
+		int end = old[p + removed - 1].end, left, right;
 		if (added > 0) { left = replacement[p].start; right = replacement[p + added - 1].end; }
 		else
 		{
@@ -49,7 +49,7 @@ public sealed record TipEdit(int Start, int Length, string Replacement, int FixS
 			left = right = caret;
 		}
 		// E.g. "the red cat" to "the blue cat": Start 4, Length 3, Replacement "blue", FixStart 4.
-		return new TipEdit(fixStart, fixEnd - fixStart, after[left..right], left);
+		return new TipEdit(start, end - start, after[left..right], left);
 	}
 
 	public static List<(int start, int end, string word)> Tokens(string text)

@@ -141,9 +141,8 @@ public sealed class UiThreadWatchdog
         }
         string detail = JsonSerializer.Serialize(fields);
 
-        string directory = BreadcrumbDirectory;
         // The name holds whole seconds, so two trips within one second write to the same file.
-        string file = Path.Combine(directory, "hang-" + DateTimeOffset.UtcNow.ToUnixTimeSeconds() + ".json");
+        string file = Path.Combine(BreadcrumbDirectory, "hang-" + DateTimeOffset.UtcNow.ToUnixTimeSeconds() + ".json");
         try
         {
             Directory.CreateDirectory(BreadcrumbDirectory);

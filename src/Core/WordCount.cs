@@ -58,10 +58,10 @@ public static class WordCount
     {
         // This holds the typed words as a multiset: each word maps to how many matches it still
         // has left.
-        var names = new Dictionary<string, int>();
+        var typedWords = new Dictionary<string, int>();
 
         foreach (var word in LatinWords(typed))
-            names[word] = names.GetValueOrDefault(word) + 1;
+            typedWords[word] = typedWords.GetValueOrDefault(word) + 1;
 
         var kept = 0;
 
@@ -69,9 +69,9 @@ public static class WordCount
         {
             // The counter is decremented, so a word repeated in the raw text is credited only as
             // often as it appears in the typed text. "ok ok" against "ok" keeps 1.
-            if (names.GetValueOrDefault(word) <= 0) continue;
+            if (typedWords.GetValueOrDefault(word) <= 0) continue;
 
-            names[word]--;
+            typedWords[word]--;
             kept++;
         }
 
