@@ -71,19 +71,19 @@ public abstract class AccountScreen : UserControl
         actionDock.Children.Add(Primary);
         if (bottom is not null) actionDock.Children.Add(bottom);
 
-        var column_ = new Grid
+        var leftColumn = new Grid
         {
             RowDefinitions = new RowDefinitions("*,Auto"),
             Background = OB.White,
         };
-        column_.Children.Add(new ObScroll(column));
+        leftColumn.Children.Add(new ObScroll(column));
         Grid.SetRow(actionDock, 1);
-        column_.Children.Add(actionDock);
+        leftColumn.Children.Add(actionDock);
 
         // The form takes 45 parts and the art 55, so the form is a little under half the width at
         // any window size.
         var page = new Grid { ColumnDefinitions = new ColumnDefinitions("45*,55*") };
-        page.Children.Add(column_);
+        page.Children.Add(leftColumn);
 
         var rightColumn = new Panel
         {

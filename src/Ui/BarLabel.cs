@@ -162,6 +162,6 @@ internal sealed class BarLabel : Control
         var center = new Point(anchor.X + V(_labelX, now),
             FloatBar.LabelCenter(_labelButton, anchor).Y + V(_labelLift, now));
         // The 28 dp height is centred on the lifted y, hence the 14 dp offset.
-        return new Rect(_owner.Layout.ClampX(center.X - width / 2, width), center.Y - 14, width, 28);
+        return new Rect(_owner.Layout.ClampX(center.X - width / 2, width), center.Y - FloatBar.LabelHeight / 2, width, FloatBar.LabelHeight);
     }
 }

@@ -72,10 +72,10 @@ public static class CalendarWindow
         // `(1 + bookedDay) % 7` turns the Monday-based index into a `DayOfWeek` value, where
         // Sunday is 0. The result is the number of days from today to that weekday. For example,
         // with bookedDay 2 (Wednesday) and a Monday today, this gives (3 - 1 + 7) % 7 = 2.
-        int sinceMonday = ((1 + bookedDay) % 7 - (int)day.DayOfWeek + 7) % 7;
+        int daysAhead = ((1 + bookedDay) % 7 - (int)day.DayOfWeek + 7) % 7;
         // When the booked weekday is today, the event moves a full week ahead, so the start is
         // never today.
-        var moment = day.AddDays(sinceMonday == 0 ? 7 : sinceMonday).AddHours(10);
+        var moment = day.AddDays(daysAhead == 0 ? 7 : daysAhead).AddHours(10);
         // The date is formatted in the UI culture as short day, month-day pattern and short time,
         // for example "Wed, …· 10:00" in that culture's own patterns.
         return moment.ToString("ddd", L.Culture) + ", " + moment.ToString("M", L.Culture)
@@ -98,7 +98,7 @@ public static class CalendarWindow
     private static Control Week(bool booked, int bookedDay)
     {
         // One day column is a quarter of the week width, 37.5.
-        var col = (double)(WeekWidth / 4);
+        var col = WeekWidth / 4;
         const double Rows = 5;
         // `AbbreviatedDayNames` starts at Sunday, so `(1 + d) % 7` labels the columns Monday
         // through Thursday.
@@ -154,11 +154,11 @@ public static class CalendarWindow
             canvas.Children.Add(tint);
         }
 
-        var grid = new StackPanel();
-        grid.Children.Add(header);
-        grid.Children.Add(new Border { Height = 1, Background = OB.Hairline });
-        grid.Children.Add(canvas);
-        return grid;
+        var week = new StackPanel();
+        week.Children.Add(header);
+        week.Children.Add(new Border { Height = 1, Background = OB.Hairline });
+        week.Children.Add(canvas);
+        return week;
 
         void Block(double x, double y, double h, IBrush fill, double opacity = 1)
         {

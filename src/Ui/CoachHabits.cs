@@ -68,7 +68,7 @@ public static class CoachHabits
         description.MaxLines = 2;
         description.TextTrimming = TextTrimming.CharacterEllipsis;
         text.Children.Add(description);
-        var spark = new Sparkline(skill.Points.Select(p => (double)p.Value).ToList())
+        var spark = new Sparkline(skill.Points.Select(p => p.Value).ToList())
         { Width = 110, Height = 26, VerticalAlignment = VerticalAlignment.Center };
         var stats = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
         stats.Children.Add(new TextBlock

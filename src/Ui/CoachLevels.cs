@@ -163,14 +163,14 @@ public static class CoachLevels
             Text = L.T("coach.levels.ielts %@", LevelCopy.Ielts(code)),
             FontSize = 12, Foreground = Frame.Muted, Margin = new Thickness(8, 1, 0, 0),
         }, 2));
-        var words2 = new StackPanel { Spacing = 2 };
-        words2.Children.Add(words);
-        words2.Children.Add(PageKit.Text(LevelCopy.Summary(code), 13.5, Frame.Text3, italic: true));
-        words2.Children.Add(PageKit.Spaced(PageKit.Serif(
+        var wordColumn = new StackPanel { Spacing = 2 };
+        wordColumn.Children.Add(words);
+        wordColumn.Children.Add(PageKit.Text(LevelCopy.Summary(code), 13.5, Frame.Text3, italic: true));
+        wordColumn.Children.Add(PageKit.Spaced(PageKit.Serif(
             "“" + LevelCopy.Example(code) + "”", 17, null, true), 0, 6, 0, 0));
         // The Between card appears on one row at most, the level directly above the user's own.
         if (nextStep)
-            words2.Children.Add(PageKit.Spaced(Between(code), 0, 14, 0, 0));
+            wordColumn.Children.Add(PageKit.Spaced(Between(code), 0, 14, 0, 0));
 
         // 16 pt between the mark and the words.
         var content = new Grid { ColumnDefinitions = new ColumnDefinitions("58,16,*") };
@@ -178,7 +178,7 @@ public static class CoachLevels
         content.Children.Add(new TextBlock
             { Text = code, FontFamily = Frame.Display, FontSize = 34,
               Foreground = mine ? Frame.Accent : nextStep ? Frame.Bark : Frame.Ink });
-        content.Children.Add(PageKit.Column(words2, 2));
+        content.Children.Add(PageKit.Column(wordColumn, 2));
 
         // A green wash marks your level, a warm one the level coming up next.
         var washed = new Border
@@ -189,8 +189,7 @@ public static class CoachLevels
         };
         // The wash is added first so it paints behind the content; its 5 pt margin keeps the tint
         // inset from the row's edges.
-        var cell = new Panel { Children = { washed, content } };
-        return cell;
+        return new Panel { Children = { washed, content } };
     }
 
     // What the next level asks, and the habits the user is working on.

@@ -169,11 +169,11 @@ public static class CoachOverview
     // non-null below.
     if (entry is not null && stat is not null)
     {
-      var private_ = Icons.Glyph("\uE72E", 9, Frame.Muted, 12);
-      ToolTip.SetTip(private_, L.T("win.coach.overview.bestSentence.private"));
+      var privateGlyph = Icons.Glyph("\uE72E", 9, Frame.Muted, 12);
+      ToolTip.SetTip(privateGlyph, L.T("win.coach.overview.bestSentence.private"));
       var stack = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
       stack.Children.Add(FrameKit.CapsLabel(L.T("coach.overview.bestSentence")));
-      stack.Children.Add(private_);
+      stack.Children.Add(privateGlyph);
       // The raw text is preferred, and the stored text is used when it is absent.
       var quote = PageKit.Serif("“" + (entry.RawText ?? entry.Text) + "”", 19, italic: true);
       quote.MaxLines = 5;

@@ -36,7 +36,7 @@ public sealed class CodeSheet : UserControl
 
         content.Children.Add(new TextBlock
         {
-            Text = L.T("code.title"), FontFamily = Frame.Display, FontSize = 28,
+            Text = L.T("code.title"), FontFamily = Frame.Display, FontSize = Frame.SheetTitleSize,
             Foreground = Frame.Ink, Margin = new Thickness(0, 0, 36, 0),
         });
         content.Children.Add(new TextBlock

@@ -410,7 +410,7 @@ public sealed class DictionaryPage : UserControl
             FrameKit.Button(L.T("dictionary.learningOff.open"),
                 () => MainWindowModel.Shared.OpenSettings(SettingsSection.Experimental),
                 FrameKit.ButtonKind.Soft, true, true), 2).Spaced(left: 8));
-        ((Layoutable)row.Children[0]).VerticalAlignment = VerticalAlignment.Top;
+        row.Children[0].VerticalAlignment = VerticalAlignment.Top;
         return row;
     }
 
@@ -934,11 +934,11 @@ public sealed class DictionaryPage : UserControl
 
     private static Control LearnedToast(DictionaryEntry entry)
     {
-        const uint knowsMark = 0xF1F3EF;
+        const uint toastInk = 0xF1F3EF;
         var readout = new TextBlock
         {
             FontSize = 12.5,
-            Foreground = PageKit.Solid(knowsMark),
+            Foreground = PageKit.Solid(toastInk),
             TextWrapping = TextWrapping.Wrap,
             VerticalAlignment = VerticalAlignment.Center,
         };
@@ -957,7 +957,7 @@ public sealed class DictionaryPage : UserControl
             Width = 18,
             Height = 18,
             VerticalAlignment = VerticalAlignment.Center,
-            Child = Icons.Glyph("\uE711", 9, PageKit.Alpha(knowsMark, 0.7), 18),
+            Child = Icons.Glyph("\uE711", 9, PageKit.Alpha(toastInk, 0.7), 18),
         };
         FrameKit.Pressable(close, () => TermStore.Shared.FreshlyLearned = null,
             tooltip: L.T("common.close"));

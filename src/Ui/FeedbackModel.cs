@@ -257,10 +257,10 @@ public sealed class FeedbackModel : Observable
             using var decoded = SKBitmap.Decode(stream);
             if (decoded is null)
                 return null;
-            using var argb = decoded.Copy(SKColorType.Bgra8888);
+            using var bgra = decoded.Copy(SKColorType.Bgra8888);
             // The width and height come from the decoded image, not from PixelSize, so they match
             // the bytes actually returned.
-            return argb is null ? null : new PixelCopy(argb.Width, argb.Height, argb.Bytes);
+            return bgra is null ? null : new PixelCopy(bgra.Width, bgra.Height, bgra.Bytes);
         }
     }
 
@@ -291,20 +291,20 @@ public sealed class FeedbackModel : Observable
         }
     }
 
-    private static byte[]? EncodeJpeg(SKBitmap decoded)
+    private static byte[]? EncodeJpeg(SKBitmap bitmap)
     {
-        SKBitmap encode = decoded;
+        SKBitmap encode = bitmap;
         SKBitmap? scaled = null;
-        if (decoded.Width > 1600) // height follows width, same ratio
+        if (bitmap.Width > 1600) // height follows width, same ratio
         {
             // Integer division rounds down, e.g. 3200x1801 becomes 1600x900. A tall, narrow source
             // can reach a height of 0 here.
-            var height = decoded.Height * 1600 / decoded.Width;
-            scaled = decoded.Resize(
+            var height = bitmap.Height * 1600 / bitmap.Width;
+            scaled = bitmap.Resize(
                 new SKImageInfo(1600, height),
                 SKFilterQuality.High);
             // If Resize returns null, the full-size bitmap is encoded rather than nothing at all.
-            encode = scaled ?? decoded;
+            encode = scaled ?? bitmap;
         }
 
         using var image = SKImage.FromBitmap(encode);

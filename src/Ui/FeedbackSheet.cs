@@ -70,7 +70,7 @@ public sealed class FeedbackSheet : UserControl
         {
             Text = L.T("feedback.title"),
             FontFamily = Frame.Display,
-            FontSize = 28,
+            FontSize = Frame.SheetTitleSize,
             Foreground = Frame.Ink,
             Margin = new Thickness(0, 0, 36, 0), // off the close button
         });

@@ -48,12 +48,12 @@ public sealed class FindingsStack : StackPanel
     {
         // A gap adds what was missing rather than changing words, so it has no in-place form.
         if (item.Kind == CoachKind.Gap) return null;
-        var only = Brief.Make(item.Before, item.After, item.Form);
+        var brief = Brief.Make(item.Before, item.After, item.Form);
 
-        return only switch
+        return brief switch
         {
-            Brief.Insert => only,
-            Brief.Inline i when Brief.IsSmallEdit(i.Struck, i.Fix) => only,
+            Brief.Insert => brief,
+            Brief.Inline i when Brief.IsSmallEdit(i.Struck, i.Fix) => brief,
             _ => null
         };
     }
@@ -196,16 +196,16 @@ public sealed class FindingsStack : StackPanel
         // takes the size of the text and its margin.
         for (var n = 0; n < d.Rests.Count; n++)
         {
-            var words2 = new TextBlock { FontSize = _m.AlsoPill, Foreground = tint, TextWrapping = TextWrapping.Wrap,
+            var tail = new TextBlock { FontSize = _m.AlsoPill, Foreground = tint, TextWrapping = TextWrapping.Wrap,
                 Margin = new Thickness(10, 4) };
             // The whole alternative is passed so keywords that span into the shared beginning are
             // found and then cut to the tail.
-            UnderliningKeywords(words2, d.Rests[n], said: item.Before, whole: item.Alternatives[n]);
+            UnderliningKeywords(tail, d.Rests[n], said: item.Before, whole: item.Alternatives[n]);
             // A faint wash of the tint behind the words, the same size as the text with its margin.
             words.Children.Add(new Panel { Children =
             {
                 new Border { Background = tint, Opacity = 0.10, CornerRadius = new CornerRadius(100) },
-                words2
+                tail
             } });
         }
         block.Children.Add(words);

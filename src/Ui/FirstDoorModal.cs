@@ -118,12 +118,12 @@ public sealed class FirstDoorModal : Avalonia.Controls.UserControl
         // Index 1 is the scene from DoorAppScene, because the collection initializer adds the
         // wallpaper art first; reordering Children would resize the wallpaper instead of the app
         // window.
-        var rail = root.Children[1];
-        rail.Width = 384;
-        rail.Height = 236;
-        rail.Margin = new Thickness(0, 34, 0, 0);
-        rail.VerticalAlignment = AL.VerticalAlignment.Top;
-        rail.HorizontalAlignment = AL.HorizontalAlignment.Center;
+        var appWindow = root.Children[1];
+        appWindow.Width = 384;
+        appWindow.Height = 236;
+        appWindow.Margin = new Thickness(0, 34, 0, 0);
+        appWindow.VerticalAlignment = AL.VerticalAlignment.Top;
+        appWindow.HorizontalAlignment = AL.HorizontalAlignment.Center;
 
         // The caption keeps 58 px clear at the bottom so it sits above the pill, which is pinned
         // 12 px from the bottom edge.
@@ -160,13 +160,12 @@ public sealed class FirstDoorModal : Avalonia.Controls.UserControl
 
         // The outer border clips the wallpaper to rounded 12 px corners, which the grid's
         // rectangular clip alone would not do.
-        var frame = new Avalonia.Controls.Border
+        return new Avalonia.Controls.Border
         {
             Child = root,
             CornerRadius = new CornerRadius(12),
             ClipToBounds = true
         };
-        return frame;
     }
     private static readonly AM.IBrush Caret = OB.Hex(0x2F7042);
 

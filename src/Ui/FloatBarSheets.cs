@@ -134,7 +134,7 @@ internal static class FloatBarSheets
         PreviewItems
         ?? EnvPreviewItems
         ?? FloatBar.RecentItems(HistoryStore.Shared.Entries.Take(50)
-            .Select(e => (e.Text, e.CreatedAt, e.AppId, e.Failed)), 3);
+            .Select(e => (e.Text, e.CreatedAt, e.AppId, e.Failed)), FloatBar.RecentLimit);
 
     public static Control Recent(PillState state)
     {
@@ -192,8 +192,7 @@ internal static class FloatBarSheets
             }
             // The index is the row's position in the list as built, which is the same order
             // RecentItems returned.
-            var pressable = Row(detail, () => state.PasteFromBar(1, index), new Thickness(10, 6));
-            stack.Children.Add(pressable);
+            stack.Children.Add(Row(detail, () => state.PasteFromBar(1, index), new Thickness(10, 6)));
         }
         // Say where the rest live.
         stack.Children.Add(new Border { Height = 1, Background = PillBrushes.Hairline, Margin = new Thickness(0, 4, 0, 0) });
@@ -318,15 +317,15 @@ internal static class FloatBarSheets
         if (_drawer == Drawer.Shortcuts) rows.Children.Add(ShortcutDrawer());
         rows.Children.Add(SwitchRow(L.T("floatbar.app.coaching"), settings.Coaching,
             () => Settings.Shared.Coaching = !Settings.Shared.Coaching));
-        var rectified = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(10, 6) };
+        var positionRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(10, 6) };
         var poslabel = new TextBlock { Text = L.T("floatbar.app.position"), FontSize = 13, Foreground = Ink };
         poslabel.VerticalAlignment = VerticalAlignment.Center;
-        rectified.Children.Add(poslabel);
+        positionRow.Children.Add(poslabel);
         // The compact position picker is self-contained and is not rebuilt through Refresh here.
         var posStrip = new BarPositionPicker(compact: true);
         Grid.SetColumn(posStrip, 1);
-        rectified.Children.Add(posStrip);
-        rows.Children.Add(rectified);
+        positionRow.Children.Add(posStrip);
+        rows.Children.Add(positionRow);
         stack.Children.Add(rows);
         return stack;
     }
@@ -511,7 +510,7 @@ internal static class FloatBarSheets
         // The null entry leads the list and stands for the system-default row. Because TickedUid
         // is compared with ==, a null TickedUid ticks that row.
         var rowsUid = new List<string?> { null };
-        rowsUid.AddRange(selection.MenuRows.Select(r => (string?)r.Device.Uid));
+        rowsUid.AddRange(selection.MenuRows.Select(r => r.Device.Uid));
         foreach (var uid in rowsUid)
         {
             // The default row names the actual default device when one is known, else shows the
@@ -577,7 +576,7 @@ internal static class FloatBarSheets
         var preferred = Settings.Shared.PreferredLanguages;
         // Three is the cap. Once it is reached, every unchosen chip dims, but chosen ones can
         // still be removed.
-        var full = preferred.Count >= 3;
+        var full = preferred.Count >= DictationLanguage.MaximumPreferred;
         // Saved codes outside the common set are appended in saved order, and a common code is
         // never listed twice.
         var codes = CommonLanguages.Concat(preferred.Where(c => !CommonLanguages.Contains(c))).ToArray();
@@ -615,7 +614,7 @@ internal static class FloatBarSheets
                 // the dimmed chip just does nothing.
                 var now = Settings.Shared.PreferredLanguages.ToList();
                 if (now.Contains(captured)) now.Remove(captured);
-                else if (now.Count < 3) now.Add(captured);
+                else if (now.Count < DictationLanguage.MaximumPreferred) now.Add(captured);
                 else return;
                 // A new list is assigned rather than the saved one being changed in place, so the
                 // write goes through the setter.

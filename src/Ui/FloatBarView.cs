@@ -49,8 +49,8 @@ namespace NorneVik.Ui
             {
                 var b = new PressableBorder
                 {
-                    Width = id == ButtonId.Mark ? 26 : 30,
-                    Height = 28,
+                    Width = id == ButtonId.Mark ? FloatBar.MarkWidth : 30,
+                    Height = FloatBar.ButtonHeight,
                     CornerRadius = new CornerRadius(14),
                     Background = Brushes.Transparent,
                     IsHitTestVisible = false
@@ -66,8 +66,8 @@ namespace NorneVik.Ui
             // The status's close control is its own press target on the button layer.
             _statusClose = new PressableBorder
             {
-                Width = 18,
-                Height = 18,
+                Width = FloatBar.CloseSize,
+                Height = FloatBar.CloseSize,
                 CornerRadius = new CornerRadius(9),
                 Background = Brushes.Transparent,
                 IsHitTestVisible = false,
@@ -111,7 +111,7 @@ namespace NorneVik.Ui
         }
 
         /// <summary>The bar geometry for the arranged size.</summary>
-        public BarLayout Layout => new(_state.BarAnchor, _arranged ?? Bounds.Size, 20);
+        public BarLayout Layout => new(_state.BarAnchor, _arranged ?? Bounds.Size, PillMetrics.StageBottom);
 
         /// <summary>The grip centre in the host's coordinates.</summary>
         public Point Anchor => Layout.BarCenter(BarStage.Open, _state.Bar.Status);
@@ -128,7 +128,7 @@ namespace NorneVik.Ui
             {
                 // The anchor is taken from finalSize directly rather than from Bounds, which still
                 // hold the previous arrange.
-                Point anchor = FloatBar.AnchorIn(finalSize, 20);
+                Point anchor = FloatBar.AnchorIn(finalSize, PillMetrics.StageBottom);
                 Thickness m = new(Layout.StandingMinX(sh.Width), 0, 0,
                     Math.Max(0, finalSize.Height - FloatBar.SheetBottom(anchor)));
                 if (sh.Margin != m) sh.Margin = m;
@@ -400,12 +400,12 @@ namespace NorneVik.Ui
                 Rect r = _state.BarModel.SheetFrame;
                 // A frame with zero width or height, which is what a sheet has before its first
                 // layout, is not reported.
-                if (r.Width > 0 && r.Height > 0) yield return (r, 14, PillMaterial.CardReach);
+                if (r.Width > 0 && r.Height > 0) yield return (r, FloatBarSheets.Corner, PillMaterial.CardReach);
             }
             if (_translateCard is not null && FloatingRect(_translateCard) is { } cr)
                 yield return (cr, TranslateCardCorner, PillMaterial.CardReach);
             if (_tipBubble is not null && FloatingRect(_tipBubble) is { } tr)
-                yield return (tr, 16, PillMaterial.CardReach);
+                yield return (tr, ProTipBubble.Corner, PillMaterial.CardReach);
         }
 
         /// <summary>A floating control's laid-out rect, or none while it has not been measured yet.</summary>
@@ -511,7 +511,7 @@ namespace NorneVik.Ui
                 bubble.ArrowOffset = arrow.X - x;
                 Canvas.SetLeft(bubble, Math.Round(x));
                 // The bubble's bottom sits 4 px above the point the arrow targets.
-                Canvas.SetTop(bubble, Math.Round(arrow.Y - 4 - bubble.DesiredSize.Height));
+                Canvas.SetTop(bubble, Math.Round(arrow.Y - ProTipBubble.ArrowGap - bubble.DesiredSize.Height));
             }
         }
 

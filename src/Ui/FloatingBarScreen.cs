@@ -60,7 +60,7 @@ public sealed class FloatingBarScreen : ObScreen
     private readonly PillState _state = new(isSessionShown: false) { BarResident = true };
 
     /// <summary>The bar's resting anchor (bottom center) within the host.</summary>
-    private Point Anchor => FloatBar.AnchorIn(new Size(PillWidth, PillHeight), 20);
+    private Point Anchor => FloatBar.AnchorIn(new Size(PillWidth, PillHeight), PillMetrics.StageBottom);
 
     /// <summary>Holds the bar at one stage and hover.</summary>
     public void PreviewBar(BarStage stage, ButtonId? hovered) => Set(stage, hovered);
@@ -69,7 +69,7 @@ public sealed class FloatingBarScreen : ObScreen
     private void Hover(Point point)
     {
         var stage = FloatBar.StageFor(
-            FloatBar.Distance(point, Anchor) / Reach, 28, 10);
+            FloatBar.Distance(point, Anchor) / Reach, FloatBar.WakeEnter, FloatBar.OpenEnter);
         // Button hit-testing only happens once the bar is open. In the rest and wake stages no
         // button is ever hovered.
         Set(stage, stage.IsOpen ? FloatBar.ButtonAt(point, Anchor) : null);

@@ -82,7 +82,7 @@ public static class FrameKit
     public static TextBlock CapsLabel(string text) => new()
     {
         Text = text.ToUpper(L.Culture),
-        FontSize = 10.5,
+        FontSize = Frame.CapsSize,
         FontWeight = FontWeight.SemiBold,
         LetterSpacing = 0.7,
         Foreground = Frame.Muted,
@@ -123,8 +123,7 @@ public static class FrameKit
         {
             // The press is marked handled only for the left button; right and middle presses stay
             // unhandled and keep bubbling.
-            var props = e.GetCurrentPoint(target).Properties;
-            if (props.IsLeftButtonPressed)
+            if (e.GetCurrentPoint(target).Properties.IsLeftButtonPressed)
                 e.Handled = true;
         };
         target.PointerReleased += (_, e) =>
@@ -308,7 +307,7 @@ public static class FrameKit
         text.Children.Add(new TextBlock
         {
             Text = title,
-            FontSize = 14,
+            FontSize = Frame.RowTitleSize,
             FontWeight = FontWeight.SemiBold,
             Foreground = Frame.Ink,
             TextWrapping = TextWrapping.Wrap,
@@ -317,7 +316,7 @@ public static class FrameKit
             text.Children.Add(new TextBlock
             {
                 Text = detail,
-                FontSize = 13,
+                FontSize = Frame.RowDetailSize,
                 Foreground = Frame.Text3,
                 TextWrapping = TextWrapping.Wrap,
             });

@@ -20,12 +20,12 @@ public sealed class FrameRoot : UserControl
         _model = MainWindowModel.Shared;
         TooltipLayer = new Canvas();
 
-        _sidebarPanel = FrameKit.GlassPanel(new FrameSidebar(), 12);
+        _sidebarPanel = FrameKit.GlassPanel(new FrameSidebar(), Frame.PanelRadius);
 
-        var contentPanel = FrameKit.GlassPanel(new FrameContent(), 12);
+        var contentPanel = FrameKit.GlassPanel(new FrameContent(), Frame.PanelRadius);
         contentPanel.SetValue(Grid.ColumnProperty, 2);
 
-        var column = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,14,*"), Margin = new Thickness(14, 0, 14, 14) };
+        var column = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,14,*"), Margin = new Thickness(Frame.Gutter, 0, Frame.Gutter, Frame.Gutter) };
         column.Children.Add(_sidebarPanel);
         column.Children.Add(contentPanel);
 
@@ -55,5 +55,5 @@ public sealed class FrameRoot : UserControl
     /// Collapsed shows a 52-pixel icon rail, expanded 212; the grid's Auto column follows this
     /// width.
     /// </summary>
-    void ApplySidebarWidth() => _sidebarPanel.Width = _model.SidebarShowsCollapsed ? 52 : 212;
+    void ApplySidebarWidth() => _sidebarPanel.Width = _model.SidebarShowsCollapsed ? Frame.SidebarCollapsedWidth : Frame.SidebarWidth;
 }

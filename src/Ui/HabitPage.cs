@@ -67,7 +67,7 @@ public sealed class HabitPage : UserControl
     private static void Fill(StackPanel column, SkillDetailPayload detail)
     {
         var skill = detail.Summary!;
-        var working = skill.State == "fixed";
+        var isFixed = skill.State == "fixed";
 
         column.Children.Add(PageKit.PageHeader(skill.Label, HeaderLine(skill)));
 
@@ -105,7 +105,7 @@ public sealed class HabitPage : UserControl
 
         // ── right column ────────────────────────────────────────────────────
         var right = new StackPanel();
-        if (working)
+        if (isFixed)
             right.Children.Add(HabitPanel(L.T("habit.watching.title"), null,
                 PageKit.Text(L.T("habit.watching.detail"), 12.5, Frame.Text2)));
         else if (skill.Conditions is { Count: > 0 } conditions)

@@ -142,7 +142,7 @@ namespace NorneVik.Ui
 
         private Control MoreMenu()
         {
-            var keep = new MenuItem { Header = L.T("history.keepAudio %lld", 20), ToggleType = MenuItemToggleType.CheckBox, IsChecked = Settings.Shared.KeepAudio };
+            var keep = new MenuItem { Header = L.T("history.keepAudio %lld", HistoryStore.AudioLimit), ToggleType = MenuItemToggleType.CheckBox, IsChecked = Settings.Shared.KeepAudio };
             ToolTip.SetTip(keep, L.T("history.keepAudio.help"));
             // This flips the stored setting rather than reading the menu item's checked state. The
             // menu is rebuilt with the fresh IsChecked on the next Fill.

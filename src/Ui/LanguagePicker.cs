@@ -155,7 +155,7 @@ namespace NorneVik.Ui
         {
             Text = text,
             FontFamily = Style.Serif,
-            FontSize = 26,
+            FontSize = Style.PageTitleSize,
             FontWeight = FontWeight.Medium,
             Foreground = Palette.Ink,
         };
@@ -416,7 +416,7 @@ namespace NorneVik.Ui
                                       Control trailing, params Control[] sections)
         {
             // Content is capped at 760 wide so long lines stay readable in a wide window.
-            var stack = new StackPanel { Spacing = 20, MaxWidth = 760,
+            var stack = new StackPanel { Spacing = 20, MaxWidth = Style.ContentMaxWidth,
                                          HorizontalAlignment = HorizontalAlignment.Stretch };
             var header = new StackPanel { Spacing = 6, [Grid.ColumnProperty] = 0 };
             header.Children.Add(PageTitle(title));

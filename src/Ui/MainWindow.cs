@@ -51,7 +51,7 @@ public sealed class MainWindow : Window
         ExtendClientAreaToDecorationsHint = true;
         ExtendClientAreaChromeHints = Avalonia.Platform.ExtendClientAreaChromeHints.PreferSystemChrome;
         // The extended system-caption hit target is 44 px high.
-        ExtendClientAreaTitleBarHeightHint = 44;
+        ExtendClientAreaTitleBarHeightHint = Frame.TitlebarHeight;
         _root.Children.Add(_host);
         Content = _root;
         // Model changes may be raised off the UI thread, so every rebuild is posted to the

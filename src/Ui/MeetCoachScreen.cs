@@ -71,7 +71,7 @@ public sealed class MeetCoachScreen : ObScreen
                 // it read; no dismiss button in the card.
                 faces.Children.Add(new CoachCardView(
                     t,
-                    Flow.Takes.TryGetValue(Step.MeetCoach, out var takeH) ? takeH.Text : null)
+                    Flow.Takes.TryGetValue(Step.MeetCoach, out var take) ? take.Text : null)
                 { Width = 340, VerticalAlignment = VerticalAlignment.Top });
                 break;
         }

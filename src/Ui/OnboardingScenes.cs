@@ -29,12 +29,12 @@ public static class OnboardingScenes
             Background = Vertical(0xA8AEB8, 0x868C96),
             Child = new TextBlock { Text = contact.Substring(0, 1), FontSize = 17, FontWeight = FontWeight.SemiBold, Foreground = OB.White, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }
         };
-        var time = OB.Text(contact, 11.5, OB.Ink, FontWeight.Normal, align: TextAlignment.Center);
-        time.HorizontalAlignment = HorizontalAlignment.Center;
+        var name = OB.Text(contact, 11.5, OB.Ink, FontWeight.Normal, align: TextAlignment.Center);
+        name.HorizontalAlignment = HorizontalAlignment.Center;
         var header = new Border
         {
             Padding = new Thickness(0, 8), Background = OB.Hex(0xF6F6F6, 1), BorderBrush = OB.Hairline, BorderThickness = new Thickness(0, 0, 0, 1),
-            Child = new StackPanel { Spacing = 4, Children = { avatar, time } }
+            Child = new StackPanel { Spacing = 4, Children = { avatar, name } }
         };
 
         var stamp = OB.Text("9:41", 10.5, OB.Faint, FontWeight.Medium, align: TextAlignment.Center);
@@ -51,29 +51,29 @@ public static class OnboardingScenes
             Children = { stamp, bubble }
         };
 
-        // Corner radius of arrow / 2 makes the 22-unit button round.
-        const double arrow = 22;
-        var send = new Border
+        // Corner radius of plusSize / 2 makes the 22-unit button round.
+        const double plusSize = 22;
+        var plus = new Border
         {
-            Width = arrow, Height = arrow, CornerRadius = new CornerRadius(arrow / 2),
+            Width = plusSize, Height = plusSize, CornerRadius = new CornerRadius(plusSize / 2),
             Background = OB.Hex(0xB9BCC2, 1), VerticalAlignment = VerticalAlignment.Bottom,
             Margin = new Thickness(0, 0, 0, 10),
             Child = Centered(OB.Glyph("\uE710", 10, OB.White))
         };
-        var holder = new Border
+        var send = new Border
         {
             Width = 24, Height = 24, CornerRadius = new CornerRadius(12), Background = OB.Hex(0x1E88F5, 1),
             VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 9),
             Child = Centered(OB.Glyph("\uE74A", 11, OB.White))
         };
         var composer = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), ColumnSpacing = 8, Margin = new Thickness(12, 10, 12, 12) };
-        composer.Children.Add(send);
+        composer.Children.Add(plus);
         // field is reparented into this grid; a control can have only one visual parent, so a
         // field already placed elsewhere has to be detached before it is passed in.
         Grid.SetColumn(field, 1);
         composer.Children.Add(field);
-        Grid.SetColumn(holder, 2);
-        composer.Children.Add(holder);
+        Grid.SetColumn(send, 2);
+        composer.Children.Add(send);
 
         // Docked children are added before thread so thread fills the remaining middle space;
         // DockPanel gives the last child the rest.

@@ -147,8 +147,8 @@ public sealed class LevelScreen : ObScreen {
             var picked = b == band;
             // Only the band above the picked one is tinted; at C2 nothing is, because next equals
             // band there.
-            var greyed = b == next && b != band;
-            var ink = picked ? OB.White : greyed ? OB.Study : OB.Faint;
+            var isNext = b == next && b != band;
+            var ink = picked ? OB.White : isNext ? OB.Study : OB.Faint;
             var name = OB.Text(LevelScreen.LevelCopy.Name(b), 11, ink, FontWeight.Normal, true, TextAlignment.Center);
             // A fixed two-line height keeps every band tile in the one-row grid the same size,
             // whatever the localized name length.
@@ -159,7 +159,7 @@ public sealed class LevelScreen : ObScreen {
                 Margin = new Thickness(4, 0),
                 Padding = new Thickness(6, 8),
                 CornerRadius = new CornerRadius(9),
-                Background = picked ? OB.Study : greyed ? OB.StudyTint : OB.Well,
+                Background = picked ? OB.Study : isNext ? OB.StudyTint : OB.Well,
                 Child = new StackPanel { Spacing = 2, Children = { OB.Text(b, 15, ink, FontWeight.Bold, true, TextAlignment.Center), name } },
             });
         }
@@ -290,11 +290,11 @@ public sealed class HelpScreen : SplitScreenBase {
         var dictationPolaroid = Polaroid(PencilArt("ob-help-dictation-sketch", "ob-help-dictation-color", Flow.WantsDictation), L.T("onboarding.help.dictation"), Flow.WantsDictation, OB.Ink, Flow.WantsDictation ? -4 : -1);
 
         // The middle card is lifted 18 pixels so the three tilted cards form a loose fan.
-        Control polaroid = Polaroid(new TranslationSketch(translating, TranslationSketch.LikelyGreeting), L.T("onboarding.help.translation"), translating, OB.Slate, translating ? 3 : 1, dy: -18);
-        polaroid.Margin = new Thickness(-34, 0, 0, 0);
+        Control translationPolaroid = Polaroid(new TranslationSketch(translating, TranslationSketch.LikelyGreeting), L.T("onboarding.help.translation"), translating, OB.Slate, translating ? 3 : 1, dy: -18);
+        translationPolaroid.Margin = new Thickness(-34, 0, 0, 0);
         // The translation card sits in front of both neighbours and the coach card in front of
         // dictation, so the -34 margins make each overlap fall the same way.
-        polaroid.ZIndex = 3;
+        translationPolaroid.ZIndex = 3;
 
         var coachPolaroid = Polaroid(PencilArt("ob-help-coach-sketch", "ob-help-coach-color", coaching), L.T("onboarding.help.coach"), coaching, OB.Study, coaching ? 5 : 2, 6);
         coachPolaroid.Margin = new Thickness(-34, 0, 0, 0);
@@ -306,7 +306,7 @@ public sealed class HelpScreen : SplitScreenBase {
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
             RenderTransform = new Avalonia.Media.RotateTransform(-1),
-            Children = { dictationPolaroid, polaroid, coachPolaroid },
+            Children = { dictationPolaroid, translationPolaroid, coachPolaroid },
         };
         // DownOnly lets the fan shrink on narrow windows but never grow past its natural size; the
         // extra top padding leaves room for the raised middle card.
@@ -331,7 +331,7 @@ public sealed class HelpScreen : SplitScreenBase {
     }
 
     private static Control Polaroid(Control picture, string label, bool picked, Avalonia.Media.IBrush ink, double tilt, double dy = 0) {
-        var card = new Border {
+        return new Border {
             Width = 200,
             Padding = new Thickness(10, 10, 10, 14),
             Background = OB.White,
@@ -351,6 +351,5 @@ public sealed class HelpScreen : SplitScreenBase {
                 },
             },
         };
-        return card;
     }
 }

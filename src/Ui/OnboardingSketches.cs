@@ -399,11 +399,11 @@ public sealed class DataScreen : SplitScreenBase
             L.T("onboarding.data.noTraining")));
         var rows = new StackPanel { Spacing = 12 };
         rows.Children.Add(StatementRow(L.T("onboarding.data.history"),
-            L.T("win.onboarding.data.history.detail %lld", 500)));
+            L.T("win.onboarding.data.history.detail %lld", HistoryStore.EntryLimit)));
         // The switch writes straight to the shared settings. The rebuild that follows redraws the
         // tint from the new value.
         rows.Children.Add(DataRow(L.T("onboarding.data.audio"), OB.Text(
-            L.T("win.onboarding.data.audio.kept %lld", 20),
+            L.T("win.onboarding.data.audio.kept %lld", HistoryStore.AudioLimit),
             13, OB.Text3), s.KeepAudio, v => s.KeepAudio = v));
         // The coaching detail depends on the current value. When on, it shows prose that contains
         // the privacy address; when off, it shows plain text. A change rebuilds the screen through
@@ -421,7 +421,7 @@ public sealed class DataScreen : SplitScreenBase
         return Split(header, ObShapes.SplitArt("ob-data-art"), true);
     }
 
-    /// <summary>A title and a detail on a well, with an airplane glyph at the right.</summary>
+    /// <summary>A title and a detail on a well, with a laptop glyph at the right.</summary>
     private static Control StatementRow(string title, string detail)
     {
         var column = new StackPanel { Spacing = 3, VerticalAlignment = VerticalAlignment.Center };
@@ -429,16 +429,16 @@ public sealed class DataScreen : SplitScreenBase
         column.Children.Add(OB.Text(detail, 13, OB.Text3));
         // The glyph's fixed 34-point width keeps the detail column the same width however the
         // glyph renders.
-        var plane = OB.Glyph("\uE7F8", 17, OB.Accent);
-        plane.Width = 34;
-        plane.TextAlignment = TextAlignment.Center;
-        Grid.SetColumn(plane, 1);
+        var laptop = OB.Glyph("\uE7F8", 17, OB.Accent);
+        laptop.Width = 34;
+        laptop.TextAlignment = TextAlignment.Center;
+        Grid.SetColumn(laptop, 1);
         var box = new Border
         {
             Padding = new Thickness(16, 14), CornerRadius = new CornerRadius(11), Background = OB.Well,
         };
         var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 16 };
-        row.Children.Add(column); row.Children.Add(plane);
+        row.Children.Add(column); row.Children.Add(laptop);
         box.Child = row;
         return box;
     }

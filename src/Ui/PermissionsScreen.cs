@@ -153,9 +153,9 @@ public sealed class PermissionsScreen : SplitScreenBase
     // toggles, on while access is not denied.
     public static Control SettingsDrawing(MicrophonePermission.Status status)
     {
-        // Despite the name, this is true for every status except Denied, so the drawn toggles show
+        // This is true for every status except Denied, so the drawn toggles show
         // as on for Allowed and NoDevice too and off only when denied.
-        bool blocked = status != MicrophonePermission.Status.Denied;
+        bool switchedOn = status != MicrophonePermission.Status.Denied;
         var blue = OB.Hex(0x0067C0);
 
         var list = new StackPanel { Spacing = 4, Margin = new Thickness(14, 12, 14, 14) };
@@ -164,16 +164,16 @@ public sealed class PermissionsScreen : SplitScreenBase
         path.Margin = new Thickness(0, 0, 0, 8);
         list.Children.Add(path);
 
-        list.Children.Add(Item(L.T("win.onboarding.permissions.access"), blocked));
-        list.Children.Add(Item(L.T("win.onboarding.permissions.desktopApps"), blocked));
-        list.Children.Add(Item(Env.DisplayName, blocked, indent: true, app: true));
+        list.Children.Add(Item(L.T("win.onboarding.permissions.access"), switchedOn));
+        list.Children.Add(Item(L.T("win.onboarding.permissions.desktopApps"), switchedOn));
+        list.Children.Add(Item(Env.DisplayName, switchedOn, indent: true, app: true));
 
         return new DrawnWindow(L.T("win.onboarding.permissions.settings"), list) { MaxWidth = 400 };
 
         // A row with a label and a drawn toggle.
         Control Item(string title, bool value, bool indent = false, bool app = false)
         {
-            var rot = new Grid
+            var row = new Grid
             {
                 ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
                 ColumnSpacing = 10,
@@ -182,16 +182,16 @@ public sealed class PermissionsScreen : SplitScreenBase
             if (app)
             {
                 var icon = Brand.Mark(18);
-                if (icon != null) rot.Children.Add(icon);
+                if (icon != null) row.Children.Add(icon);
             }
             var label = OB.Text(title, 12.5, OB.Ink,
                                 app ? FontWeight.Medium : FontWeight.Normal);
             label.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(label, 1);
-            rot.Children.Add(label);
+            row.Children.Add(label);
             var sw = OB.SwitchDrawing(value, blue);
             Grid.SetColumn(sw, 2);
-            rot.Children.Add(sw);
+            row.Children.Add(sw);
             return new Border
             {
                 Padding = new Thickness(12, 9),
@@ -199,7 +199,7 @@ public sealed class PermissionsScreen : SplitScreenBase
                 Background = OB.Hex(0xFBFBFB),
                 BorderBrush = OB.Hairline,
                 BorderThickness = new Thickness(1),
-                Child = rot
+                Child = row
             };
         }
     }
@@ -253,7 +253,7 @@ public sealed class MicCheckStrip : Border
             VerticalAlignment = VerticalAlignment.Center,
             Height = 34
         };
-        for (int i = 0; i < 14; i++)
+        for (int i = 0; i < MicTest.BarCount; i++)
             _bars.Children.Add(new Border
             {
                 Width = 7,

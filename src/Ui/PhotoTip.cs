@@ -54,9 +54,9 @@ public sealed class PhotoTip : Grid
 
             // The camera flash: four short strokes out from one point.
             var centre = new Point(w - 4, 5);
-            var hand = new Pen(OB.Study, 1.4);
+            var flash = new Pen(OB.Study, 1.4);
             foreach ((double dx, double dy) in new[] { (0.0, -4.0), (0.0, 4.0), (-4.0, 0.0), (4.0, 0.0) })
-                context.DrawLine(hand, centre, new Point(centre.X + dx, centre.Y + dy));
+                context.DrawLine(flash, centre, new Point(centre.X + dx, centre.Y + dy));
         }
     }
 }

@@ -129,9 +129,9 @@ public sealed class PillStage : Panel
         }
         // Drop the cached card of any kind that isn't the current host, so a later phase of that
         // kind builds a fresh card instead of reusing a stale one.
-        if (host != (Control)_card) _card = host as TipCard;
-        if (host != (Control)_translated) _translated = host as TranslatedCard;
-        if (host != (Control)_proTip) _proTip = host as ProTipCapsule;
+        if (host != _card) _card = host as TipCard;
+        if (host != _translated) _translated = host as TranslatedCard;
+        if (host != _proTip) _proTip = host as ProTipCapsule;
         PlaceCards();
         SyncMicMenu();
         SyncBubble();
@@ -191,7 +191,7 @@ public sealed class PillStage : Panel
         PlaceMessageButtons();
     }
 
-    static string AutomationName(Control c) => AutomationProperties.GetName((StyledElement)c);
+    static string AutomationName(Control c) => AutomationProperties.GetName(c);
 
     static PressableBorder MessageButton(string name, Action action, double corner)
     {
@@ -626,7 +626,7 @@ public sealed class PillStage : Panel
                 TextTrimming = TextTrimming.CharacterEllipsis,
                 [Grid.ColumnProperty] = 2,
             });
-            var pill = new Border
+            var entry = new Border
             {
                 Padding = new Thickness(8, 5),
                 CornerRadius = new CornerRadius(6),
@@ -635,8 +635,8 @@ public sealed class PillStage : Panel
                 Child = line,
             };
             // Each row's Tag carries its id; hit testing reads it back from the row list.
-            _micMenuRows.Add(pill);
-            panel.Children.Add(pill);
+            _micMenuRows.Add(entry);
+            panel.Children.Add(entry);
             // The automatic choice is its own idea, set off by a hairline.
             if (row.Id.Length == 0 && rows.Count > 1)
                 panel.Children.Add(new Border
@@ -771,12 +771,12 @@ public sealed class PillStage : Panel
         if (_notice is not null && In(_notice, new Rect(_notice.Bounds.Size)) is { } n)
             yield return (n, TooltipCorner, PillMaterial.CardReach);
         if (DetailRect is { } d)
-            yield return (d, 16, PillMaterial.CardReach);
+            yield return (d, RichDetailCard.Corner, PillMaterial.CardReach);
         if (TooltipRect is { } tt)
             yield return (tt, TooltipCorner, PillMaterial.CardReach);
         // Only the bubble's body is reported, so the space around it passes clicks through.
         if (_bubble is { IsVisible: true } && In(_bubble, _bubble.BodyRect) is { } b)
-            yield return (b, 16, PillMaterial.CardReach);
+            yield return (b, ProTipBubble.Corner, PillMaterial.CardReach);
     }
 
     /// <summary>The card's rect in the overlay window's own coordinates — for the

@@ -375,7 +375,7 @@ public sealed partial class PillState : Observable
     public static string? StatusWords(PillPhase phase) => phase.Kind switch
     {
         Kind.Processing => L.T("pill.status.transcribing"),
-        Kind.Retrying => L.T("pill.status.retrying %lld %lld", phase.More, 3),
+        Kind.Retrying => L.T("pill.status.retrying %lld %lld", phase.More, DictationRetry.Attempts),
         Kind.Coaching => L.T("pill.status.coaching"),
         Kind.Rewriting => L.T("win.pill.rewriting"),
         _ => null,

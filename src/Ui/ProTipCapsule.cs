@@ -72,8 +72,8 @@ internal sealed class ProTipCapsule : Control
         context.DrawRectangle(PillMaterial.GlassFill, null, rr, PillMaterial.Glass);
         context.DrawRectangle(null, PillMaterial.Hairline, rr);
         // 캡슐 중앙의 정적 RestingBar 막대 14개(70pt 폭).
-        double step = 5.0, xb = r.Center.X - 14 * step / 2, barW = 2.5, barH = 5.08;
-        for (int i = 0; i < 14; i++)
+        double step = PillMetrics.BarSlot, xb = r.Center.X - PillState.BarCount * step / 2, barW = PillMetrics.BarWidth, barH = 5.08;
+        for (int i = 0; i < PillState.BarCount; i++)
         {
             // The corner radius of barW / 2 makes each bar a fully rounded pill.
             context.DrawRectangle(PillBrushes.RestingBar, null,

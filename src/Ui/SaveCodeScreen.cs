@@ -29,8 +29,7 @@ namespace NorneVik.Ui
                                     L.T(step.Recovered ? "account.newCode.subtitle" : "account.saveCode.subtitle")));
             view.Children.Add(new RecoveryCodeCard(step.Code, step.Username));
 
-            var photo = new PhotoTip { Margin = new Avalonia.Thickness(0, 16, 0, 0) };
-            view.Children.Add(photo);
+            view.Children.Add(new PhotoTip { Margin = new Avalonia.Thickness(0, 16, 0, 0) });
             return view;
         }
 

@@ -312,7 +312,7 @@ public sealed class SettingsSectionBody : UserControl
             rows.Add(FrameKit.Row(ShortcutBindingInfo.Title(binding), Subtitle(binding), slots, warningStack));
         }
 
-        var panel = Column(12).With(c =>
+        return Column(12).With(c =>
         {
             c.Children.Add(FrameKit.GroupOf(rows));
             if (canTranslate) c.Children.Add(FrameKit.GroupOf(
@@ -326,13 +326,12 @@ public sealed class SettingsSectionBody : UserControl
                 c.Children.Add(FrameKit.GroupNote(L.T("shortcuts.warning.noModifier"), "\uE7BA"));
             c.Children.Add(new TextBlock
             {
-                Text = L.T("win.shortcuts.help %@ %@ %lld", ModifierKey.ByKeyCode[163].Label,
+                Text = L.T("win.shortcuts.help %@ %@ %lld", ModifierKey.ByKeyCode[ModifierKey.RightControl].Label,
                     new Shortcut.MouseChord(3, 32, ModifierMask.None).DisplayString,
                     4),
                 FontSize = 12, Foreground = Frame.Muted, TextWrapping = TextWrapping.Wrap,
             });
         });
-        return panel;
     }
 
     private static string Subtitle(ShortcutBinding binding) => binding switch
@@ -650,7 +649,7 @@ public sealed class SettingsSectionBody : UserControl
         Control trainingRow = FrameKit.Row(L.T("settings.privacy.training.title"), L.T("settings.privacy.training.detail"),
             Icons.Glyph("\uE73E", 14, Frame.Accent, 18));
 
-        Control keepAudioRow = FrameKit.Row(L.T("settings.privacy.keepAudio.title"), L.T("win.settings.privacy.keepAudio.detail %lld", 20),
+        Control keepAudioRow = FrameKit.Row(L.T("settings.privacy.keepAudio.title"), L.T("win.settings.privacy.keepAudio.detail %lld", HistoryStore.AudioLimit),
             FrameKit.Switch(s.KeepAudio, on => Settings.Shared.KeepAudio = on, L.T("settings.privacy.keepAudio.title"), true));
 
         return Column(0).With(c =>

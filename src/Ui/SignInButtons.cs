@@ -69,9 +69,8 @@ public static class SignInButtons {
     /// hairline.
     /// </summary>
     static Button Shell(Action onClick, IBrush background, IBrush? border, IBrush foreground) {
-        var width = ButtonWidth;
         var button = new Button {
-            Width = width,
+            Width = ButtonWidth,
             Height = ButtonHeight,
             Padding = new Thickness(0),
             CornerRadius = new CornerRadius(8),

@@ -76,7 +76,7 @@ public sealed class SignInScreen : ObScreen
     {
         var stack = new StackPanel { Margin = new Thickness(56, 32) };
         var brand = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(0, 0, 0, 30) };
-        var mark = Brand.Mark(22) as Control;
+        var mark = Brand.Mark(22);
         if (mark != null) brand.Children.Add(mark);
         brand.Children.Add(new TextBlock { Text = "NorneVik", FontFamily = OB.Serif, FontSize = 20, Foreground = OB.Ink,
             VerticalAlignment = VerticalAlignment.Center });
@@ -256,7 +256,7 @@ public sealed class SignInScreen : ObScreen
             BorderBrush = OB.Accent, BorderThickness = new Thickness(1.5),
             Child = OB.Text(L.T("onboarding.signIn.reply"), 13, OB.Ink, markdown: true),
         };
-        var card = new Border
+        return new Border
         {
             MaxWidth = 380, CornerRadius = new CornerRadius(12), Background = OB.White,
             BorderBrush = OB.Hairline, BorderThickness = new Thickness(1),
@@ -272,11 +272,10 @@ public sealed class SignInScreen : ObScreen
                 }},
             }},
         };
-        return card;
     }
 }
 
-/// <summary>A small white pill: a chevron badge beside a static voice waveform.</summary>
+/// <summary>A small white pill: a microphone badge beside a static voice waveform.</summary>
 public sealed class MiniPill : Border
 {
     public MiniPill()
@@ -289,8 +288,8 @@ public sealed class MiniPill : Border
             VerticalAlignment = VerticalAlignment.Center };
         foreach (var h in bars)
             wave.Children.Add(new Border { Width = 1.6, Height = h, CornerRadius = new CornerRadius(0.8), Background = OB.Text2 });
-        var chevron = OB.Glyph("\uE720", 8, OB.Muted);
-        chevron.HorizontalAlignment = HorizontalAlignment.Center;
+        var mic = OB.Glyph("\uE720", 8, OB.Muted);
+        mic.HorizontalAlignment = HorizontalAlignment.Center;
         Padding = new Thickness(10, 7);
         CornerRadius = new CornerRadius(16);
         Background = OB.White;
@@ -299,7 +298,7 @@ public sealed class MiniPill : Border
         // capsule. Changing either height without halving it into the radius breaks those shapes.
         Child = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children =
         {
-            new Border { Width = 16, Height = 16, CornerRadius = new CornerRadius(8), Background = OB.Well, Child = chevron },
+            new Border { Width = 16, Height = 16, CornerRadius = new CornerRadius(8), Background = OB.Well, Child = mic },
             new Border { Height = 16, Padding = new Thickness(12, 0), CornerRadius = new CornerRadius(8),
                 Background = OB.Hex(0xF7F6F2, 1), BorderBrush = OB.Hairline, BorderThickness = new Thickness(1), Child = wave },
         }};

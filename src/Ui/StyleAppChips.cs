@@ -179,8 +179,7 @@ public static class StyleAppChips
         if (id is null) return;
         // The indexer overwrites any existing record for the id. Re-adding an app under another
         // category moves it rather than duplicating it.
-        var next = new Dictionary<string, StyleCategory>(Settings.Shared.StyleApps) { [id] = category };
-        Settings.Shared.StyleApps = next;
+        Settings.Shared.StyleApps = new Dictionary<string, StyleCategory>(Settings.Shared.StyleApps) { [id] = category };
     }
 
     private static void ShowAddMenu(Control anchor, StyleCategory category)

@@ -74,9 +74,9 @@ public sealed class SuggestionsCardModal : UserControl {
 
     /// <summary>The entry's translation under a header.</summary>
     static Control Translated(HistoryStore.Entry entry, TranslationCard card, Action onClose) {
-        var carded = new Grid { RowDefinitions = new RowDefinitions("Auto," + "*") };
-        carded.Children.Add(Header(TranslateViews.Header(FindingsStack.Metrics.Modal), entry.CreatedAt, onClose));
-        return Framed(carded, TranslateViews.Body(card, FindingsStack.Metrics.Modal,
+        var grid = new Grid { RowDefinitions = new RowDefinitions("Auto," + "*") };
+        grid.Children.Add(Header(TranslateViews.Header(FindingsStack.Metrics.Modal), entry.CreatedAt, onClose));
+        return Framed(grid, TranslateViews.Body(card, FindingsStack.Metrics.Modal,
             null, null, null));
     }
 

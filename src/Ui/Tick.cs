@@ -20,24 +20,24 @@ public static class Tick
     {
         // The corner points are fixed fractions of the rect, so the mark keeps its shape at any
         // size.
-        var a = new Avalonia.Point(rect.X, rect.Y + (rect.Height * 0.52));
+        var start = new Avalonia.Point(rect.X, rect.Y + (rect.Height * 0.52));
         var notch = new Avalonia.Point(rect.X + (rect.Width * 0.36), rect.Y + (rect.Height * 0.86));
         var end = new Avalonia.Point(rect.Right, rect.Y + (rect.Height * 0.14));
 
         // Lengths are measured so the trim covers both strokes at one even speed, not half the
         // time per stroke.
-        double first = Distance(a, notch);
+        double first = Distance(start, notch);
         double total = first + Distance(notch, end);
         // The trim is clamped, so values outside 0 to 1 draw nothing extra or the whole mark.
         double drawn = Math.Clamp(trim, 0, 1) * total;
 
         var g = new StreamGeometry();
         using var sg = g.Open();
-        sg.BeginFigure(a, isFilled: false);
+        sg.BeginFigure(start, isFilled: false);
         // Trim 0 gives a zero-length line at the start point rather than an empty figure.
         if (drawn <= first)
         {
-            sg.LineTo(Lerp(a, notch, drawn / first));
+            sg.LineTo(Lerp(start, notch, drawn / first));
         }
         else
         {

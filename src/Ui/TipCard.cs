@@ -86,23 +86,23 @@ public sealed class TipCard : Border
 
         // These settings reverse every layout property Collapsed sets. NaN height returns to auto
         // sizing, infinite MaxWidth lifts the 560 cap, and zero thickness removes the hairline.
-        CornerRadius = new CornerRadius(20);
+        CornerRadius = new CornerRadius(PillMetrics.CardCorner);
         BoxShadow = PillMaterial.Card;
         BorderThickness = new Thickness(0);
         Cursor = Cursor.Default;
         MaxWidth = double.PositiveInfinity;
-        Padding = new Thickness(18, 16);
+        Padding = new Thickness(PillMetrics.CardPadding, 16);
         Height = double.NaN;
         // The widths are the padding plus the columns. Chatting gives 18 + 436 + 15 + 300 + 18 =
         // 787. Not chatting gives 18 + 436 + 18 = 472.
-        Width = _state.IsChatting ? 787 : 472;
+        Width = _state.IsChatting ? PillMetrics.ChatCardWidth : PillMetrics.TipWidth;
 
         var column = new FindingsStack(all, _state.OpenedFinding, true, _state.Utterance, null, _state.SaidInEnglish, _state.FindingsPending)
         {
             OnOpen = i => _state.OpenedFinding = i,
         };
 
-        var content = new StackPanel { Spacing = 12, Width = 436 };
+        var content = new StackPanel { Spacing = 12, Width = PillMetrics.TipColumnWidth };
         content.Children.Add(column);
         content.Children.Add(BottomHints(all.Count));
 
@@ -112,7 +112,7 @@ public sealed class TipCard : Border
         if (_state.IsChatting)
         {
             // The three columns match content 436, divider gutter 15 and chat 300.
-            var grid = new Grid { ColumnDefinitions = new ColumnDefinitions($"{436d},{15d},{300d}") };
+            var grid = new Grid { ColumnDefinitions = new ColumnDefinitions($"{PillMetrics.TipColumnWidth},{15d},{300d}") };
             content[Grid.ColumnProperty] = 0;
             grid.Children.Add(content);
             var divider = new Border { Width = 1, Background = Palette.Hairline, HorizontalAlignment = HorizontalAlignment.Center };
@@ -132,7 +132,7 @@ public sealed class TipCard : Border
         {
             body.Children.Add(content);
             var entry = EntryField();
-            entry.Width = 436;
+            entry.Width = PillMetrics.TipColumnWidth;
             body.Children.Add(entry);
         }
 
@@ -168,7 +168,7 @@ public sealed class TipCard : Border
         strip.Margin = new Thickness(9, 0, 0, 0);
         strip[Grid.ColumnProperty] = 1;
         row.Children.Add(strip);
-        row.Children.Add(new CountdownRing(_state, 12)
+        row.Children.Add(new CountdownRing(_state, PillMetrics.TipRingSize)
         {
             Margin = new Thickness(9, 0, 0, 0),
             VerticalAlignment = VerticalAlignment.Center,
@@ -200,7 +200,7 @@ public sealed class TipCard : Border
     }
 
     /// <summary>The countdown owned by the expanded card.</summary>
-    internal static Control CardRing(PillState state) => new CountdownRing(state, diameter: 16)
+    internal static Control CardRing(PillState state) => new CountdownRing(state, diameter: PillMetrics.CardRingSize)
     {
         Margin = new Thickness(0, 0, 8, 0),
         VerticalAlignment = VerticalAlignment.Center,

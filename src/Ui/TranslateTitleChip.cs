@@ -183,8 +183,8 @@ public sealed class TranslateTitleChip : PressableBorder
     /// there is no translation to offer.
     internal static Border Card(bool available, bool on, string source, Action addLanguage)
     {
-        var globe = Icons.Glyph("\uE8C1", 14, available ? Palette.InEnglish : Frame.Ink, 18);
-        globe.VerticalAlignment = VerticalAlignment.Top;
+        var icon = Icons.Glyph("\uE8C1", 14, available ? Palette.InEnglish : Frame.Ink, 18);
+        icon.VerticalAlignment = VerticalAlignment.Top;
 
         var text = new StackPanel
         {
@@ -204,12 +204,12 @@ public sealed class TranslateTitleChip : PressableBorder
         }
 
         var content = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
-        content.Children.Add(globe);
+        content.Children.Add(icon);
         text[Grid.ColumnProperty] = 1;
         text.Margin = new Thickness(9, 0, 0, 0);
         content.Children.Add(text);
 
-        var card = new Border
+        return new Border
         {
             MaxWidth = 300,
             Padding = new Thickness(12, 10, 14, 11),
@@ -220,6 +220,5 @@ public sealed class TranslateTitleChip : PressableBorder
             BoxShadow = BoxShadows.Parse("0 8 24 0 #22000000"),
             Child = content,
         };
-        return card;
     }
 }

@@ -54,7 +54,7 @@ public sealed class TrayCornerIllustration : Border
     private static Control OurMark()
     {
         // A tinted wash and a hairline ring, so the mark's own colours show through.
-        var disc = new Border
+        return new Border
         {
             Width = 24, Height = 24, CornerRadius = new CornerRadius(12),
             Background = ArtPalette.Oak16,
@@ -62,7 +62,6 @@ public sealed class TrayCornerIllustration : Border
             Margin = new Thickness(2, 0, 8, 0),
             Child = MarkGlyph(),
         };
-        return disc;
     }
 
     private static Control Vacancy()

@@ -73,14 +73,14 @@ public static class TrayHint
         {
             Text = L.T("menuBarHint.title %@", Env.DisplayName),
             TextWrapping = TextWrapping.Wrap,
-            FontSize = 15,
+            FontSize = Style.TitleSize,
             FontWeight = FontWeight.SemiBold,
             Foreground = Palette.Ink,
         });
         text.Children.Add(new TextBlock
         {
             Text = L.T("win.trayHint.body"),
-            FontSize = 13,
+            FontSize = Style.BodySize,
             Foreground = Palette.Secondary,
             LineHeight = 20,
             TextWrapping = TextWrapping.Wrap,

@@ -91,7 +91,7 @@ public sealed class WhileDictatingScreen : ObScreen
                 _pill.IsSessionShown = true;
                 // Seeds 14 bars so the meter starts full instead of empty. For example, i = 0
                 // gives 0.2 and i = 2 gives about 0.79, so every value stays within 0.2–0.8.
-                for (var i = 0; i < 14; i++)
+                for (var i = 0; i < PillState.BarCount; i++)
                     _pill.PushLevel((float)(0.2 + 0.6 * Math.Abs(Math.Sin(i * 0.7))));
                 break;
             case DictatingStage.Transcribing:

@@ -133,11 +133,11 @@ public sealed class ExerciseScreen : ObScreen
     {
         // Only the first hands-free shortcut is shown; with none bound the user is offered a slot
         // to record one instead.
-        var sentence = Settings.Shared.HandsFree.FirstOrDefault();
-        if (sentence is not null)
+        var shortcut = Settings.Shared.HandsFree.FirstOrDefault();
+        if (shortcut is not null)
         {
             // The private-use placeholder in the sentence marks where the key chip is drawn.
-            var text = OB.SentenceWithKey(L.T("onboarding.tryTeamChat.subtitle %@ %@", "\uE000", Env.DisplayName), sentence.DisplayString,
+            var text = OB.SentenceWithKey(L.T("onboarding.tryTeamChat.subtitle %@ %@", "\uE000", Env.DisplayName), shortcut.DisplayString,
                 size: 15, align: TextAlignment.Center, keySize: 14);
             text.HorizontalAlignment = HorizontalAlignment.Center;
             text.MaxWidth = 560;
