@@ -44,8 +44,7 @@ public class App : Application
 
     private void Startup()
     {
-        const string src = "App";
-        Log.Info(src, $"Launching {Env.AppVersion} (release)");
+        Log.Info("App", $"Launching {Env.AppVersion} (release)");
 
         Diagnostics.Shared.StartObservingCrashes();
         UiThreadWatchdog.Shared.Start(Diagnostics.Shared.InstallId);

@@ -95,7 +95,7 @@ public sealed class AudioRecorder
             _triedUids.Clear();
             // Enough to step past a couple of dead rungs or hop onto the rung the system now calls
             // default, and not enough to mask a device that simply will not stay open.
-            _restartsLeft = 3;
+            _restartsLeft = CaptureRecovery.RestartsPerTake;
             // Clearing any scripted failures left armed keeps one take's plan from leaking into
             // the next.
             _backend.FailNext = 0;
@@ -361,7 +361,7 @@ public sealed class AudioRecorder
     /// </summary>
     private void Consume(byte[] pcm, int count)
     {
-        float peak = 0;
+        float sumOfSquares = 0;
         // An odd trailing byte is ignored by the meter but still written to the recording below.
         int samples = count / 2;
         for (int i = 0; i < samples; i++)
@@ -369,11 +369,10 @@ public sealed class AudioRecorder
             // The bytes are read little-endian and cast to short to keep the sign; for example
             // 0x00,0x80 gives -32768 and so -1.0.
             float s = (short)(pcm[i * 2] | (pcm[i * 2 + 1] << 8)) / 32768f;
-            peak += s * s;
+            sumOfSquares += s * s;
         }
-        // Despite its name, peak holds the sum of squares here; an empty buffer reports level 0
-        // rather than dividing by zero.
-        float rms = samples > 0 ? MathF.Sqrt(peak / samples) : 0f;
+        // An empty buffer reports level 0 rather than dividing by zero.
+        float rms = samples > 0 ? MathF.Sqrt(sumOfSquares / samples) : 0f;
 
         lock (_samplesLock)
         {

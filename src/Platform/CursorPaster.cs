@@ -134,8 +134,7 @@ public static class CursorPaster
         var restore = PasteRoute.RestoresClipboard(ours, sequenceNow, keepForUser: restoreAfter is null);
         if (restore) Clipboard.Restore(saved);
 
-        const string feature = "Paste";
-        Log.Notice(feature, $"paste {origin}: {outcome} (field: {landing}) — target {target?.Exe ?? "none"}, front at call {start?.Exe ?? "none"}, " +
+        Log.Notice("Paste", $"paste {origin}: {outcome} (field: {landing}) — target {target?.Exe ?? "none"}, front at call {start?.Exe ?? "none"}, " +
                             $"front at send {ForegroundApp.Current()?.Exe ?? "none"}, reactivated {reactivated}, " +
                             $"sequence {sequenceBefore}→{ours}→{sequenceNow}, restored {restore}, {text.Length} chars");
     }

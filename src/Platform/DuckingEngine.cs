@@ -58,7 +58,7 @@ internal sealed class DuckingEngine
             // Only qualifying sessions report their pre-duck volume. That value is what goes back
             // on restore, whatever the glide leaves behind.
             if (DuckingRules.ShouldDuck(session, _ownPid, _ownName, out var original))
-                held.Add(new Held(session, Original: original, Applied: 0.05f));
+                held.Add(new Held(session, Original: original, Applied: DuckingRules.DuckedVolume));
         }
         // If nothing qualifies, no crumb is written and _held stays null. IsDucked stays false,
         // and Restore returns (0, 0).
@@ -72,7 +72,7 @@ internal sealed class DuckingEngine
 
         // Six steps take five sleeps, because there is no pause after the last step. The duck is
         // quicker than the twelve-step restore.
-        Glide(held.Select(t => (t.Session, t.Original, 0.05f)).ToList(), 6);
+        Glide(held.Select(t => (t.Session, t.Original, DuckingRules.DuckedVolume)).ToList(), DuckingRules.DownSteps);
 
         // Record what the sessions actually held after the glide - clamping and a momentarily
         // busy endpoint can nudge a volume off the target by a fraction, and the restore check
@@ -115,7 +115,7 @@ internal sealed class DuckingEngine
             toGlide.Add((h.Session, from, h.Original));
         }
 
-        Glide(toGlide, 12);
+        Glide(toGlide, DuckingRules.UpSteps);
         // An empty "current" still writes _leftover, so entries for vanished sessions stay on disk
         // for RecoverStranded.
         WriteCrumb(Array.Empty<DuckCrumbEntry>()); // this pass is settled, even partially if something else is gone

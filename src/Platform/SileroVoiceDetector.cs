@@ -15,7 +15,7 @@ public sealed class SileroVoiceDetector : IVoiceDetector, IDisposable {
   /// After any failure every window scores 1, so audio keeps passing rather than being cut.
   /// </summary>
   public float VoiceScore(short[] window){if(Failed)return 1;try{var input=new float[576];Array.Copy(_context,input,64);for(var i=0;i<Math.Min(512,window.Length);i++)input[64+i]=window[i]/32768f;
-  using var outputs=_session.Run(new[]{NamedOnnxValue.CreateFromTensor("input",new DenseTensor<float>(input,new[]{1,576})),NamedOnnxValue.CreateFromTensor("state",new DenseTensor<float>(_state,new[]{2,1,128})),NamedOnnxValue.CreateFromTensor("sr",new DenseTensor<long>(new[]{16000L},Array.Empty<int>()))});
+  using var outputs=_session.Run(new[]{NamedOnnxValue.CreateFromTensor("input",new DenseTensor<float>(input,new[]{1,576})),NamedOnnxValue.CreateFromTensor("state",new DenseTensor<float>(_state,new[]{2,1,128})),NamedOnnxValue.CreateFromTensor("sr",new DenseTensor<long>(new long[]{SpeechGate.SampleRate},Array.Empty<int>()))});
   // The last 64 samples of this input become the context for the next call, so windows must arrive
   // in order.
   var score=outputs.First(x=>x.Name=="output").AsTensor<float>().First();_state=outputs.First(x=>x.Name=="stateN").AsTensor<float>().ToArray();Array.Copy(input,512,_context,0,64);return score;}
