@@ -51,7 +51,7 @@ public static class TipRegistry
                 TipTrigger.On(TipEventKind.TakeFinished),
                 Set(TipEventKind.TransformUsed),
                 (e, _) =>
-                    e is TipEvent.TakeFinished { Evidence: { AtCursor: true, SelectedWords: >= 4 } }
+                    e is TipEvent.TakeFinished { Evidence: { AtCursor: true, SelectedWords: >= TipPolicy.SelectionWords } }
                         ? new ProTip.TransformsAfterSelection()
                         : null)
             { OutranksCoach = true },
