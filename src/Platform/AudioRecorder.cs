@@ -225,11 +225,8 @@ public sealed class AudioRecorder
             string reason = error switch { null => "no error", _ => Describe(error) };
             Log.Error("Audio", $"Capture stopped mid-take on {_activeName}: {reason}");
             // Cleared before disposal so a Tick or a repeated stop report finds no source to act
-            // on.
-            _source = null;
-            source.OnStopped = null;
-            try { source.Dispose(); }
-            catch (Exception) { /* a release that throws must not stop the recovery */ }
+            // on; a release that throws does not stop the recovery.
+            TearDownSource();
 
             bool dead = false;
             // A handover whose device then refuses to open must not stop the recovery — it stops being a
