@@ -210,7 +210,7 @@ namespace ServiceStub
             Api(app, "POST", "transcribe/chunk", Chunk);
             Api(app, "DELETE", "transcribe/chunk", r => { if (r.H("X-Upload-Id") is { } id) _uploads.Remove(id); return Ok(new { ok = true }); });
             Api(app, "HEAD", "transcribe/chunk", r => LiveUpload(r.H("X-Upload-Id"), r.U) is null ? Err(409, "upload_expired") : Ok(new { ok = true }));
-            Api(app, "POST", "transcribe", Transcribe);
+            Api(app, "POST", "transcribe", Paid(Transcribe));
             Api(app, "POST", "score", r =>
             {
                 var row = new ScoreRow { Id = Id("s_"), At = DateTime.UtcNow, Text = r.S("text") ?? "", Words = r.I("words"), AudioMs = r.I("audioMs") };
@@ -297,7 +297,7 @@ namespace ServiceStub
 
         /// <summary>Never paid: the free-words allowance, counted from the stored takes, is all there is.</summary>
         bool Active(User u) => u.Takes.Sum(t => t.Words) < opt.FreeWords;
-        /// <summary>The paid endpoints: 402 once the account is not active, as transcribe answers.</summary>
+        /// <summary>The paid endpoints: 402 once the account is not active.</summary>
         Func<Req, IResult> Paid(Func<Req, IResult> handler) => r => Active(r.U) ? handler(r) : Err(402, "subscription_required");
         object Subscription(User u)
         {
@@ -412,7 +412,6 @@ namespace ServiceStub
         IResult Transcribe(Req r)
         {
             if (r.Form is null) return Err(400, "A multipart form is needed.");
-            if (!Active(r.U)) return Err(402, "subscription_required");
             short[] samples;
             int rate = 16000;
             if (r.F("uploadId") is { } id)
